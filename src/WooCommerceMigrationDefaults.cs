@@ -1,3 +1,4 @@
+using System;
 using Nop.Core.Caching;
 
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit;
@@ -53,7 +54,7 @@ public class WooCommerceMigrationDefaults
     /// </summary>
     public static (string SystemName, string TypeName, int PeriodSeconds) WatchdogTask =>
         ($"{nameof(WooCommerceMigrationToolkit)}{SystemName}Watchdog",
-            "MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Tasks.MigrationWatchdogTask", 300);
+            "MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.MigrationWatchdogTask", 300);
 
     #endregion
 
@@ -147,6 +148,11 @@ public class WooCommerceMigrationDefaults
     /// Gets the generic attribute key holding the run lock used for exclusion and cancellation signaling
     /// </summary>
     public static string RunLockKey => $"{nameof(WooCommerceMigrationToolkit)}.RunLock";
+
+    /// <summary>
+    /// Gets the prefix of the generic attribute keys holding run state (removed on uninstall)
+    /// </summary>
+    public static string StatePrefix => $"{nameof(WooCommerceMigrationToolkit)}.";
 
     /// <summary>
     /// Gets the lock time-to-live; a run whose heartbeat stops longer than this is considered crashed
@@ -501,4 +507,99 @@ public class WooCommerceMigrationDefaults
         "_gl",
         "added-to-cart"
     ];
+
+    #region Migration texts and keys
+
+    /// <summary>
+    /// Gets the path of the plugin views
+    /// </summary>
+    public static string ViewsPath => "~/Areas/Admin/Views";
+
+    /// <summary>
+    /// Gets the id of the map entry holding the source store settings (permalink bases)
+    /// </summary>
+    public static string SettingsKey => "settings";
+
+    /// <summary>
+    /// Gets the text that stands in for a secret in saved run options
+    /// </summary>
+    public static string SecretMask => "********";
+
+    /// <summary>
+    /// Gets the names of exported files
+    /// </summary>
+    public static class ExportFile
+    {
+        public static string Maps => "WooCommerceMigrationMaps.csv";
+    }
+
+    /// <summary>
+    /// Gets the format of dates sent to the WooCommerce REST API
+    /// </summary>
+    public static string DateTimeFormat => "yyyy-MM-dd'T'HH:mm:ss";
+
+    /// <summary>
+    /// Gets the nopCommerce entity names written to the map for guests and tax classes
+    /// </summary>
+    public static string ExternalNameGuest => "Customer";
+    public static string ExternalNameTaxClass => "TaxCategory";
+
+    /// <summary>
+    /// Gets the slug and the name of the WooCommerce standard tax class
+    /// </summary>
+    public static string TaxClassDefault => "standard";
+    public static string TaxClassStandard => "Standard";
+
+    /// <summary>
+    /// Gets the host prefix that marks the same site as the bare host name
+    /// </summary>
+    public static string WwwPrefix => "www.";
+
+    /// <summary>
+    /// Gets the error of an SVG image when SVG uploads are disabled
+    /// </summary>
+    public static string MessageSvgUploadsDisabled => "SVG images are skipped because SVG uploads are disabled in the media settings.";
+
+    /// <summary>
+    /// Gets the WooCommerce order statuses and the completion date field read by the order step
+    /// </summary>
+    public const string CompletedStatus = "completed";
+    public const string LegacyCompletedStatus = "wc-completed";
+    public static string RefundedStatus => "refunded";
+    public static string OnHoldStatus => "on-hold";
+    public static string CompletedDateMeta => "date_completed";
+
+    /// <summary>
+    /// Gets the message prefix of stock changes made by imported orders
+    /// </summary>
+    public static string InventoryMessagePrefix => "Imported WooCommerce order ";
+
+    /// <summary>
+    /// Gets the keys of values the order step keeps in the run context
+    /// </summary>
+    public static string ContextBagUnmatchedProducts => "orders:unmatched-products";
+    public static string ContextBagOrdersLastDate => "orders:last-date";
+
+    /// <summary>
+    /// Gets the system names of the standard nopCommerce policy topics and of the topics the migration creates
+    /// </summary>
+    public static string PrivacyPolicyTopicSystemName => "PrivacyInfo";
+    public static string PrivacyPolicyTopicName => "PrivacyPolicy";
+    public static string TermsConditionsTopicSystemName => "ConditionsOfUse";
+    public static string TermsConditionsTopicName => "TermsAndConditions";
+
+    /// <summary>
+    /// Gets the nopCommerce entity names of menus and categories in the map
+    /// </summary>
+    public static string NopMenuName => "Menu";
+    public static string NopCategoryName => "Category";
+
+    /// <summary>
+    /// Gets the keys of the menu visibility snapshots kept in the map
+    /// </summary>
+    public static string MenuBeforeExtraKey => "publishedBeforeMigration";
+    public static string MenuBeforeRunExtraKey => "publishedBeforeRun";
+    public static string MenuSetByMigrationExtraKey => "publishedByMigration";
+
+    #endregion
 }

@@ -226,7 +226,7 @@ public class WooCommerceMigrationPlugin : BasePlugin, IMiscPlugin
 
         await _settingService.DeleteSettingAsync<WooCommerceMigrationSettings>();
 
-        var task = await _scheduleTaskService.GetTaskByTypeAsync(WooCommerceMigrationDefaults.WatchdogTask.Type);
+        var task = await _scheduleTaskService.GetTaskByTypeAsync(WooCommerceMigrationDefaults.WatchdogTask.TypeName);
         if (task != null)
             await _scheduleTaskService.DeleteTaskAsync(task);
 

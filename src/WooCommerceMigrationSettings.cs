@@ -1,3 +1,4 @@
+using System;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using Nop.Core.Configuration;
 

@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data;
     "MelveVo.WooCommerceMigrationToolkit map CreatedByRunId column", MigrationProcessType.Update)]
 public class MapCreatedByRunIdMigration : Migration
 {
-    private const string MapTable = "ZENDATRA_WooCommerceMigration_Map";
+    private const string MapTable = nameof(MigrationMap);
     private readonly INopDataProvider _dataProvider;
 
     public MapCreatedByRunIdMigration(INopDataProvider dataProvider)

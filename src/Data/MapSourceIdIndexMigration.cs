@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data;
     "MelveVo.WooCommerceMigrationToolkit map index on the WordPress identifier", MigrationProcessType.Update)]
 public class MapSourceIdIndexMigration : Migration
 {
-    private const string MapTable = "ZENDATRA_WooCommerceMigration_Map";
+    private const string MapTable = nameof(MigrationMap);
     private const string IndexName = "IX_" + MapTable + "_Store_SourceId";
 
     public override void Up()

@@ -157,7 +157,7 @@ public class ContentImageService
                     validateBinary: !isSvg);
 
                 await _mapService.SaveAsync(context.StoreId, Domain.WooEntityType.SiteFile, item.Key, WooEntityMap.W_IMAGE,
-                    picture.Id, context.Run.Id, existedBefore: true, signature: JsonSerializer.Serialize(new Dictionary<string, string>
+                    picture.Id, context.Run.Id, true, extraJson: JsonSerializer.Serialize(new Dictionary<string, string>
                     {
                         [@"src"] = item.Url
                     }));

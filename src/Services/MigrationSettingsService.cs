@@ -130,7 +130,7 @@ public class MigrationSettingsService
     /// <summary>
     /// Loads the migration settings of a store scope (0 = the default scope)
     /// </summary>
-    public virtual async Task<WooCommerceMigrationSettings> LoadAsync(int storeId)
+    public virtual async Task<WooCommerceMigrationSettings> LoadAsync(int storeId = 0)
     {
         return await _settingService.LoadSettingAsync<WooCommerceMigrationSettings>(storeId);
     }

@@ -1,6 +1,6 @@
-// Stand-in for the nopCommerce web application: loads the plug-in.
-using Microsoft.AspNetCore.Builder;
+// Stand-in for the nopCommerce web application: loads the plug-in, installs it on first start and serves its admin pages.
+using Nop.Web;
 
-var builder = WebApplication.CreateBuilder(args);
-var app = builder.Build();
-app.Run();
+var app = NopHost.Build(args);
+await NopHost.InitializeAsync(app);
+await app.RunAsync();

@@ -39,6 +39,18 @@ public class DimensionHelper
         ["yd"] = 0.9144m
     };
 
+    // WooCommerce weight units and nopCommerce weight keywords, in kilograms.
+    private static readonly Dictionary<string, decimal> _weightToKilograms = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["kg"] = 1m,
+        ["g"] = 0.001m,
+        ["grams"] = 0.001m,
+        ["lbs"] = 0.45359237m,
+        ["lb"] = 0.45359237m,
+        ["oz"] = 0.028349523125m,
+        ["ounce"] = 0.028349523125m
+    };
+
     // Memoized MetersPerBaseUnit for the store's base dimension.
     private decimal? _metersPerBaseUnit;
     private bool _metersPerBaseUnitInitialized;
@@ -109,6 +121,22 @@ public class DimensionHelper
 
         // Convert through meters: value * metersPerUnit / metersPerBase.
         return (MoneyHelper.Round(value * metersPerUnit / metersPerBase.Value), true);
+    }
+
+    /// <summary>
+    /// Convert a WooCommerce weight to the nopCommerce base weight; same contract as <see cref="ToBaseDimensionAsync"/>.
+    /// </summary>
+    public virtual async Task<(decimal value, bool recognized)> ToBaseWeightAsync(decimal value, string unit)
+    {
+        if (value == decimal.Zero)
+            return (decimal.Zero, true);
+
+        var baseWeight = await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId);
+        if (string.IsNullOrEmpty(unit) || !_weightToKilograms.TryGetValue(unit, out var kilogramsPerUnit)
+            || !_weightToKilograms.TryGetValue(baseWeight?.SystemKeyword ?? string.Empty, out var kilogramsPerBase))
+            return (MoneyHelper.Round(value), false);
+
+        return (MoneyHelper.Round(value * kilogramsPerUnit / kilogramsPerBase), true);
     }
 
     #endregion

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Maps;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Nop.Core.Domain.Menus;
@@ -100,7 +99,7 @@ public class MenuHelper
             WooCommerceMigrationDefaults.NopMenuName,
             menu.Id,
             runId,
-            extra: extra.ToJsonString());
+            extraJson: extra.ToJsonString());
 
         return true;
     }

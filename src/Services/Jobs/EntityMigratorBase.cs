@@ -1,10 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Extensions;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce.Models;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Media;
@@ -131,7 +129,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         string message,
         string details = null,
         WooEntityType? entityType = null,
-        string gid = null,
+        string sourceKey = null,
         int nopEntityId = 0)
     {
         return _services.LogService.LogAsync(context.Settings,
@@ -141,17 +139,17 @@ public abstract class EntityMigratorBase : IEntityMigrator
             message,
             details,
             entityType,
-            gid,
+            sourceKey,
             nopEntityId);
     }
 
     protected Task WarnAsync(MigrationContext context,
         string message,
         WooEntityType? entityType = null,
-        string gid = null,
+        string sourceKey = null,
         int nopEntityId = 0)
     {
-        return LogAsync(context, MigrationLogLevel.Warning, message, entityType: entityType, gid: gid, nopEntityId: nopEntityId);
+        return LogAsync(context, MigrationLogLevel.Warning, message, entityType: entityType, sourceKey: sourceKey, nopEntityId: nopEntityId);
     }
 
     /// <summary>
@@ -220,9 +218,9 @@ public abstract class EntityMigratorBase : IEntityMigrator
         MigrationContext context,
         WooEntityType entityType,
         string key,
-        string parentKey,
-        int sortOrder,
-        string json,
+        string parentKey = null,
+        int position = 0,
+        string json = null,
         MigrationStepType? stepType = null)
     {
         return new MigrationStaging
@@ -232,7 +230,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
             EntityType = entityType,
             SourceKey = WooKey.StagingKey(key),
             ParentKey = WooKey.StagingKey(parentKey),
-            SortOrder = sortOrder,
+            SortOrder = position,
             Json = json ?? "{}",
             Status = StagingStatus.Pending,
             CreatedOnUtc = DateTime.UtcNow

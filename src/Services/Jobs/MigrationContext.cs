@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Areas.Admin.Models;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Repositories;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
@@ -56,11 +57,16 @@ public class MigrationContext
     public IList<Language> Languages { get; set; } = new List<Language>();
 
     /// <summary>
+    /// The product templates, set by the products step when it starts loading.
+    /// </summary>
+    public ProductTemplateRepository ProductTemplateRepository { get; set; }
+
+    /// <summary>
     /// Reading this before Run is assigned throws a NullReferenceException.
     /// </summary>
     public int StoreId => Run.StoreId;
 
-    public bool IsDryRun => Run.Mode == MigrationRunMode.Preview;
+    public bool IsDryRun => Run.Mode == MigrationRunMode.DryRun;
 
     /// <summary>
     /// Keys compare case-sensitively, so "Products" and "products" are separate entries.

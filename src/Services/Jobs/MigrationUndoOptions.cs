@@ -9,8 +9,8 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs;
 /// </summary>
 public static class MigrationUndoOptions
 {
-    public const string UndoRunIdKey = "UndoRunId";
-    public const string HardDeleteKey = "UndoHardDelete";
+    public const string UndoRunIdKey = "UndoOfRunId";
+    public const string HardDeleteKey = "HardDeleteKey";
 
     public static (int UndoRunId, bool HardDelete) Read(string optionsJson)
     {

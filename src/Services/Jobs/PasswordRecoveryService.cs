@@ -79,7 +79,7 @@ public class PasswordRecoveryService
 
     public virtual async Task<int> SendPendingAsync(int batchSize)
     {
-        const string key = WooCommerceMigrationDefaults.PasswordRecoveryPendingAttribute;
+        var key = WooCommerceMigrationDefaults.PasswordRecoveryPendingAttribute;
 
         const string keyGroup = nameof(Customer);
 

@@ -65,7 +65,7 @@ public interface IWooCommerceSource
     /// coming back.
     /// </summary>
     Task<JsonElement?> GetContentAsync(WooCommerceMigrationSettings settings, WooFamily family, long id, string slug, CancellationToken cancellationToken);
-    Task<IDictionary<long, (string Title, string Description)>> GetSeoMetaAsync(WooCommerceMigrationSettings settings, IList<long> productIds, CancellationToken cancellationToken);
+    Task<IDictionary<long, (string Title, string MetaDescription)>> GetSeoMetaAsync(WooCommerceMigrationSettings settings, IList<long> productIds, CancellationToken cancellationToken);
     /// <summary>True when variations / product reviews come inline with their parent, so no separate child request is needed.</summary>
     bool InlinesChildren(WooFamily child);
 }

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers; 
 using System.Net.Mime; 
 using System.Threading; 
+using Nop.Core;
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>Downloads store images and export archives over HTTP with retries</summary>
 public class WooFileDownloader    

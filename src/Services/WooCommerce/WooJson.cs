@@ -18,6 +18,13 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// </summary>
 public static class WooJson
 {
+    /// <summary>The object type of orders kept in the HPOS order tables.</summary>
+    public const string HposObjectType = "hpos";
+
+    /// <summary>Names of the WordPress id and link kept beside a migrated policy.</summary>
+    public const string MediaId = "id";
+    public const string Link = "link";
+
     /// <summary>
     /// Navigates a dot-path and returns <c>true</c> only when the member exists
     /// and does not explicitly hold JSON <c>null</c>.
@@ -164,7 +171,7 @@ public static class WooJson
     /// <c>{ "Records": [...] }</c> / <c>{ "records": [...] }</c>, so callers
     /// need not repeat the check.
     /// </summary>
-    public static IList<JsonElement> Nodes(this JsonElement element, string path)
+    public static IList<JsonElement> Nodes(this JsonElement element, string path = null)
     {
         if (!element.TryGet(path, out var value))
             return new List<JsonElement>();

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 
@@ -44,6 +45,17 @@ public static class WooKey
     public const string Deleted = "deleted";
     public const string MetaKey = "metakey";
     public const string Image = "image";
+    public const string CategoryImage = "categoryimage";
+    public const string TermsPolicy = "terms";
+
+    /// <summary>The nopCommerce entity name of imported reviews in the map.</summary>
+    public const string Checksum = "ProductReview";
+
+    /// <summary>Product fields listing linked product ids.</summary>
+    public const string GroupedProducts = "grouped_products";
+    public const string UpsellIds = "upsell_ids";
+    public const string CrossSellIds = "cross_sell_ids";
+    public const string RelatedIds = "related_ids";
 
     /// <summary>Builds a canonical numeric-id key such as <c>product:72</c>.</summary>
     public static string For(string family, long id)
@@ -52,6 +64,25 @@ public static class WooKey
     /// <summary>Builds a canonical text-identity key such as <c>guest:3f1a…</c>.</summary>
     public static string For(string family, string id)
         => family + ":" + id;
+
+    /// <summary>Builds a key from a <see cref="WooFamily"/> or <see cref="WooEntityType"/>, keyed by the family constant of that type.</summary>
+    public static string For(Enum family, long id)
+        => For(FamilyOf(family), id);
+
+    /// <inheritdoc cref="For(Enum, long)"/>
+    public static string For(Enum family, string id)
+        => For(FamilyOf(family), id);
+
+    private static string FamilyOf(Enum family) => family.ToString() switch
+    {
+        nameof(WooEntityType.ProductVariation) => Variation,
+        nameof(WooEntityType.ProductReview) => Review,
+        nameof(WooEntityType.OrderRefund) => Refund,
+        nameof(WooFamily.OrderNote) => Note,
+        nameof(WooFamily.AttributeTerm) => Term,
+        nameof(WooFamily.PluginRedirect) => Redirect,
+        var name => name.ToLowerInvariant()
+    };
 
     /// <summary>Extracts the family prefix (the text before the first colon).</summary>
     public static string Family(string key)

@@ -50,7 +50,7 @@ public class WooStoreInfo
     public IDictionary<string, string> SystemPageSlugs { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     public IList<(string Slug, string Name)> TaxClasses { get; set; } = new List<(string, string)>();
     public IList<string> OrderStatuses { get; set; } = new List<string>();
-    public IList<(string Slug, string Name, string Status)> ActivePlugins { get; set; } = new List<(string, string, string)>();
+    public IList<(string Plugin, string Name, string Version)> ActivePlugins { get; set; } = new List<(string, string, string)>();
 
     public bool RestIndexReachable { get; set; }
     public bool WooCommerceAuthenticated { get; set; }

@@ -180,7 +180,7 @@ public class WooCommerceMigrationMapController : BaseAdminController
         foreach (var store in await _storeService.GetAllStoresAsync())
             model.AvailableStores.Add(new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(store.Name, store.Id.ToString()));
 
-        return View("~/Plugins/Misc.WooCommerceMigrationToolkit/Areas/Admin/Views/Map/List.cshtml", model);
+        return View($"{WooCommerceMigrationDefaults.ViewsPath}/Map/List.cshtml", model);
     }
 
     [HttpPost]

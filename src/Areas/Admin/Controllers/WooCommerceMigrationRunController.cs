@@ -536,7 +536,7 @@ public class WooCommerceMigrationRunController : BaseAdminController
         }
 
         //the job notices the request between batches
-        await _runService.SetRequestsAsync(run.Id, pauseRequested: true);
+        await _runService.SetRequestsAsync(run.Id, null, pause: true);
 
         return JsonResult(true, await ResourceAsync("Run.PauseRequested"), run.Id);
     }
@@ -600,7 +600,7 @@ public class WooCommerceMigrationRunController : BaseAdminController
         }
         else
         {
-            await _runService.SetRequestsAsync(run.Id, cancelRequested: true);
+            await _runService.SetRequestsAsync(run.Id, cancel: true, null);
 
             await _jobRunner.CancelAsync(run.Id);
         }

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Logger;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
@@ -25,7 +24,7 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
         else
             _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.WooCommerceMigrationToolkit.Logs.GetLogFile.Error"), error), true, 0);
 
-        return RedirectToAction("Configure", "Plugin", new { area = "Misc.WooCommerceMigrationToolkit" });
+        return RedirectToAction("Configure");
     }
 
     /// <summary>
@@ -38,13 +37,13 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
         var (result, error) = await _zendatraLogger.ReadAllBytesAsync();
 
         if (result is not null)
-            return File(result, MimeTypes.TextXlsx, _zendatraLogger.GetFileName());
+            return File(result, MimeTypes.TextPlain, _zendatraLogger.GetFileName());
 
         if (string.IsNullOrEmpty(error))
             _notificationService.WarningNotification(await _localizationService.GetResourceAsync("Admin.Plugins.WooCommerceMigrationToolkit.Logs.GetLogFile.NoFile"), true, 0);
         else
             _notificationService.ErrorNotification(string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.WooCommerceMigrationToolkit.Logs.GetLogFile.Error"), error), true, 0);
 
-        return RedirectToAction("Configure", "Plugin", new { area = "Misc.WooCommerceMigrationToolkit" });
+        return RedirectToAction("Configure");
     }
 }

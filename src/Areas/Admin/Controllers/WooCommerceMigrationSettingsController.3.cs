@@ -22,6 +22,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Areas.Admin.Controller
 
 public partial class WooCommerceMigrationSettingsController : BaseAdminController
 {
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Configure()
     {
         await InstallLocaleResources.UpdateAsync();
@@ -146,6 +147,7 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
 
         if (storeId > 0)
         {
+            config.showDebugInfo_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.showDebugInfo, storeId);
             config.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Enabled, storeId);
             config.SiteUrl_OverrideForStore = await _settingService.SettingExistsAsync(settings, _ => _.SiteUrl, storeId);
 
@@ -264,6 +266,6 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
         config.HideJobBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, WooCommerceMigrationDefaults.HideJobBlock);
         config.HideDebugBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, WooCommerceMigrationDefaults.HideDebugBlock);
 
-        return View("~/Plugins/MelveVo.WooCommerceMigrationToolkit/Areas/Admin/Views/ConfigurationSettings.cshtml", config);
+        return View($"{WooCommerceMigrationDefaults.ViewsPath}/ConfigurationSettings.cshtml", config);
     }
 }

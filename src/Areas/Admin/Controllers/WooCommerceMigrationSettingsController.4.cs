@@ -8,12 +8,12 @@ using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Areas.Admin.Factories;
 
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Areas.Admin.Controllers
 {
     public partial class WooCommerceMigrationSettingsController: BaseAdminController
     {
+        [Microsoft.AspNetCore.Mvc.NonAction]
         public async Task ConfigureAsync(ConfigurationModel model)
         {
             var migrationSettings = await _migrationSettingsService.LoadAsync(0);

@@ -1,7 +1,6 @@
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Areas.Admin.Models;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Core;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;

@@ -238,46 +238,9 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
         await ClearSettingsCacheAsync();
     }
 
-    protected async Task SaveSettingsAsync(ConfigurationModel model)
-    {
-        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var settings = await _migrationSettingsService.LoadAsync(storeScope);
-
-        settings = model.ToSettings(settings);
-
-        await _settingService.SaveSettingAsync(settings, storeScope);
-
-        await _settingService.SaveSettingOverridablePerStoreAsync(
-            settings,
-            x => x.showDebugInfo,
-            model.showDebugInfo_OverrideForStore,
-            storeScope,
-            false);
-
-        await ClearSettingsCacheAsync();
-    }
-
     #endregion
 
     #region Methods
-
-    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-    public async Task<IActionResult> Configure()
-    {
-        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var settings = await _migrationSettingsService.LoadAsync(storeScope);
-        var model = settings.ToModel();
-        
-        model.showDebugInfo_OverrideForStore = await _settingService
-            .SettingExistsAsync(settings, x => x.showDebugInfo, storeScope);
-        
-        model.CheckedConnection = _checkedConnection;
-        model.MapTotalCount = await _mapService.GetTotalCountAsync();
-        
-        await PrepareListsAsync(model, storeScope);
-        
-        return View("~/Plugins/Misc.ZENDATRAWooCommerceMigrationToolkit/Areas/Admin/Views/Configure.cshtml", model);
-    }
 
     [HttpPost]
     [ActionName("Configure")]
@@ -285,13 +248,12 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Configure(ConfigurationModel model)
     {
-        await SaveDebugSettingsAsync(model);
-
         if (!ModelState.IsValid)
         {
             return await Configure();
         }
 
+        await SaveDebugSettingsAsync(model);
         await SaveSettingsAsync(model);
 
         _notificationService.SuccessNotification(
@@ -307,13 +269,12 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> CheckConnection(ConfigurationModel model)
     {
-        await SaveDebugSettingsAsync(model);
-
         if (!ModelState.IsValid)
         {
             return await Configure();
         }
 
+        await SaveDebugSettingsAsync(model);
         await SaveSettingsAsync(model);
 
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();

@@ -68,10 +68,11 @@ public record ConfigurationModel : BaseNopModel
 
     /// <summary>
     /// The lower-case name is kept as is. Its label key sits under Settings rather than Fields, and
-    /// it has no _OverrideForStore partner, so it holds one value whatever the store scope.
+    /// it is saved for all stores, so it holds one value whatever the store scope.
     /// </summary>
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Settings.showDebugInfo")]
     public bool showDebugInfo { get; set; }
+    public bool showDebugInfo_OverrideForStore { get; set; }
 
     /// <summary>
     /// First value/override pair. A check box written by ASP.NET Core's tag helper posts a hidden

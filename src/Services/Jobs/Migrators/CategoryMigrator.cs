@@ -62,7 +62,7 @@ public class CategoryMigrator : EntityMigratorBase
             (item, position) => Task.FromResult<IList<MigrationStaging>>(
             [
                 NewRow(context, WooEntityType.Category,
-                    WooKey.For(WooKey.Category, item.Id() ?? 0),
+                    WooKey.For(WooKey.Category, item.Long("id") ?? 0),
                     position: position,
                     json: item.GetRawText())
             ]));
@@ -210,8 +210,8 @@ public class CategoryMigrator : EntityMigratorBase
         if (category is { Deleted: true })
             category = null;
 
-        if (category is not null && !ShouldUpdate(context, map, sourceHash: sourceHash))
-            return LoadResult.Skipped(category: category.Id);
+        if (category is not null && !ShouldUpdate(context, map, null, sourceHash))
+            return LoadResult.Skipped(nopEntityId: category.Id);
 
         var createdByPlugin = map?.CreatedByPlugin ?? true;
 
@@ -317,7 +317,7 @@ public class CategoryMigrator : EntityMigratorBase
         {
             var image = (await DownloadImagesAsync(context, [imageUrl]))[imageUrl];
 
-            if (image.FileBinary == null)
+            if (image.Bytes == null)
             {
                 await WarnAsync(context, $"No image for category '{category.Name}': {image.Error}", WooEntityType.Category, sourceKey, category.Id);
 
@@ -327,11 +327,11 @@ public class CategoryMigrator : EntityMigratorBase
             var title = json.Str("image_alt");
             title = string.IsNullOrWhiteSpace(title) ? category.Name : title;
 
-            picture = picture is null ? await InsertPictureAsync(image.FileBinary, image.MimeType, category.Name, title) :
-                await UpdatePictureAsync(picture, image.FileBinary, image.MimeType, category.Name, title);
+            picture = picture is null ? await InsertPictureAsync(image.Bytes, image.MimeType, category.Name, title) :
+                await UpdatePictureAsync(picture, image.Bytes, image.MimeType, category.Name, title);
 
             await _services.MapService.SaveAsync(context.StoreId, WooEntityType.CategoryImage, imageKey,
-                NopEntityNames.CategoryImage, picture.Id, context.Run.Id, extraJson: imageUrl, runItemId: category.Id);
+                NopEntityNames.CategoryImage, picture.Id, context.Run.Id, true, null, category.Id, extraJson: imageUrl);
         }
 
         if (category.PictureId != picture.Id)

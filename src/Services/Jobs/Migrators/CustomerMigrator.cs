@@ -111,7 +111,7 @@ public class CustomerMigrator : EntityMigratorBase
 
         if (customer != null && !customer.Deleted && !ShouldUpdate(context, map, sourceDate, sourceHash))
         {
-            return LoadResult.Skipped(customerId: customer.Id);
+            return LoadResult.Skipped(nopEntityId: customer.Id);
         }
 
         var createdByPlugin = map?.CreatedByPlugin ?? true;

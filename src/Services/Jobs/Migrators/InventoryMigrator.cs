@@ -141,7 +141,7 @@ public class InventoryMigrator : EntityMigratorBase
 
     public override Task<int?> CountAsync(MigrationContext context)
     {
-        return Task.FromResult(context.GetCount(MigrationStepType.Products).Total);
+        return Task.FromResult(context.GetCount(MigrationStepType.Products).Count);
     }
 
     public override async Task ExtractAsync(MigrationContext context)
@@ -164,7 +164,7 @@ public class InventoryMigrator : EntityMigratorBase
                 query.Add(new KeyValuePair<string, string>(WooFields.modified_after, previous.AddMinutes(-10).ToString(WooCommerceMigrationDefaults.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture)));
                 query.Add(new KeyValuePair<string, string>(WooFields.type, WooValues.Type.Variable));
 
-                await LogAsync(context, MigrationLogLevel.Information, $"Only products/variations modified after {previous:u} are re-checked.");
+                await LogAsync(context, MigrationLogLevel.Info, $"Only products/variations modified after {previous:u} are re-checked.");
             }
         }
 

@@ -78,7 +78,7 @@ public class MenuMigrator : EntityMigratorBase
     {
         await LoadRootsAsync(context, new[] { WooEntityType.Menu },
             WooCommerceMigrationDefaults.LoadBatchDefault,
-            loadItem: (row, json) => LoadMenuAsync(context, row, json));
+            prepareBatch: null, loadOne: (row, json) => LoadMenuAsync(context, row, json));
     }
 
     /// <summary>
@@ -117,7 +117,7 @@ public class MenuMigrator : EntityMigratorBase
             if (!await FillItemAsync(context, menuItem, item))
             {
                 skipped++;
-                await LogAsync(context, MigrationLogLevel.Information,
+                await LogAsync(context, MigrationLogLevel.Info,
                     $"Menu item «{title}» ({WooJson.Str(item, "type")} {WooJson.Str(item, "object_id")}) of menu «{menu.Name}» skipped: its link could not be resolved",
                     entityType: WooEntityType.MenuItem, sourceKey: key);
                 continue;
@@ -136,7 +136,7 @@ public class MenuMigrator : EntityMigratorBase
             kept.Add(menuItem.Id);
 
             await _services.MapService.SaveAsync(context.StoreId, WooEntityType.MenuItem, key,
-                nopIdType: NopIdType.MenuItem, nopId: menuItem.Id, runId: context.Run.Id,
+                NopIdType.MenuItem, menuItem.Id, context.Run.Id,
                 createdByPlugin: true, parentNopEntityId: menu.Id,
                 extraJson: new JsonObject
                 {
@@ -194,8 +194,8 @@ public class MenuMigrator : EntityMigratorBase
         {
             await _menuService.InsertMenuAsync(menu);
             await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Menu, row.SourceKey,
-                nopIdType: NopIdType.Menu, nopId: menu.Id, runId: context.Run.Id,
-                createdByPlugin: true, relativeUrl: slug);
+                NopIdType.Menu, menu.Id, context.Run.Id,
+                createdByPlugin: true, slug: slug);
 
             // In an otherwise empty store the imported main menu takes over from the published ones.
             if (published && menuType == MenuType.Main && await _menuHelper.IsEmptyStoreAsync(context.StoreId))
@@ -205,9 +205,9 @@ public class MenuMigrator : EntityMigratorBase
                 foreach (var nopMenu in mainMenus.Where(nopMenu => nopMenu.Id != menu.Id && nopMenu.Published))
                 {
                     if (await _menuHelper.SetPublishedAsync(context.StoreId, context.Run.Id, nopMenu, false))
-                        await LogAsync(context, MigrationLogLevel.Information,
+                        await LogAsync(context, MigrationLogLevel.Info,
                             $"Replaced previously active main menu “{nopMenu.Name}” with “{title}” — one main menu per store is shown",
-                            entityType: WooEntityType.Menu, sourceKey: row.SourceKey, nopId: nopMenu.Id);
+                            entityType: WooEntityType.Menu, sourceKey: row.SourceKey, nopEntityId: nopMenu.Id);
                 }
             }
 
@@ -218,7 +218,7 @@ public class MenuMigrator : EntityMigratorBase
                     .ToList();
 
                 if (siblings.Any())
-                    await WarnAsync(context, $"Imported “{title}” as the active {menuType} menu; {string.Join(", ", siblings.Select(other => other.Name))} will not display" + ", as the storefront typically shows only one", entityType: WooEntityType.Menu, sourceKey: row.SourceKey, nopId: menu.Id);
+                    await WarnAsync(context, $"Imported “{title}” as the active {menuType} menu; {string.Join(", ", siblings.Select(other => other.Name))} will not display" + ", as the storefront typically shows only one", entityType: WooEntityType.Menu, sourceKey: row.SourceKey, nopEntityId: menu.Id);
             }
         }
         else
@@ -254,8 +254,8 @@ public class MenuMigrator : EntityMigratorBase
         var extra = new JsonObject { ["slug"] = slug, ["locations"] = JsonNode.Parse(WooJson.Get(json, "locations")?.GetRawText() ?? "[]"), ["unimported_items"] = skipped };
 
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Menu, row.SourceKey,
-            nopIdType: NopIdType.Menu, nopId: menu.Id, runId: context.Run.Id,
-            createdByPlugin: map?.CreatedByPlugin ?? true, relativeUrl: slug, contentHash: hash,
+            NopIdType.Menu, menu.Id, context.Run.Id,
+            createdByPlugin: map?.CreatedByPlugin ?? true, slug: slug, contentHash: hash,
             extraJson: extra.ToJsonString());
 
         return isNew ? LoadResult.Inserted(menu.Id) : LoadResult.Updated(menu.Id);

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using FluentMigrator.Runner;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
@@ -33,7 +32,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         await BeginExtractAsync(context);
 
-        if (context.Settings.OrderNumberMode == MigrationOrderNumberMode.KeepWoo &&
+        if (context.Settings.OrderNumberMode == OrderNumberMode.WooCommerceNumber &&
             string.IsNullOrWhiteSpace(context.Settings.OrderNumberPrefix))
             await WarnOnceAsync(context, "ORD-collision", "Order numbers are copied from WooCommerce; orders whose number already exists in nopCommerce will fail. You can prefix orders instead in the plan options.");
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Models;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;

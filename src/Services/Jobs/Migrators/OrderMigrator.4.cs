@@ -4,7 +4,6 @@ using System.Text.Json;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerceApi;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;

@@ -4,7 +4,6 @@ using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
 using Nop.Services.Orders;
-using Nop.Services.Payments;
 using Nop.Services.Shipping;
 using System.Globalization;
 using System.Text.Json;
@@ -63,7 +62,7 @@ public partial class OrderMigrator : EntityMigratorBase
                     await _shipmentService.UpdateShipmentAsync(shipment);
                     if (!string.IsNullOrWhiteSpace(firstLink))
                         await _services.GenericAttributeService.SaveAttributeAsync(shipment, WooCommerceMigrationDefaults.ShipmentTrackingUrlAttribute, firstLink.Trim());
-                    await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Shipment, firstKey, "meta_tracking_provider", shipment.Id, context.Run.Id, completedMap.CreatedByPlugin, orderId: order.Id);
+                    await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Shipment, firstKey, "meta_tracking_provider", shipment.Id, context.Run.Id, completedMap.CreatedByPlugin, null, order.Id);
                     await _services.MapService.DeleteAsync(completedMap);
                     created++;
                 }
@@ -111,7 +110,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 shippable[itemIndex] = (shippable[itemIndex].Item, 0);
             if (!string.IsNullOrWhiteSpace(link))
                 await _services.GenericAttributeService.SaveAttributeAsync(shipment, WooCommerceMigrationDefaults.ShipmentTrackingUrlAttribute, link.Trim());
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Shipment, key, "meta_tracking_provider", shipment.Id, context.Run.Id, true, orderId: order.Id);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Shipment, key, "meta_tracking_provider", shipment.Id, context.Run.Id, true, null, order.Id);
             created++;
         }
 

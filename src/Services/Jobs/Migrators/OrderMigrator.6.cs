@@ -22,8 +22,8 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
 /// </summary>
 public partial class OrderMigrator : EntityMigratorBase
 {
-    /// <inheritdoc />
-    public override async Task<LoadResult> LoadAsync(MigrationContext context, JsonElement json, MigrationStaging row)
+    /// <summary>Loads one order with its items, notes, shipments and coupon usage.</summary>
+    protected async Task<LoadResult> LoadOrderAsync(MigrationContext context, MigrationStaging row, JsonElement json)
     {
         var settings = context.Settings;
 
@@ -82,7 +82,7 @@ public partial class OrderMigrator : EntityMigratorBase
         foreach (var group in WooJson.Arr(json, WooFieldNames.TaxLines).GroupBy(t => WooJson.Dec(t, WooFieldNames.TaxLineRatePercent)))
         {
             var lineTax = await ToPrimaryAsync(context, group.Sum(t => WooJson.Money(t, WooFieldNames.TaxTotal)), currency);
-            taxRates.Add(group.Key.ToString("0.0000", CultureInfo.InvariantCulture) + ":" + lineTax.ToString("0.0000", CultureInfo.InvariantCulture) + ";");
+            taxRates.Add((group.Key ?? 0m).ToString("0.0000", CultureInfo.InvariantCulture) + ":" + lineTax.ToString("0.0000", CultureInfo.InvariantCulture) + ";");
         }
 
         //conversion: foreign currency to primary(rate relative to the primary currency)
@@ -201,7 +201,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
             item.Item.OrderId = order.Id;
             await _orderService.InsertOrderItemAsync(item.Item);
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderItem, item.LineKey, LegacyOrderSqlMappings.OrderDt, item.Item.Id, context.Run.Id, true, null, order.Id);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderLineItem, item.LineKey, LegacyOrderSqlMappings.OrderDt, item.Item.Id, context.Run.Id, true, null, order.Id);
 
             insertedItems.Add(item);
         }

@@ -12,6 +12,7 @@ using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Tax;
 using Nop.Services.Common;
 using Nop.Services.Customers;
+using Nop.Services.Directory;
 using Nop.Services.Discounts;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
@@ -36,6 +37,7 @@ public partial class OrderMigrator
 ) : EntityMigratorBase(services)
 {
     protected readonly IAddressService _addressService = addressService;
+    protected readonly ICurrencyService _currencyService = services.CurrencyService;
     protected readonly ICustomerService _customerService = customerService;
     protected readonly ICustomNumberFormatter _customNumberFormatter = customNumberFormatter;
     protected readonly IDiscountService _discountService = discountService;
@@ -92,7 +94,7 @@ public partial class OrderMigrator
         {
             var index = 0;
             foreach (var refund in await TryReadChildrenAsync(context, WooFamily.Order, id, WooFamily.Refund, WooEntityType.Order, key) ?? [])
-                rows.Add(NewRow(context, WooEntityType.Refund, WooKey.For(WooFamily.Refund, WooJson.Long(refund, "id") ?? 0), key, index++, refund.GetRawText()));
+                rows.Add(NewRow(context, WooEntityType.OrderRefund, WooKey.For(WooFamily.Refund, WooJson.Long(refund, "id") ?? 0), key, index++, refund.GetRawText()));
         }
 
         if (context.Settings.ImportOrderNotes && !context.Source.InlinesChildren(WooFamily.OrderNote))

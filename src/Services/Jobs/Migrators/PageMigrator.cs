@@ -72,7 +72,7 @@ public class PageMigrator : TopicMigratorBase
             : null;
 
         if (topic is not null && !ShouldUpdate(context, map!, modifiedAt, hash))
-            return LoadResult.Skipped(entityId: topic.Id);
+            return LoadResult.Skipped(nopEntityId: topic.Id);
 
         var systemName = WooCommerceMigrationDefaults.PageTopicSystemNamePrefix + (!string.IsNullOrEmpty(slug)
             ? Uri.UnescapeDataString(slug)
@@ -154,7 +154,7 @@ public class PageMigrator : TopicMigratorBase
 
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Page, row.SourceKey, "Topic", topic.Id, context.Run.Id,
             createdByPlugin, slug: slug ?? string.Empty, modifiedAt: modifiedAt, contentHash: hash,
-            destinationMetadataJson: sourceMeta.ToJsonString(),
+            extraJson: sourceMeta.ToJsonString(),
             sourcePath: GetSourcePath(context, WooJson.Str(json, "source_url")));
 
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);

@@ -22,8 +22,8 @@ public class PolicyMigrator : TopicMigratorBase
     protected static readonly IReadOnlyDictionary<string, (string NopName, string SystemName)> _topics =
         new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase)
         {
-            [WooFamily.Policy] = (WooCommerceMigrationDefaults.PrivacyPolicyTopicSystemName, WooCommerceMigrationDefaults.PrivacyPolicyTopicName),
-            [WooFamily.TermsPolicy] = (WooCommerceMigrationDefaults.TermsConditionsTopicSystemName, WooCommerceMigrationDefaults.TermsConditionsTopicName)
+            [WooKey.Policy] = (WooCommerceMigrationDefaults.PrivacyPolicyTopicSystemName, WooCommerceMigrationDefaults.PrivacyPolicyTopicName),
+            [WooKey.TermsPolicy] = (WooCommerceMigrationDefaults.TermsConditionsTopicSystemName, WooCommerceMigrationDefaults.TermsConditionsTopicName)
         };
 
     public PolicyMigrator(MigrationServices services, IRepository<Topic> topicRepository, ITopicService topicService, ITopicTemplateService topicTemplateService)
@@ -61,7 +61,7 @@ public class PolicyMigrator : TopicMigratorBase
 
         if (terms.HasValue)
             rows.Add(EntityMigratorBase.NewRow(context, WooEntityType.Policy,
-                WooKey.For(WooFamily.Policy, WooFamily.TermsPolicy), null, 0, terms.Value.GetRawText()));
+                WooKey.For(WooKey.Policy, WooKey.TermsPolicy), null, 0, terms.Value.GetRawText()));
         else
             await LogAsync(context, MigrationLogLevel.Info, "No terms and conditions page was found; it is not migrated.");
 
@@ -73,7 +73,7 @@ public class PolicyMigrator : TopicMigratorBase
 
         if (privacy.HasValue)
             rows.Add(EntityMigratorBase.NewRow(context, WooEntityType.Policy,
-                WooKey.For(WooFamily.Policy, WooFamily.Policy), null, 1, privacy.Value.GetRawText()));
+                WooKey.For(WooKey.Policy, WooKey.Policy), null, 1, privacy.Value.GetRawText()));
         else
             await LogAsync(context, MigrationLogLevel.Info, "No privacy policy page was found for the slug: " + settings.PrivacyPageSlug);
 
@@ -92,13 +92,13 @@ public class PolicyMigrator : TopicMigratorBase
         var settings = context.Settings;
 
         var type = row.SourceKey[(row.SourceKey.IndexOf(':') + 1)..];
-        var slug = WooJson.Str(json, nameof(slug));
+        var slug = WooJson.Str(json, "slug");
 
         var title = CommonHelper.EnsureMaximumLength(WebUtility.HtmlDecode(WooJson.Str(json, "title") ?? type), 400);
         var body = await CleanHtmlAsync(context, WooJson.Str(json, path: "content.rendered"), title);
         if (string.IsNullOrWhiteSpace(body))
             return LoadResult.Skipped("The " + type + " page has no content.");
-        var modifiedAt = WooJson.Date(json, nameof(modifiedAt));
+        var modifiedAt = WooJson.Date(json, "modified");
         var hash = MigrationMapService.GetContentHash(row.Json);
 
         var map = await _services.MapService.GetAsync(context.StoreId, row.SourceKey);
@@ -179,7 +179,7 @@ public class PolicyMigrator : TopicMigratorBase
 
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Policy, row.SourceKey,
             nameof(Topic), topic.Id, context.Run.Id, createdByPlugin,
-            slug: slug ?? type, modifiedAt: modifiedAt, hash: hash, extraJson: extra.ToJsonString(),
+            slug: slug ?? type, modifiedAt: modifiedAt, contentHash: hash, extraJson: extra.ToJsonString(),
             sourcePath: EntityMigratorBase.GetSourcePath(context, WooJson.Str(json, WooField.Link)),
             wpId: WooJson.Long(json, WooField.WpId) ?? 0L);
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);

@@ -1,4 +1,3 @@
-using FluentMigrator.Runner;
 using Nop.Core;
 using Nop.Core.Domain.Blogs;
 using Nop.Core.Domain.Common;
@@ -23,11 +22,8 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Infrastructure;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Infrastructure.Mapping;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Validators;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Validators.Abstract;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
@@ -78,7 +74,7 @@ public class PostMigrator : EntityMigratorBase
             {
                 try
                 {
-                    var items = await context.Source.ReadAllAsync(settings, family, cancellationToken: context.CancellationToken);
+                    var items = await context.Source.ReadAllAsync(settings, family, SourceFilter.None, context.CancellationToken);
                     await _services.StagingService.InsertBatchAsync(items.Select((item, index)
                         => NewRow(context, entityType, WooKey.For(keyFamily, WooJson.Long(item, "id") ?? 0), null, index, item.GetRawText())).ToList());
                 }
@@ -116,7 +112,7 @@ public class PostMigrator : EntityMigratorBase
                         NewRow(context, WooEntityType.Comment, WooKey.For("comment", WooJson.Long(item, "id") ?? 0),
                             json: item.GetRawText(), position: position, parentKey: WooKey.For("post", WooJson.Long(item, "post") ?? 0))
                     ]),
-                    cursor: "posts:");
+                    cursorPrefix: "posts:");
                 step.ExtractCursor = "commentsApi:";
                 await SaveStepAsync(context);
             }
@@ -129,7 +125,7 @@ public class PostMigrator : EntityMigratorBase
                         NewRow(context, WooEntityType.Comment, WooKey.For("comment", WooJson.Long(item, "id") ?? 0),
                             json: item.GetRawText(), position: position, parentKey: WooKey.For("post", WooJson.Long(item, "post") ?? 0))
                     ]),
-                    cursor: "commentsApi:");
+                    cursorPrefix: "commentsApi:");
             }
         }
 
@@ -202,7 +198,7 @@ public class PostMigrator : EntityMigratorBase
             var customer = await GetOrCreateGuestByEmailAsync(context,
                 WooJson.Str(json, "author_email"),
                 author,
-                createdOn: createdOn,
+                null, null, null, createdOn,
                 adminComment: "Imported WooCommerce comment" + (string.IsNullOrEmpty(author) ? string.Empty : " author: " + author));
 
             blogComment = new BlogComment
@@ -226,7 +222,7 @@ public class PostMigrator : EntityMigratorBase
         }
 
         if (skipped > 0)
-            await LogAsync(context, MigrationLogLevel.Info, $"{skipped} comments skipped on post '{post.Title}'.", entityType: WooEntityType.Post, sourceKey: postKey, entityId: post.Id);
+            await LogAsync(context, MigrationLogLevel.Info, $"{skipped} comments skipped on post '{post.Title}'.", entityType: WooEntityType.Post, sourceKey: postKey, nopEntityId: post.Id);
     }
 
     /// <summary>
@@ -316,10 +312,10 @@ public class PostMigrator : EntityMigratorBase
         await SaveStoreMappingAsync(context, post);
 
         if (!published)
-            await LogAsync(context, MigrationLogLevel.Info, $"Post '{title}' imported as hidden post (wordpress status '{WooJson.Str(json, "status")}').", entityType: WooEntityType.Post, sourceKey: row.SourceKey, entityId: post.Id);
+            await LogAsync(context, MigrationLogLevel.Info, $"Post '{title}' imported as hidden post (wordpress status '{WooJson.Str(json, "status")}').", entityType: WooEntityType.Post, sourceKey: row.SourceKey, nopEntityId: post.Id);
 
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Post, row.SourceKey, MigrationMappingObjectName.BlogPost, post.Id, context.Run.Id,
-            map?.CreatedByPlugin ?? true, slug ?? string.Empty, modifiedSourceDate: modifiedAt, contentHash: hash,
+            map?.CreatedByPlugin ?? true, slug ?? string.Empty, modifiedAt: modifiedAt, contentHash: hash,
             extraJson: new System.Text.Json.Nodes.JsonObject
             {
                 ["rendered"] = WooJson.Str(json, "title.rendered"),

@@ -130,7 +130,7 @@ public class ProductMetaMigrator : EntityMigratorBase
                 attribute = new SpecificationAttribute { Name = name, DisplayOrder = 0 };
                 await _specificationAttributeService.InsertSpecificationAttributeAsync(attribute);
             }
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductMeta, mapKey, nameof(SpecificationAttribute), attribute.Id, context.Run.Id, createdByPlugin, displayName: key);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductMeta, mapKey, nameof(SpecificationAttribute), attribute.Id, context.Run.Id, createdByPlugin, key);
         }
         var options = await _specificationAttributeService.GetSpecificationAttributeOptionsBySpecificationAttributeAsync(attribute.Id);
         var option = options.FirstOrDefault();
@@ -162,7 +162,7 @@ public class ProductMetaMigrator : EntityMigratorBase
         {
             var changed = existing.CustomValue != value;
             if (changed) { existing.CustomValue = value; await _specificationAttributeService.UpdateProductSpecificationAttributeAsync(existing); }
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductMeta, row.SourceKey, nameof(ProductSpecificationAttribute), existing.Id, context.Run.Id, true, displayName: key, parentNopId: productId);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductMeta, row.SourceKey, nameof(ProductSpecificationAttribute), existing.Id, context.Run.Id, true, key, productId);
             return changed ? LoadResult.Updated(existing.Id) : LoadResult.Skipped(null, existing.Id);
         }
         var attribute = new ProductSpecificationAttribute
@@ -176,7 +176,7 @@ public class ProductMetaMigrator : EntityMigratorBase
             DisplayOrder = row.SortOrder
         };
         await _specificationAttributeService.InsertProductSpecificationAttributeAsync(attribute);
-        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductMeta, row.SourceKey, nameof(ProductSpecificationAttribute), attribute.Id, context.Run.Id, true, displayName: key, parentNopId: productId);
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductMeta, row.SourceKey, nameof(ProductSpecificationAttribute), attribute.Id, context.Run.Id, true, key, productId);
         return LoadResult.Inserted(attribute.Id);
     }
 

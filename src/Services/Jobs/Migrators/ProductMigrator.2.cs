@@ -70,6 +70,7 @@ public partial class ProductMigrator : EntityMigratorBase
     /// <returns></returns>
     public override async Task LoadAsync(MigrationContext context)
     {
+        context.ProductTemplateRepository ??= new(_productTemplateService);
         await _services.MapService.PreloadAsync(context.StoreId, WooEntityType.Category);
         await _services.MapService.PreloadAsync(context.StoreId, WooEntityType.Brand);
 

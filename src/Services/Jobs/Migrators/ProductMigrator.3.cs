@@ -24,7 +24,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (!saleFinal.HasValue || !sale.HasValue || saleFinal.Value >= sale.Value)
             return (MoneyHelper.Round(sale ?? regular ?? 0), 0, null);
 
-        if ((start.HasValue || end.HasValue) && context.Settings.ScheduledSaleMode == WooSaleMode.Scheduled)
+        if ((start.HasValue || end.HasValue) && context.Settings.ScheduledSaleMode == ScheduledSaleMode.TierPrice)
             return (MoneyHelper.Round(sale.Value), 0, (MoneyHelper.Round(saleFinal.Value), start, end));
 
         var final = (!start.HasValue && !end.HasValue) ? saleFinal.Value : (regular ?? sale.Value);

@@ -58,7 +58,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     newDownload.Extension = Path.GetExtension(downloaded.FileName ?? fileName);
                 }
                 else
-                    await WarnAsync(context, $"Downloadable file could not be downloaded from {url} for product \"{product.Name}\". {downloaded.Reason}.", WooEntityType.Download, key, product.Id);
+                    await WarnAsync(context, $"Downloadable file could not be downloaded from {url} for product \"{product.Name}\". {downloaded.Error}.", WooEntityType.Download, key, product.Id);
             }
 
             await _downloadService.InsertDownloadAsync(newDownload);
@@ -66,7 +66,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 await _downloadService.DeleteDownloadAsync(download);
             download = newDownload;
             await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Download, key, "Download", download.Id, context.Run.Id,
-                createdByPlugin: true, jobId: product.Id, externalUrl: url);
+                true, null, product.Id, extraJson: url);
         }
 
         product.IsDownload = true;
@@ -178,7 +178,7 @@ public partial class ProductMigrator : EntityMigratorBase
     protected async Task SaveBrandAsync(MigrationContext context, Product product, JsonElement json)
     {
         var settings = context.Settings;
-        if (!settings.ImportBrands || settings.BrandMode == BrandMode.Disabled)
+        if (!settings.ImportBrands || settings.BrandMode == BrandMode.None)
             return;
         var maps = new List<MigrationMap>();
         foreach (var brand in WooJson.Arr(json, "brands"))

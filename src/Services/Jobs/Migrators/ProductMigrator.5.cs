@@ -152,7 +152,7 @@ public partial class ProductMigrator : EntityMigratorBase
             ["default_attributes"] = JsonNode.Parse(WooJson.Get(json, "default_attributes")?.GetRawText() ?? "{}"),
             ["image_id"] = WooJson.Long(json, "image_id") ?? 0
         };
-        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Product, row.SourceKey, nameof(Product), product.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, modifiedAt: modifiedAt, contentHash: hash, sourceData: sourceData.ToJsonString(), sourcePath: GetSourcePath(context, WooJson.Str(json, "permalink")));
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Product, row.SourceKey, nameof(Product), product.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, modifiedAt: modifiedAt, contentHash: hash, extraJson: sourceData.ToJsonString(), sourcePath: GetSourcePath(context, WooJson.Str(json, "permalink")));
         return isNew ? LoadResult.Inserted(product.Id) : LoadResult.Updated(product.Id);
     }
 }

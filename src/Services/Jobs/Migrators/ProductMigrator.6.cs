@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Constants;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
-using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Infrastructure;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Attachments;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Diagnostics;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
@@ -53,12 +52,13 @@ public partial class ProductMigrator : EntityMigratorBase
             : variations.Min(variation => WooJson.Dec(variation.Data, Attr.Price).GetValueOrDefault());
     }
 
-    protected virtual async Task MigrateProductPicturesAsync(Product product, JsonElement source, IList<(string Key, JsonElement Data)> variations)
+    protected virtual async Task<IDictionary<string, int>> SaveImagesAsync(MigrationContext context, Product product, JsonElement source, IList<(string Key, JsonElement Data)> variations)
     {
+        var pictures = new Dictionary<string, int>(StringComparer.Ordinal);
         if (product.Id == 0)
-            return;
+            return pictures;
 
-        var images = WooJson.Elements(source, Attr.Images)
+        var images = WooJson.Arr(source, Attr.Images)
             .Select(image => (Url: WooJson.Str(image, Attr.Src), Alt: WooJson.Str(image, Attr.Alt), Name: WooJson.Str(image, Attr.Name)))
             .Where(image => !string.IsNullOrEmpty(image.Url))
             .ToList();
@@ -70,6 +70,7 @@ public partial class ProductMigrator : EntityMigratorBase
             .Select(group => group.First())
             .ToList());
 
+        await LoadMigrationMapsAsync(context, images.Select(image => WooKey.For(MigrationEntity.Attachment, image.Url)));
         var productPictures = await _productService.GetProductPicturesByProductIdAsync(product.Id);
         var current = new HashSet<int>();
         var displayOrder = 0;
@@ -101,6 +102,7 @@ public partial class ProductMigrator : EntityMigratorBase
             }
 
             current.Add(pictureId);
+            pictures[image.Url] = pictureId;
 
             if (!await TryUpdateProductPictureAsync(productPictures, pictureId, displayOrder, WooJson.Int(source, Attr.Id)))
                 await _productService.InsertProductPictureAsync(new ProductPicture { PictureId = pictureId, ProductId = product.Id, DisplayOrder = displayOrder });
@@ -110,6 +112,9 @@ public partial class ProductMigrator : EntityMigratorBase
 
         foreach (var item in productPictures.Where(item => !current.Contains(item.PictureId)).ToList())
             await _productService.DeleteProductPictureAsync(item);
+
+        await SaveMigrationMapsAsync(context);
+        return pictures;
     }
 
     protected virtual async Task<bool> TryUpdateProductPictureAsync(IList<ProductPicture> current, int pictureId, int displayOrder, int? sourceProductId)
@@ -127,7 +132,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected virtual async Task MigrateVariationAttributesAsync(Product product, JsonElement source, DateTime? now)
     {
-        var attributes = WooJson.Elements(source, Attr.Attributes)
+        var attributes = WooJson.Arr(source, Attr.Attributes)
             .Where(attribute => WooJson.Bool(attribute, Attr.Variation, false))
             .OrderBy(attribute => WooJson.Int(attribute, Attr.Position).GetValueOrDefault())
             .ToList();
@@ -169,9 +174,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 attributeMappings.Add(mapping);
             }
 
-            var options = WooJson.Elements(source, Attr.Attributes)
+            var options = WooJson.Arr(source, Attr.Attributes)
                 .Where(item => GetAttributeKey(item) == attributeKey || string.Equals(WooJson.Str(item, Attr.AttributeKey), name, StringComparison.OrdinalIgnoreCase))
-                .SelectMany(item => WooJson.Elements(item, Attr.Options))
+                .SelectMany(item => WooJson.Arr(item, Attr.Options))
                 .Select(option => option.GetString() ?? string.Empty)
                 .Select(option => HtmlHelper.SingleLine(WebUtility.HtmlDecode(option)))
                 .Where(option => !string.IsNullOrEmpty(option))
@@ -207,7 +212,7 @@ public partial class ProductMigrator : EntityMigratorBase
         if (product.Id == 0 || variations.Count == 0)
             return;
 
-        var attributes = WooJson.Elements(source, Attr.Attributes)
+        var attributes = WooJson.Arr(source, Attr.Attributes)
             .Where(attribute => WooJson.Bool(attribute, Attr.Variation, false))
             .OrderBy(attribute => WooJson.Int(attribute, Attr.Position).GetValueOrDefault())
             .ToList();
@@ -248,7 +253,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 if (!productAttributes.TryGetValue(WooJson.Str(attribute, Attr.Name), out var productAttribute) || !mappings.TryGetValue(productAttribute.Id, out var mapping))
                     continue;
 
-                var variationAttribute = WooJson.Elements(variation.Data, Attr.Attributes)
+                var variationAttribute = WooJson.Arr(variation.Data, Attr.Attributes)
                     .FirstOrDefault(item => GetAttributeKey(item) == GetAttributeKey(attribute) || string.Equals(WooJson.Str(item, Attr.Name), WooJson.Str(attribute, Attr.Name), StringComparison.OrdinalIgnoreCase));
 
                 var option = variationAttribute.ValueKind == JsonValueKind.Object

@@ -14,12 +14,12 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
 public partial class ProductMigrator : EntityMigratorBase
 {
 
-    public virtual async Task MapSimpleFieldsAsync(
+    public virtual async Task FillProductAsync(
         MigrationContext context,
         Product product,
         JsonElement json,
-        bool isNew,
-        IList<(string Sku, JsonElement Json)> variations)
+        IList<(string Sku, JsonElement Json)> variations,
+        bool isNew)
     {
         var settings = context.Settings;
         var rawType = WooJson.Str(json, "type");

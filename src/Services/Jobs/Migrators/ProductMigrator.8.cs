@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
 {
     public partial class ProductMigrator : EntityMigratorBase
     {
-        private async Task MigrateVariationsAsync(MigrationContext context, JsonElement json, Product product, string productKey, IList<(string Id, JsonElement Data)> variations, IDictionary<string, int> pictures)
+        private async Task SaveCombinationsAsync(MigrationContext context, Product product, JsonElement json, string productKey, IList<(string Id, JsonElement Data)> variations, IDictionary<string, int> pictures)
         {
             var settings = context.Settings;
 
@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                 var wooId = WooJson.Str(data, Q.X(481));
                 if (!string.IsNullOrEmpty(wooId) && wooId != Q.X(189))
                 {
-                    await LogAsync(context, MigrationLogLevel.Debug, Q.X(170) + variationKey + Q.X(241) + product.Name + Q.X(182) + wooId + Q.X(149), nopCommerceEntityType: WooEntityType.ProductVariation, wooCommerceObjectId: variationKey, nopCommerceObjectId: product.Id);
+                    await LogAsync(context, MigrationLogLevel.Debug, Q.X(170) + variationKey + Q.X(241) + product.Name + Q.X(182) + wooId + Q.X(149), entityType: WooEntityType.ProductVariation, sourceKey: variationKey, nopEntityId: product.Id);
                 }
 
                 var resolved = new List<List<(ProductAttributeMapping Mapping, ProductAttributeValue Value)>>();
@@ -130,7 +130,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                 // Skip a combination instead of reusing arbitrary values. Dropdowns preserved above keep existing legal choices available.
                 if (!complete || resolved.Any(list => list.Count == 0))
                 {
-                    await WarnAsync(context, Q.X(170) + variationKey + Q.X(241) + product.Name + Q.X(312), nopCommerceEntityType: WooEntityType.ProductVariation, wooCommerceObjectId: variationKey, nopCommerceObjectId: product.Id);
+                    await WarnAsync(context, Q.X(170) + variationKey + Q.X(241) + product.Name + Q.X(312), entityType: WooEntityType.ProductVariation, sourceKey: variationKey, nopEntityId: product.Id);
                     continue;
                 }
 

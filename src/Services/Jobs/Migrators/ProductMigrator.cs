@@ -24,7 +24,13 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected readonly IDownloadService _downloadService;
 
+    protected readonly WooFileDownloader _downloader;
+
     protected readonly IManufacturerService _manufacturerService;
+
+    protected readonly MigrationMaps _migration = new();
+
+    protected readonly IPictureService _pictureService;
 
     protected readonly IProductAttributeParser _productAttributeParser;
 
@@ -40,7 +46,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected readonly IVendorService _vendorService;
 
-    protected Dictionary<string, List<(string Key, JsonElement Variation)>> _variations = new(StringComparer.Ordinal);
+    protected Dictionary<string, List<(string Key, JsonElement Json)>> _variations = new(StringComparer.Ordinal);
 
     #endregion
 
@@ -78,7 +84,9 @@ public partial class ProductMigrator : EntityMigratorBase
         _catalogSettings = catalogSettings;
         _categoryService = categoryService;
         _downloadService = downloadService;
+        _downloader = services.FileDownloader;
         _manufacturerService = manufacturerService;
+        _pictureService = services.PictureService;
         _productAttributeParser = productAttributeParser;
         _productAttributeService = productAttributeService;
         _productService = productService;
@@ -134,7 +142,7 @@ public partial class ProductMigrator : EntityMigratorBase
             var index = 0;
             foreach (var variation in fetched)
             {
-                rows.Add(NewRow(context, WooEntityType.ProductVariation, WooKey.For(WooFamily.Variation, WooJson.Long(variation, "id") ?? 0), productKey, (int?)(WooJson.Int(variation, "menu_order") ?? index), variation.GetRawText()));
+                rows.Add(NewRow(context, WooEntityType.ProductVariation, WooKey.For(WooFamily.Variation, WooJson.Long(variation, "id") ?? 0), productKey, WooJson.Int(variation, "menu_order") ?? index, variation.GetRawText()));
                 index++;
             }
         }

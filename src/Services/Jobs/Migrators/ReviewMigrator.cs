@@ -69,13 +69,13 @@ public class ReviewMigrator : EntityMigratorBase
         var createdOn = WooJson.Date(json, "date_created") ?? DateTime.UtcNow;
         var customer = await GetOrCreateGuestByEmailAsync(context,
             email: WooJson.Str(json, "author_email"),
-            fullName: reviewer,
-            registeredInStore: null,
-            activityAt: null,
-            customerGuid: null,
-            registeredOn: createdOn,
-            systemName: "Guest Customer" + (string.IsNullOrEmpty(reviewer) ? string.Empty : " (" + reviewer),
-            username: null);
+            name: reviewer,
+            firstName: null,
+            lastName: null,
+            phone: null,
+            createdOnUtc: createdOn,
+            adminComment: "Guest Customer" + (string.IsNullOrEmpty(reviewer) ? string.Empty : " (" + reviewer),
+            placeholderKey: null);
 
         var text = HtmlHelper.TextFromHtml(WooJson.Str(json, "content"));
         var title = HtmlHelper.Truncate(HtmlHelper.SingleLine(text), 60);
@@ -107,7 +107,7 @@ public class ReviewMigrator : EntityMigratorBase
             ["status"] = WooJson.Str(json, "status")
         });
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductReview, row.SourceKey, WooKey.Checksum,
-            review.Id, context.Run.Id, createdByPlugin: true, parentNopEntityId: product.Id, contentHash: hash, sourceData: sourceData);
+            review.Id, context.Run.Id, createdByPlugin: true, parentNopEntityId: product.Id, contentHash: hash, extraJson: sourceData);
         return LoadResult.Inserted(review.Id);
     }
 
@@ -125,7 +125,7 @@ public class ReviewMigrator : EntityMigratorBase
         {
             await ExtractPagedAsync(context, WooFamily.Review,
                 SourceFilter.Of(("status", "approved")),
-                row: (item, position) => Task.FromResult<IList<MigrationStaging>>([EntityMigratorBase.NewRow(context, WooEntityType.ProductReview,
+                flatten: (item, position) => Task.FromResult<IList<MigrationStaging>>([EntityMigratorBase.NewRow(context, WooEntityType.ProductReview,
                     WooKey.For(WooFamily.Review, WooJson.Long(item, "id") ?? 0), null, position, item.GetRawText())]));
             context.Step.ExtractCursor = "UNAPPROVED";
             await SaveStepAsync(context);
@@ -135,9 +135,9 @@ public class ReviewMigrator : EntityMigratorBase
         {
             await ExtractPagedAsync(context, WooFamily.Review,
                 SourceFilter.Of(("status", "hold")),
-                row: (item, position) => Task.FromResult<IList<MigrationStaging>>([EntityMigratorBase.NewRow(context, WooEntityType.ProductReview,
+                flatten: (item, position) => Task.FromResult<IList<MigrationStaging>>([EntityMigratorBase.NewRow(context, WooEntityType.ProductReview,
                     WooKey.For(WooFamily.Review, WooJson.Long(item, "id") ?? 0), null, position, item.GetRawText())]),
-                resumeFrom: "UNAPPROVED");
+                cursorPrefix: "UNAPPROVED");
         }
 
         await EndExtractAsync(context);

@@ -92,9 +92,9 @@ public class StoreMigrator(
             };
 
             await _services.MapService.SaveAsync(context.StoreId,
-                WooEntityType.Source, WooKey.For("environment", string.Empty), "Store environment",
+                WooEntityType.Source, WooKey.For("environment", string.Empty), "Store environment", 0,
                 runId: context.Run.Id,
-                targetJson: System.Text.Json.JsonSerializer.Serialize(environment));
+                extraJson: System.Text.Json.JsonSerializer.Serialize(environment));
         }
 
         context.StoreCurrency = string.IsNullOrEmpty(store.CurrencyCode)
