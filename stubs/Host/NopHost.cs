@@ -74,7 +74,8 @@ public static class NopHost
             .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(connectionString).ScanIn(PluginAssembly).For.Migrations());
 
         //the plug-in's own services
-        foreach (var startup in GetStartups())
+        var startups = GetStartups().OrderBy(startup => startup.Order).ToList();
+        foreach (var startup in startups)
             startup.ConfigureServices(services, builder.Configuration);
 
         services.AddControllersWithViews()
@@ -88,7 +89,7 @@ public static class NopHost
         var app = builder.Build();
         EngineContext.Current.ServiceProvider = app.Services;
 
-        foreach (var startup in GetStartups().OrderBy(startup => startup.Order))
+        foreach (var startup in startups)
             startup.Configure(app);
         app.UseRouting();
         foreach (var routeProvider in app.Services.GetServices<IRouteProvider>())

@@ -10,12 +10,12 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Attachments;
 public static class ProductImageFetcher
 {
     /// <summary>The fetched file, or the reason it could not be fetched.</summary>
-    public record Result(bool Ok, byte[] Content, string Error);
+    public record Result(bool Ok, byte[] Content, string Error, string MimeType = null);
 
     public static async Task<Result> FetchAsync(WooFileDownloader downloader, string url, CancellationToken cancellationToken = default)
     {
-        var (bytes, _, error) = await downloader.DownloadAsync(url, 0, cancellationToken);
+        var (bytes, mimeType, error) = await downloader.DownloadAsync(url, 0, cancellationToken);
 
-        return new Result(bytes != null, bytes, error);
+        return new Result(bytes != null, bytes, error, mimeType);
     }
 }

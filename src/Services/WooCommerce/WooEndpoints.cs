@@ -72,7 +72,7 @@ public static class WooEndpoints
     {
         // ----- WooCommerce catalogue -----
         [WooFamily.Category] = new WooEndpoint(WooApi.WooCommerce, "products/categories", true, true, false,
-            [new("parent", "0")]),
+            []),
         [WooFamily.Tag] = new WooEndpoint(WooApi.WooCommerce, "products/tags", true, true, false, []),
         [WooFamily.Brand] = new WooEndpoint(WooApi.WooCommerce, "products/brands", true, true, false, []),
         [WooFamily.Attribute] = new WooEndpoint(WooApi.WooCommerce, "products/attributes", false, false, false, []),

@@ -97,7 +97,7 @@ public class CustomerMigrator : EntityMigratorBase
                 return LoadResult.Skipped("Customer has no email and guest import is disabled.");
             }
 
-            email = $"{id}{WooCommerceMigrationDefaults.PlaceholderEmailDomain}";
+            email = $"{id}@{WooCommerceMigrationDefaults.PlaceholderEmailDomain}";
         }
 
         var sourceDate = WooJson.Date(json, "date_modified_gmt") ?? WooJson.Date(json, "date_modified");

@@ -469,7 +469,7 @@ public class MenuMigrator : EntityMigratorBase
                         var termMap = await _services.MapService.GetAsync(
                             context.StoreId, WooKey.For(linkType == "category" ? WooEntityType.PostCategory : WooEntityType.PostTag, objectId));
 
-                        var termPath = string.IsNullOrEmpty(termMap?.ExtraJson) ? null : WooJson.Str(WooJson.Parse(termMap.ExtraJson), "relative_url");
+                        var termPath = string.IsNullOrEmpty(termMap?.ExtraJson) ? null : WooJson.Str(WooJson.Parse(termMap.ExtraJson), "url");
 
                         return await SetCustomUrlAsync(termPath ?? "#");
                     }

@@ -36,7 +36,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if (variationWooId > 0)
             {
                 var variationMap = await _services.MapService.GetAsync(context.StoreId,
-                    WooKey.For("product_variation", variationWooId));
+                    WooKey.For(WooKey.Variation, variationWooId));
                 if (variationMap != null)
                 {
                     product = await _productService.GetProductByIdAsync(variationMap.ParentNopEntityId > 0

@@ -25,7 +25,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if (order.ShippingStatus is Nop.Core.Domain.Shipping.ShippingStatus.ShippingNotRequired)
             return 0;
 
-        var entries = settings.CreateShipmentsFromTracking ? WooJson.Arr(json, "wc_shipment_tracking").ToList() : [];
+        var entries = settings.CreateShipmentsFromTracking ? WooJson.Arr(json, "shipment_tracking").ToList() : [];
         var shippedAt = WooJson.Str(json, "post_status") is WooCommerceMigrationDefaults.CompletedStatus or WooCommerceMigrationDefaults.LegacyCompletedStatus &&
             WooJson.Date(json, WooCommerceMigrationDefaults.CompletedDateMeta).HasValue;
 

@@ -402,7 +402,7 @@ public class PostMigrator : EntityMigratorBase
     /// <param name="context">Migration context.</param>
     protected async Task MapTermsAsync(MigrationContext context)
     {
-        foreach (var (entityType, family) in new[] { (WooEntityType.PostCategory, "postcat"), (WooEntityType.PostTag, "posttag"), (WooEntityType.Author, "postauthor") })
+        foreach (var (entityType, family) in new[] { (WooEntityType.PostCategory, "postcategory"), (WooEntityType.PostTag, "posttag"), (WooEntityType.Author, "postauthor") })
         {
             var terms = await _services.StagingService.GetAllAsync(context.Run.Id, MigrationStepType.Posts, entityType);
             foreach (var term in terms)

@@ -16,9 +16,9 @@ public partial class ProductMigrator : EntityMigratorBase
 {
     protected static (decimal Price, decimal OldPrice, (decimal SpecialPrice, DateTime? Start, DateTime? End)? Sale) GetPrices(MigrationContext context, JsonElement json)
     {
-        var regular = WooJson.Dec(json, "regular_price");
-        var sale = WooJson.Dec(json, "sale_price");
-        var saleFinal = WooJson.Dec(json, "price");
+        var regular = WooJson.Dec(json, "price");
+        var sale = WooJson.Dec(json, "regular_price");
+        var saleFinal = WooJson.Dec(json, "sale_price");
         var start = WooJson.Date(json, "date_on_sale_from");
         var end = WooJson.Date(json, "date_on_sale_to");
         if (!saleFinal.HasValue || !sale.HasValue || saleFinal.Value >= sale.Value)

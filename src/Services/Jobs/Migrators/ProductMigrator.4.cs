@@ -147,7 +147,7 @@ public partial class ProductMigrator : EntityMigratorBase
         foreach (var role in WooJson.Arr(json, "categories"))
         {
             var categoryId = await _services.MapService.GetNopIdAsync(context.StoreId,
-                WooKey.For("product-category", WooJson.Long(role, "id") ?? 0));
+                WooKey.For(WooKey.Category, WooJson.Long(role, "id") ?? 0));
             if (categoryId > 0 && !wanted.ContainsKey(categoryId))
                 wanted[categoryId] = index;
             else if (categoryId == 0)

@@ -60,7 +60,7 @@ public partial class ProductMigrator : EntityMigratorBase
             return LoadResult.Skipped("External product skipped.");
         }
 
-        if (WooJson.Str(json, "grouped_products") != null)
+        if (WooJson.Arr(json, WooKey.GroupedProducts).Any())
         {
             await WarnAsync(context, $"{name}: grouped product is logged as manual-review. Nop grouped/bundle migration requires manual product setup.", WooEntityType.Product, row.SourceKey);
             return LoadResult.Skipped("Grouped product flagged.");
@@ -150,7 +150,10 @@ public partial class ProductMigrator : EntityMigratorBase
             ["shipping"] = JsonNode.Parse(WooJson.Get(json, "shipping")?.GetRawText() ?? "{}"),
             ["attributes"] = JsonNode.Parse(WooJson.Get(json, "attributes")?.GetRawText() ?? "{}"),
             ["default_attributes"] = JsonNode.Parse(WooJson.Get(json, "default_attributes")?.GetRawText() ?? "{}"),
-            ["image_id"] = WooJson.Long(json, "image_id") ?? 0
+            ["image_id"] = WooJson.Long(json, "image_id") ?? 0,
+            [WooKey.UpsellIds] = JsonNode.Parse(WooJson.Get(json, WooKey.UpsellIds)?.GetRawText() ?? "[]"),
+            [WooKey.CrossSellIds] = JsonNode.Parse(WooJson.Get(json, WooKey.CrossSellIds)?.GetRawText() ?? "[]"),
+            [WooKey.RelatedIds] = JsonNode.Parse(WooJson.Get(json, WooKey.RelatedIds)?.GetRawText() ?? "[]")
         };
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Product, row.SourceKey, nameof(Product), product.Id, context.Run.Id, createdByPlugin, slug ?? string.Empty, modifiedAt: modifiedAt, contentHash: hash, extraJson: sourceData.ToJsonString(), sourcePath: GetSourcePath(context, WooJson.Str(json, "permalink")));
         return isNew ? LoadResult.Inserted(product.Id) : LoadResult.Updated(product.Id);

@@ -92,7 +92,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
                 var picture = await _pictureService.InsertPictureAsync(
                     contentResult.Content,
-                    MimeTypes.ImagePng,
+                    contentResult.MimeType ?? MimeTypes.ImagePng,
                     ExtractSeName(image.Url),
                     image.Alt,
                     image.Name);

@@ -27,7 +27,7 @@ public partial class ProductMigrator : EntityMigratorBase
             ?? WooJson.Str(json, "name") ?? "");
         var name = HtmlHelper.SingleLine(rawName);
         product.Name = CommonHelper.EnsureMaximumLength(name, 400);
-        var long_ = await CleanHtmlAsync(context, WooJson.Str(json, "Beschreibung_lang"), name);
+        var long_ = await CleanHtmlAsync(context, WooJson.Str(json, "description"), name);
         // WooCommerce subscription fields - Billable Length, Period and Trial. Appended to the description.
         if (rawType == "subscription" && !string.IsNullOrEmpty(WooJson.Str(json, "Abo-Länge")))
         {
@@ -35,13 +35,13 @@ public partial class ProductMigrator : EntityMigratorBase
             long_ += $"<p><strong>{System.Net.WebUtility.HtmlEncode(WooJson.Str(json, "Abo-Länge"))} {System.Net.WebUtility.HtmlEncode(period)}</strong></p>";
         }
         product.FullDescription = long_;
-        var shortText = await CleanHtmlAsync(context, WooJson.Str(json, "Kurzbeschreibung"), name);
+        var shortText = await CleanHtmlAsync(context, WooJson.Str(json, "short_description"), name);
         if (string.IsNullOrWhiteSpace(shortText) && settings.GenerateShortDescription)
             shortText = HtmlHelper.Encode(HtmlHelper.Truncate(HtmlHelper.TextFromHtml(long_), 400));
         product.ShortDescription = shortText;
         product.MetaTitle = CommonHelper.EnsureMaximumLength(
-            WooJson.Str(json, "meta_title") ?? name, 400);
-        product.MetaDescription = WooJson.Str(json, "meta_description")
+            WooJson.Str(json, "seo_title") ?? name, 400);
+        product.MetaDescription = WooJson.Str(json, "seo_description")
             ?? HtmlHelper.Truncate(HtmlHelper.SingleLine(HtmlHelper.TextFromHtml(shortText)), 400);
         product.MetaKeywords = null;
         // Greyed-out analytics / reporting properties -> audit comment.
@@ -61,12 +61,12 @@ public partial class ProductMigrator : EntityMigratorBase
             // Admin-editable / owner-managed display flags: only written when overwriting.
             product.Published = IsPublished(context, json);
             product.DisplayOrder = WooJson.Int(json, "menu_order") ?? 0;
-            product.ShowOnHomepage = WooJson.Bool(json, "is_featured") && settings.FeaturedProductsOnHomepage;
+            product.ShowOnHomepage = WooJson.Bool(json, "featured") && settings.FeaturedProductsOnHomepage;
         }
         // Pricing and variable type come from the source.
         if (rawType == "grouped")
         {
-            product.Price = MoneyHelper.Round(WooJson.Dec(json, "Preis") ?? variations.Select(variation => WooJson.Dec(variation.Json, "Preis_inkl_MwSt") ?? 0m).DefaultIfEmpty(0m).Min());
+            product.Price = MoneyHelper.Round(WooJson.Dec(json, "price") ?? variations.Select(variation => WooJson.Dec(variation.Json, "price") ?? 0m).DefaultIfEmpty(0m).Min());
             product.OldPrice = 0m;
         }
         else
@@ -75,7 +75,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.Price = amount;
             product.OldPrice = compare;
         }
-        product.ProductType = rawType == "variable" ? ProductType.GroupedProduct : ProductType.SimpleProduct;
+        product.ProductType = rawType == "grouped" ? ProductType.GroupedProduct : ProductType.SimpleProduct;
         product.DisableBuyButton = rawType == "subscription";
         product.DisableWishlistButton = rawType == "subscription";
         // SKU / GTIN.
@@ -92,21 +92,21 @@ public partial class ProductMigrator : EntityMigratorBase
         product.TaxCategoryId = product.IsTaxExempt ? 0
             : await GetTaxCategoryIdAsync(context, WooJson.Str(json, "tax_class"));
         // Shipping.
-        var isNotShipped = WooJson.Bool(json, "fee_and_shipping-virtual");
+        var isNotShipped = WooJson.Bool(json, "virtual");
         product.IsShipEnabled = WooJson.Bool(json, "fee_and_shipping-enabled", !isNotShipped) && !isNotShipped;
         product.IsFreeShipping = false;   // free-shipping tier is set up explicitly, never assumed from source
-        product.Weight = await GetWeightAsync(context, WooJson.Dec(json, "fee_and_shipping-weight"));
-        product.Length = await GetDimensionAsync(context, WooJson.Dec(json, "fee_and_shipping-length"));
-        product.Width = await GetDimensionAsync(context, WooJson.Dec(json, "fee_and_shipping-width"));
-        product.Height = await GetDimensionAsync(context, WooJson.Dec(json, "fee_and_shipping-height"));
+        product.Weight = await GetWeightAsync(context, WooJson.Dec(json, "weight"));
+        product.Length = await GetDimensionAsync(context, WooJson.Dec(json, "dimensions.length"));
+        product.Width = await GetDimensionAsync(context, WooJson.Dec(json, "dimensions.width"));
+        product.Height = await GetDimensionAsync(context, WooJson.Dec(json, "dimensions.height"));
         // Reviews and inventory.
-        product.AllowCustomerReviews = WooJson.Bool(json, "ws_option_rev", true);
+        product.AllowCustomerReviews = WooJson.Bool(json, "reviews_allowed", true);
         product.OrderMinimumQuantity = 1;
         product.OrderMaximumQuantity = WooJson.Bool(json, "agegate", false) ? 1 : 10000;
         product.WarehouseId = settings.DefaultWarehouseId;
         product.UseMultipleWarehouses = false;
         product.LimitedToStores = settings.LimitToTargetStore;
-        product.UpdatedOnUtc = WooJson.Date(json, "post_modified_gmt") ?? DateTime.UtcNow;
+        product.UpdatedOnUtc = WooJson.Date(json, "date_modified") ?? DateTime.UtcNow;
         // Product template selection.
         var templates = await context.GetOrAddAsync("template", async () =>
         {
@@ -127,7 +127,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.MarkAsNew = false;
             product.SubjectToAcl = false;
             product.Deleted = false;
-            product.CreatedOnUtc = WooJson.Date(json, "post_date_gmt") ?? DateTime.UtcNow;
+            product.CreatedOnUtc = WooJson.Date(json, "date_created") ?? DateTime.UtcNow;
         }
     }
 

@@ -169,7 +169,7 @@ public class RedirectMigrator : EntityMigratorBase
                 }
                 else
                 {
-                    target = string.IsNullOrEmpty(map.ExtraJson) ? null : WooJson.Str(WooJson.Parse(map.ExtraJson), "target");
+                    target = string.IsNullOrEmpty(map.ExtraJson) ? null : WooJson.Str(WooJson.Parse(map.ExtraJson), "url");
                 }
 
                 if (string.IsNullOrEmpty(target) || MigrationRedirectService.NormalizePath(target) == map.SourcePath || _redirectService.IsNopRoute(map.SourcePath))
