@@ -27,7 +27,7 @@ public class WooFileDownloader
     {
         //image sizes can be large: never let httpclient cut a big download short itself, budget per attempt is handled below
         httpClient.Timeout = Timeout.InfiniteTimeSpan;
-        httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(WooCommerceMigrationDefaults.UserAgent);
+        httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", WooCommerceMigrationDefaults.UserAgent);
         _httpClient = httpClient;
     }
     #endregion

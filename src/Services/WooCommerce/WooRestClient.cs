@@ -34,7 +34,7 @@ public class WooRestClient
     public WooRestClient(FNSLogger fnsLogger, HttpClient httpClient)
     {
         httpClient.Timeout = Timeout.InfiniteTimeSpan;
-        httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(WooCommerceMigrationDefaults.UserAgent);
+        httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", WooCommerceMigrationDefaults.UserAgent);
         httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         _fnsLogger = fnsLogger;
         _httpClient = httpClient;
