@@ -88,8 +88,8 @@ public class RestApiSource : IWooCommerceSource
             return false;
         }
 
-        return endpoint.Anonymous || !MigrationSettingsService.HasWordPressCredentials(settings) ||
-               _wordPressAuthenticated == false;
+        return endpoint.Anonymous || endpoint.Api != WooApi.WooCommerce && (!MigrationSettingsService.HasWordPressCredentials(settings) ||
+               _wordPressAuthenticated == false);
     }
 
     // manifest query first, caller overrides after; _fields replaces any caller default we added

@@ -523,7 +523,7 @@ public class WooRestClient
             //Query-string credentials are only sent over HTTPS, never over plain HTTP
             //where they cannot be protected.
             if (!result.IsSuccess && request.Api == WooApi.WooCommerce && isHttps && authMode == WooAuthMode.BasicHeader &&
-                !triedQueryString && IsMissingAuthorizationHeader(result))
+                !triedQueryString && !request.Anonymous && IsMissingAuthorizationHeader(result))
             {
                 triedQueryString = true;
                 state.UseQueryString = true;
