@@ -378,22 +378,22 @@ public class WooCommerceMigrationDefaults
     /// <summary>
     /// Gets the cache key of the full Redirection rules snapshot
     /// </summary>
-    public static CacheKey RedirectCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.rules");
+    public static CacheKey RedirectCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.rules.{0}");
 
     /// <summary>
     /// Gets the cache key of the source paths indexed by target slug (inverse index for fast removal)
     /// </summary>
-    public static CacheKey RedirectSlugCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.slug");
+    public static CacheKey RedirectSlugCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.slug.{0}-{1}-{2}");
 
     /// <summary>
     /// Gets the cache key of the (target slug, source path) pairs indexed by path (exact-match lookup)
     /// </summary>
-    public static CacheKey RedirectPathCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.path");
+    public static CacheKey RedirectPathCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.path.{0}-{1}");
 
     /// <summary>
     /// Gets the cache key of the (target slug, source path) pairs indexed by query string (exact-match lookup)
     /// </summary>
-    public static CacheKey RedirectQueryCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.query");
+    public static CacheKey RedirectQueryCacheKey => new("Plugin.Misc.WooCommerceMigrationToolkit.redirect.query.{0}-{1}-{2}");
 
     /// <summary>
     /// Gets the cache key prefix of the redirect data

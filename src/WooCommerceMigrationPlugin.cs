@@ -143,7 +143,7 @@ public class WooCommerceMigrationPlugin : BasePlugin, IMiscPlugin
 
             // Customers
             ImportCustomers = true,
-            CustomerRoles = NopCustomerDefaults.RegisteredRoleName,
+            CustomerRoles = string.Empty,
             PasswordMode = PasswordMode.RandomPasswordNoEmail,
             FixedPassword = string.Empty,
             SendPasswordRecoveryOnlyToPayingCustomers = true,

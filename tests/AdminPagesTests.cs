@@ -119,6 +119,19 @@ public class AdminPagesTests
     }
 
     [Fact]
+    public async Task CheckConnectionNamesTheShopOrTheError()
+    {
+        await using var shop = await WooShopServer.StartAsync();
+        await using var host = await TestHost.StartAsync();
+
+        var html = await PostConfigurationAsync(host, "check-connection", ShopSettings(shop));
+        Assert.Contains("Connected to Fernwood Outfitters (WooCommerce 9.4.2).", html);
+
+        html = await PostConfigurationAsync(host, "check-connection", ShopSettings(shop, "cs_wrong"));
+        Assert.Contains("The connection failed:", html);
+    }
+
+    [Fact]
     public async Task LogFileIsDownloadedAndCleared()
     {
         await using var host = await TestHost.StartAsync();
@@ -133,6 +146,23 @@ public class AdminPagesTests
         Assert.Contains("The log file has been cleared.", await response.Content.ReadAsStringAsync());
 
         Assert.Contains("There is no log file yet.", await host.Client.GetStringAsync(Settings + "GetLogFile"));
+    }
+
+    [Fact]
+    public async Task DashboardListsTheStepsAndPreviewCountsThem()
+    {
+        await using var shop = await WooShopServer.StartAsync();
+        await using var host = await TestHost.StartAsync();
+        await PostConfigurationAsync(host, "save", ShopSettings(shop));
+
+        var html = await host.Client.GetStringAsync(Run + "Index");
+        Assert.Contains("connected to Fernwood Outfitters", html);
+        Assert.Equal(MigrationSteps.GetSelectableSteps().Count(), Regex.Matches(html, "name=\"Steps\"").Count);
+
+        var preview = await PostJsonAsync(host, Run + "Preview", ("Steps", ((int)MigrationStepType.Categories).ToString()));
+        Assert.True(preview.GetProperty("success").GetBoolean());
+        var categories = preview.GetProperty("counts").EnumerateArray().Single(count => count.GetProperty("stepTypeId").GetInt32() == (int)MigrationStepType.Categories);
+        Assert.Equal(4, categories.GetProperty("count").GetInt32());
     }
 
     [Fact]

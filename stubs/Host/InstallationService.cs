@@ -10,6 +10,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Topics;
 using Nop.Data;
@@ -54,11 +55,16 @@ public class InstallationService
         });
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id });
 
+        //a few of the countries a fresh store lists, addresses are looked up by their code
+        foreach (var (name, code) in new[] { ("Germany", "DE"), ("Austria", "AT"), ("Switzerland", "CH") })
+            await InsertAsync(new Country { Name = name, TwoLetterIsoCode = code });
+
         var inches = await InsertAsync(new MeasureDimension { SystemKeyword = "inches", Ratio = 1M });
         await InsertAsync(new MeasureDimension { SystemKeyword = "feet", Ratio = 0.08333333M });
         await InsertAsync(new MeasureDimension { SystemKeyword = "meters", Ratio = 0.0254M });
         await InsertAsync(new MeasureDimension { SystemKeyword = "millimetres", Ratio = 25.4M });
-        await settingService.SaveSettingAsync(new MeasureSettings { BaseDimensionId = inches.Id });
+        var pounds = await InsertAsync(new MeasureWeight { SystemKeyword = "lb" });
+        await settingService.SaveSettingAsync(new MeasureSettings { BaseDimensionId = inches.Id, BaseWeightId = pounds.Id });
 
         //system roles and the administrator, the current customer of every admin request
         var roles = new List<CustomerRole>();
@@ -97,15 +103,20 @@ public class InstallationService
         await InsertAsync(new CategoryTemplate { Name = "Products in Grid or Lines" });
         await InsertAsync(new ManufacturerTemplate { Name = "Products in Grid or Lines" });
         var topicTemplate = await InsertAsync(new TopicTemplate { Name = "Default template" });
-        foreach (var (systemName, title) in new[]
+        //the policy topics have their storefront address, which old policy pages redirect to
+        foreach (var (systemName, title, slug) in new[]
         {
-            ("AboutUs", "About us"),
-            ("ConditionsOfUse", "Conditions of Use"),
-            ("PrivacyInfo", "Privacy notice"),
-            ("ShippingInfo", "Shipping & returns")
+            ("AboutUs", "About us", null),
+            ("ConditionsOfUse", "Conditions of Use", "conditions-of-use"),
+            ("PrivacyInfo", "Privacy notice", "privacy-notice"),
+            ("ShippingInfo", "Shipping & returns", null)
         })
-            await InsertAsync(new Topic { SystemName = systemName, Title = title, Body = $"<p>Put your {title.ToLowerInvariant()} information here.</p>",
+        {
+            var topic = await InsertAsync(new Topic { SystemName = systemName, Title = title, Body = $"<p>Put your {title.ToLowerInvariant()} information here.</p>",
                 IncludeInSitemap = true, Published = true, TopicTemplateId = topicTemplate.Id });
+            if (slug != null)
+                await InsertAsync(new UrlRecord { EntityId = topic.Id, EntityName = nameof(Topic), Slug = slug, IsActive = true });
+        }
 
         //texts of the store the plug-in reads
         await _services.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>

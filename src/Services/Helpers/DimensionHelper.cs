@@ -87,7 +87,7 @@ public class DimensionHelper
             return ratio;
         }
 
-        var metre = await _measureService.GetMeasureDimensionBySystemKeywordAsync("meter");
+        var metre = await _measureService.GetMeasureDimensionBySystemKeywordAsync("meters");
         if (metre != null && metre.Ratio > decimal.Zero)
             _metersPerBaseUnit = metre.Ratio;
 

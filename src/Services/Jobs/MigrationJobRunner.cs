@@ -287,11 +287,13 @@ public class MigrationJobRunner
                     step.Message = exception.Message;
                     await logService.LogAsync(settings, run.Id, step.StepType, MigrationLogLevel.Info, $"Step skipped: {exception.Message}");
                 }
-                catch (MigrationStepAbortedException exception)
+                catch (Exception exception) when (step.StepType != MigrationStepType.Store && !cancellationToken.IsCancellationRequested &&
+                    exception is not (MigrationPausedException or MigrationCancelledException))
                 {
+                    //a failed step is recorded and the run goes on with the next one; without the Store step it cannot
                     step.Status = MigrationStepStatus.Failed;
                     step.LastError = exception.Message;
-                    await logService.LogAsync(settings, run.Id, step.StepType, MigrationLogLevel.Error, $"Step aborted: {exception.Message}");
+                    await logService.LogAsync(settings, run.Id, step.StepType, MigrationLogLevel.Error, exception.Message, exception.ToString());
                 }
 
                 step.FinishedOnUtc = DateTime.UtcNow;

@@ -26,7 +26,7 @@ public partial class OrderMigrator : EntityMigratorBase
             return 0;
 
         var entries = settings.CreateShipmentsFromTracking ? WooJson.Arr(json, "shipment_tracking").ToList() : [];
-        var shippedAt = WooJson.Str(json, "post_status") is WooCommerceMigrationDefaults.CompletedStatus or WooCommerceMigrationDefaults.LegacyCompletedStatus &&
+        var shippedAt = WooJson.Str(json, WooFieldNames.Status) is WooCommerceMigrationDefaults.CompletedStatus or WooCommerceMigrationDefaults.LegacyCompletedStatus &&
             WooJson.Date(json, WooCommerceMigrationDefaults.CompletedDateMeta).HasValue;
 
         if (entries.Count == 0 && !(settings.CreateShipmentsForCompletedOrders && shippedAt))
@@ -130,28 +130,28 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         var (orderStatus, paymentStatus, shippingStatus, ambiguous) = GetStatuses(json, shippable);
         if (ambiguous)
-            await WarnOnceAsync(context, "summary:ambiguous_status" + WooJson.Str(json, "post_status"), $"Woo status {WooJson.Str(json, "post_status")}");
+            await WarnOnceAsync(context, "summary:ambiguous_status" + WooJson.Str(json, WooFieldNames.Status), $"Woo status {WooJson.Str(json, WooFieldNames.Status)}");
 
         order.OrderStatus = orderStatus;
         order.PaymentStatus = paymentStatus;
         order.ShippingStatus = shippingStatus;
-        order.RefundedAmount = WooJson.Str(json, "post_status") == WooCommerceMigrationDefaults.RefundedStatus
-            ? await ToPrimaryAsync(context, WooJson.Money(json, "_order_total"), WooJson.Str(json, "_order_currency"))
-            : await ToPrimaryAsync(context, GetRefundedAmount(json), WooJson.Str(json, "_order_currency"));
-        order.PaidDateUtc = WooJson.Date(json, "_date_paid");
+        order.RefundedAmount = WooJson.Str(json, WooFieldNames.Status) == WooCommerceMigrationDefaults.RefundedStatus
+            ? await ToPrimaryAsync(context, WooJson.Money(json, WooFieldNames.Total), WooJson.Str(json, WooFieldNames.Currency))
+            : await ToPrimaryAsync(context, GetRefundedAmount(json), WooJson.Str(json, WooFieldNames.Currency));
+        order.PaidDateUtc = WooJson.Date(json, "date_paid");
 
-        var transactionId = CommonHelper.EnsureMaximumLength(WooJson.Str(json, "_transaction_id"), 400);
+        var transactionId = CommonHelper.EnsureMaximumLength(WooJson.Str(json, WooFieldNames.TransactionId), 400);
         if (!string.IsNullOrWhiteSpace(transactionId))
         {
-            if (WooJson.Str(json, "post_status") == WooCommerceMigrationDefaults.OnHoldStatus)
+            if (WooJson.Str(json, WooFieldNames.Status) == WooCommerceMigrationDefaults.OnHoldStatus)
             {
                 order.AuthorizationTransactionId = transactionId;
-                order.AuthorizationTransactionResult = WooJson.Str(json, "post_status");
+                order.AuthorizationTransactionResult = WooJson.Str(json, WooFieldNames.Status);
             }
             else
             {
                 order.CaptureTransactionId = transactionId;
-                order.CaptureTransactionResult = WooJson.Str(json, "post_status");
+                order.CaptureTransactionResult = WooJson.Str(json, WooFieldNames.Status);
             }
         }
         order.AllowStoringCreditCardNumber = false;
@@ -191,14 +191,14 @@ public partial class OrderMigrator : EntityMigratorBase
             await _orderService.InsertOrderNoteAsync(new OrderNote
             {
                 OrderId = order.Id,
-                Note = $"WooCommerce status {WooJson.Str(json, "post_status")} was applied to the plugin-owned order state ({oldStatus}/{order.OrderStatus} to {oldPayment}/{order.PaymentStatus}).{(shipmentCount > 0 ? $" {shipmentCount} shipment fact(s) were ensured." : string.Empty)}",
+                Note = $"WooCommerce status {WooJson.Str(json, WooFieldNames.Status)} was applied to the plugin-owned order state ({oldStatus}/{order.OrderStatus} to {oldPayment}/{order.PaymentStatus}).{(shipmentCount > 0 ? $" {shipmentCount} shipment fact(s) were ensured." : string.Empty)}",
                 DisplayToCustomer = false,
                 CreatedOnUtc = DateTime.UtcNow
             });
         }
         await SaveWooCommerceNotesAsync(context, order, row.SourceKey);
 
-        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, "shop_order", order.Id, context.Run.Id, true, WooJson.Str(json, "uuid"), 0, WooJson.Date(json, "wc_date_modified"), MigrationMapService.GetContentHash(row.Json));
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, "shop_order", order.Id, context.Run.Id, true, WooJson.Str(json, "uuid"), 0, WooJson.Date(json, WooFieldNames.DateModified), MigrationMapService.GetContentHash(row.Json));
         return LoadResult.Updated(order.Id);
     }
 }

@@ -50,7 +50,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 OrderId = order.Id,
                 Note = text,
                 DisplayToCustomer = WooJson.Bool(note, "customer_note"),
-                CreatedOnUtc = WooJson.Date(note, "date_created_gmt") ?? order.CreatedOnUtc
+                CreatedOnUtc = WooJson.Date(note, "date_created_gmt") ?? WooJson.Date(note, "date_created") ?? order.CreatedOnUtc
             };
             await _orderService.InsertOrderNoteAsync(orderNote);
             await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderNote, key, nameof(OrderNote), orderNote.Id, context.Run.Id, true, null, order.Id);
