@@ -126,9 +126,10 @@ public class AdminPagesTests
 
         var html = await PostConfigurationAsync(host, "check-connection", ShopSettings(shop));
         Assert.Contains("Connected to Fernwood Outfitters (WooCommerce 9.4.2).", html);
+        Assert.Matches("<td>Categories</td>\\s*<td>4 </td>", html);
 
         html = await PostConfigurationAsync(host, "check-connection", ShopSettings(shop, "cs_wrong"));
-        Assert.Contains("The connection failed:", html);
+        Assert.Contains("The connection failed: The consumer key or secret was refused:", html);
     }
 
     [Fact]

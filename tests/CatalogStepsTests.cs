@@ -183,6 +183,7 @@ public class CatalogStepsTests
         Assert.Contains(await AllAsync<TierPrice>(host), price => price.ProductId == tote.Id && price.Price == 29.95M && price.EndDateTimeUtc != null);
         Assert.Equal((ProductType.SimpleProduct, 19M, ManageInventoryMethod.ManageStockByAttributes), (beanie.ProductType, beanie.Price, beanie.ManageInventoryMethod));
         Assert.False(products["Leather Wallet"].Published);
+        Assert.True(products["Black Forest Trail Map"].DisableBuyButton);
         var guide = products["Black Forest Trail Guide (PDF)"];
         Assert.Equal((true, false, 5, 30), (guide.IsDownload, guide.IsShipEnabled, guide.MaxNumberOfDownloads, guide.DownloadExpirationDays));
         Assert.EndsWith("/trail-guide.pdf", (await AllAsync<Download>(host)).Single(download => download.Id == guide.DownloadId).DownloadUrl);

@@ -305,8 +305,8 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.NotEqual(0, GetAll<MigrationRedirect>().Single(redirect => redirect.SourcePath == "/old-tote").HitCount);
 
         //the store's own addresses and unknown paths pass on
-        foreach (var path in new[] { "/admin", "/cart", "/about-us/", "/no-such-page" })
-            Assert.Null((await GetAsync(path)).Location);
+        foreach (var path in new[] { "/admin", "/cart", "/about-us/", "/no-such-page", "/pelnoria" })
+            Assert.Equal((HttpStatusCode.NotFound, null), await GetAsync(path));
     }
 
     [Fact]

@@ -274,7 +274,7 @@ public class MigrationRedirectService
             value = value[..^1];
 
         if (value.StartsWith("/pelnoria", StringComparison.Ordinal))
-            value = value[10..];
+            value = value[9..];
 
         //pagination and query fragments embedded in the path are cut off
         var wordPressQuery = Regex.Match(value, @"/(page/\d+|\?.+)");

@@ -692,7 +692,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
         {
             // Without a valid email, a placeholder address built from the key keeps
             // the guest stable across runs.
-            email = $"guest+{placeholderKey}{WooCommerceMigrationDefaults.PlaceholderEmailDomain}";
+            email = $"guest+{placeholderKey}@{WooCommerceMigrationDefaults.PlaceholderEmailDomain}";
         }
         else
         {

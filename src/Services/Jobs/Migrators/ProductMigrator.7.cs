@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 using Nop.Core;
@@ -76,7 +77,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.OldPrice = compare;
         }
         product.ProductType = rawType == "grouped" ? ProductType.GroupedProduct : ProductType.SimpleProduct;
-        product.DisableBuyButton = rawType == "subscription";
+        product.DisableBuyButton = rawType == "subscription" || rawType == "external" && settings.ExternalProductsMode == ExternalProductsMode.NonPurchasable;
         product.DisableWishlistButton = rawType == "subscription";
         // SKU / GTIN.
         product.Sku = rawType == "grouped" && !string.IsNullOrWhiteSpace(settings.ProductSkuForVariable)
