@@ -10,6 +10,8 @@ using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
 using Nop.Data;
 using Nop.Services.Configuration;
 using WooCommerce.Stub;
@@ -147,8 +149,11 @@ public class MigrationJobRunnerTests
         await using var host = await TestHost.StartAsync();
         await ConfigureAsync(host, shop);
         var before = (await GetAllAsync<Category>(host)).Select(category => category.Id).ToHashSet();
+        await using (var scope = host.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IRepository<Customer>>().InsertAsync(new Customer { Email = "anna.berg@example.com", Active = true });
 
-        var import = await WaitAsync(host, await StartAsync(host, false, MigrationStepType.Categories), Final);
+        var import = await WaitAsync(host, await StartAsync(host, false, MigrationStepType.Categories, MigrationStepType.Customers), Final);
+        Assert.NotNull((await GetAllAsync<Customer>(host)).Single(customer => customer.Email == "anna.berg@example.com").BillingAddressId);
         var created = (await GetAllAsync<Category>(host)).Where(category => !before.Contains(category.Id)).Select(category => category.Id).ToArray();
         Assert.NotEmpty(created);
 
@@ -159,6 +164,11 @@ public class MigrationJobRunnerTests
         //soft deleted, and the run's map rows forgotten
         Assert.All((await GetAllAsync<Category>(host)).Where(category => created.Contains(category.Id)), category => Assert.True(category.Deleted));
         Assert.DoesNotContain(await GetAllAsync<MigrationMap>(host), map => map.CreatedByRunId == import.Id && map.CreatedByPlugin);
+
+        //the customer who was there before stays, without the addresses the run gave her
+        var anna = (await GetAllAsync<Customer>(host)).Single(customer => customer.Email == "anna.berg@example.com");
+        Assert.Equal((false, null, null), (anna.Deleted, anna.BillingAddressId, anna.ShippingAddressId));
+        Assert.Empty(await GetAllAsync<Address>(host));
 
         //a new import creates them again, and undo all with hard delete removes the rows
         await WaitAsync(host, await StartAsync(host, false, MigrationStepType.Categories), Final);

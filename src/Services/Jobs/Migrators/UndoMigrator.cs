@@ -15,6 +15,7 @@ using Nop.Core.Domain.Tax;
 using Nop.Core.Domain.Topics;
 using Nop.Core.Domain.Vendors;
 using Nop.Data;
+using Nop.Services.Customers;
 
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrators;
 
@@ -70,6 +71,17 @@ public class UndoMigrator : EntityMigratorBase
         return true;
     }
 
+    /// <summary>Deletes an address, first taking it from its customer, who may stay</summary>
+    protected async Task<bool> DeleteAddressAsync(int customerId, int addressId)
+    {
+        var customerService = _serviceProvider.GetRequiredService<ICustomerService>();
+        var address = await _serviceProvider.GetRequiredService<IRepository<Address>>().GetByIdAsync(addressId);
+        if (address != null && await customerService.GetCustomerByIdAsync(customerId) is { } customer)
+            await customerService.RemoveCustomerAddressAsync(customer, address);
+
+        return await DeleteAsync<Address>(addressId, true);
+    }
+
     /// <summary>Deletes the nopCommerce entity of a map row; false when there's none (any more).</summary>
     protected Task<bool> DeleteEntityAsync(MigrationMap map, bool hard) => map.EntityType switch
     {
@@ -81,7 +93,7 @@ public class UndoMigrator : EntityMigratorBase
         WooEntityType.Order => DeleteAsync<Order>(map.NopEntityId, hard, entity => entity.Deleted = true),
         WooEntityType.Menu => DeleteAsync<Menu>(map.NopEntityId, hard, entity => entity.Deleted = true),
         WooEntityType.MenuItem => DeleteAsync<MenuItem>(map.NopEntityId, hard),
-        WooEntityType.CustomerAddress => DeleteAsync<Address>(map.NopEntityId, hard),
+        WooEntityType.CustomerAddress => DeleteAddressAsync(map.ParentNopEntityId, map.NopEntityId),
         WooEntityType.Coupon => DeleteAsync<Discount>(map.NopEntityId, hard),
         WooEntityType.OrderLineItem => DeleteAsync<OrderItem>(map.NopEntityId, hard),
         WooEntityType.Shipment => DeleteAsync<Shipment>(map.NopEntityId, hard),

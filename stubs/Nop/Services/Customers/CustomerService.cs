@@ -31,6 +31,7 @@ public partial interface ICustomerService
     Task InsertCustomerPasswordAsync(CustomerPassword customerPassword);
     Task<IList<Address>> GetAddressesByCustomerIdAsync(int customerId);
     Task InsertCustomerAddressAsync(Customer customer, Address address);
+    Task RemoveCustomerAddressAsync(Customer customer, Address address);
 }
 
 public static partial class NopCustomerServicesDefaults
@@ -175,6 +176,18 @@ public partial class CustomerService : ICustomerService
     {
         if (!await _customerAddressMappingRepository.Table.AnyAsync(m => m.CustomerId == customer.Id && m.AddressId == address.Id))
             await _customerAddressMappingRepository.InsertAsync(new CustomerAddressMapping { CustomerId = customer.Id, AddressId = address.Id });
+    }
+
+    /// <summary>Takes the address from the customer, also as billing or shipping address</summary>
+    public virtual async Task RemoveCustomerAddressAsync(Customer customer, Address address)
+    {
+        await _customerAddressMappingRepository.DeleteAsync(m => m.CustomerId == customer.Id && m.AddressId == address.Id);
+        if (customer.BillingAddressId == address.Id || customer.ShippingAddressId == address.Id)
+        {
+            customer.BillingAddressId = customer.BillingAddressId == address.Id ? null : customer.BillingAddressId;
+            customer.ShippingAddressId = customer.ShippingAddressId == address.Id ? null : customer.ShippingAddressId;
+            await _customerRepository.UpdateAsync(customer);
+        }
     }
 
     #endregion
