@@ -37,19 +37,12 @@ public class CatalogStepsTests
     private static async Task<TestHost> StartAsync(WooShopServer shop, Action<WooCommerceMigrationSettings> change = null)
     {
         var host = await TestHost.StartAsync();
-        await using var scope = host.CreateScope();
-        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<WooCommerceMigrationSettings>();
-        settings.Enabled = true;
-        settings.SiteUrl = shop.BaseUrl;
-        settings.ConsumerKey = Key;
-        settings.ConsumerSecret = Secret;
-        settings.WordPressUsername = "shopadmin";
-        settings.WordPressApplicationPassword = "Fern 2025 Wood Shop Test Pass";
-        settings.ImportProductMeta = true;
-        settings.ProductMetaKeys = "_fernwood_care _country_of_origin";
-        change?.Invoke(settings);
-        await settingService.SaveSettingAsync(settings);
+        await host.ConnectAsync(shop, settings =>
+        {
+            settings.ImportProductMeta = true;
+            settings.ProductMetaKeys = "_fernwood_care _country_of_origin";
+            change?.Invoke(settings);
+        });
         return host;
     }
 
@@ -124,22 +117,7 @@ public class CatalogStepsTests
             Assert.True(await scope.ServiceProvider.GetRequiredService<MigrationJobRunner>().TryStartAsync(runId));
         }
 
-        for (var attempt = 0; attempt < 3000; attempt++)
-        {
-            await using var scope = host.CreateScope();
-            var run = await scope.ServiceProvider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId);
-            if (run.FinishedOnUtc != null && !await scope.ServiceProvider.GetRequiredService<MigrationJobRunner>().IsRunningAsync())
-                return run;
-            await Task.Delay(100);
-        }
-
-        throw new TimeoutException($"Run {runId} did not end.");
-    }
-
-    private static async Task<T[]> AllAsync<T>(TestHost host) where T : Nop.Core.BaseEntity
-    {
-        await using var scope = host.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<IRepository<T>>().Table.ToArray();
+        return await host.WaitForRunAsync(runId);
     }
 
     private static async Task<Dictionary<MigrationStepType, MigrationStep>> StepsAsync(TestHost host, int runId)
@@ -162,46 +140,46 @@ public class CatalogStepsTests
         var run = await RunAsync(host, (runId, settings) => StageProductsAsync(shop, runId, settings, 40, 41, 44, 45, 46, 47), [MigrationStepType.Products], Catalog);
         Assert.Equal(MigrationRunStatus.Completed, run.Status);
         Assert.Equal(shop.BaseUrl, run.SiteUrl);
-        Assert.Contains(await AllAsync<MigrationMap>(host), map => map.EntityType == WooEntityType.Source && map.ExtraJson.Contains(shop.BaseUrl));
+        Assert.Contains(await host.GetAllAsync<MigrationMap>(), map => map.EntityType == WooEntityType.Source && map.ExtraJson.Contains(shop.BaseUrl));
 
         //categories with the child under its parent, pictures and slugs; brands as vendors
-        var categories = (await AllAsync<Category>(host)).ToDictionary(category => category.Name);
+        var categories = (await host.GetAllAsync<Category>()).ToDictionary(category => category.Name);
         Assert.Equal(categories["Clothing"].Id, categories["Hats"].ParentCategoryId);
         Assert.True(categories["Bags"].PictureId > 0 && categories["Hats"].PictureId > 0);
-        var slugs = await AllAsync<UrlRecord>(host);
+        var slugs = await host.GetAllAsync<UrlRecord>();
         Assert.Contains(slugs, slug => slug.EntityName == nameof(Category) && slug.EntityId == categories["Books & Maps"].Id && slug.Slug == "books-maps");
-        Assert.True((await AllAsync<Menu>(host)).Single().Published);
-        var vendors = (await AllAsync<Vendor>(host)).ToDictionary(vendor => vendor.Name);
+        Assert.True((await host.GetAllAsync<Menu>()).Single().Published);
+        var vendors = (await host.GetAllAsync<Vendor>()).ToDictionary(vendor => vendor.Name);
         Assert.True(vendors["Fernwood"].PictureId > 0);
 
         //products: prices, scheduled sale, stock, categories, brand, tags, pictures, specifications, meta, relations, slugs
-        var products = (await AllAsync<Product>(host)).ToDictionary(product => product.Name);
+        var products = (await host.GetAllAsync<Product>()).ToDictionary(product => product.Name);
         Assert.Equal(6, products.Count);
         var tote = products["Canvas Tote"];
         var beanie = products["Wool Beanie"];
         Assert.Equal((34.95M, true, 25), (tote.Price, tote.ShowOnHomepage, tote.StockQuantity));
-        Assert.Contains(await AllAsync<TierPrice>(host), price => price.ProductId == tote.Id && price.Price == 29.95M && price.EndDateTimeUtc != null);
+        Assert.Contains(await host.GetAllAsync<TierPrice>(), price => price.ProductId == tote.Id && price.Price == 29.95M && price.EndDateTimeUtc != null);
         Assert.Equal((ProductType.SimpleProduct, 19M, ManageInventoryMethod.ManageStockByAttributes), (beanie.ProductType, beanie.Price, beanie.ManageInventoryMethod));
         Assert.False(products["Leather Wallet"].Published);
         Assert.True(products["Black Forest Trail Map"].DisableBuyButton);
         var guide = products["Black Forest Trail Guide (PDF)"];
         Assert.Equal((true, false, 5, 30), (guide.IsDownload, guide.IsShipEnabled, guide.MaxNumberOfDownloads, guide.DownloadExpirationDays));
-        Assert.EndsWith("/trail-guide.pdf", (await AllAsync<Download>(host)).Single(download => download.Id == guide.DownloadId).DownloadUrl);
-        Assert.Contains(await AllAsync<ProductCategory>(host), link => link.ProductId == beanie.Id && link.CategoryId == categories["Hats"].Id);
+        Assert.EndsWith("/trail-guide.pdf", (await host.GetAllAsync<Download>()).Single(download => download.Id == guide.DownloadId).DownloadUrl);
+        Assert.Contains(await host.GetAllAsync<ProductCategory>(), link => link.ProductId == beanie.Id && link.CategoryId == categories["Hats"].Id);
         Assert.Equal(vendors["Fernwood"].Id, tote.VendorId);
-        Assert.Equal(3, (await AllAsync<ProductProductTagMapping>(host)).Length);
-        var pictures = (await AllAsync<Picture>(host)).ToDictionary(picture => picture.Id);
-        Assert.Equal(["image/png", "image/jpeg"], (await AllAsync<ProductPicture>(host)).Where(picture => picture.ProductId == beanie.Id)
+        Assert.Equal(3, (await host.GetAllAsync<ProductProductTagMapping>()).Length);
+        var pictures = (await host.GetAllAsync<Picture>()).ToDictionary(picture => picture.Id);
+        Assert.Equal(["image/png", "image/jpeg"], (await host.GetAllAsync<ProductPicture>()).Where(picture => picture.ProductId == beanie.Id)
             .OrderBy(picture => picture.DisplayOrder).Select(picture => pictures[picture.PictureId].MimeType));
-        var specifications = await AllAsync<ProductSpecificationAttribute>(host);
+        var specifications = await host.GetAllAsync<ProductSpecificationAttribute>();
         Assert.Equal(4, specifications.Count(specification => specification.ProductId == tote.Id));
         Assert.Contains(specifications, specification => specification.ProductId == tote.Id && specification.CustomValue == "Wipe clean");
-        Assert.Contains(await AllAsync<RelatedProduct>(host), link => link.ProductId1 == tote.Id && link.ProductId2 == products["Hiking Socks"].Id);
-        Assert.Contains(await AllAsync<CrossSellProduct>(host), link => link.ProductId1 == tote.Id && link.ProductId2 == beanie.Id);
+        Assert.Contains(await host.GetAllAsync<RelatedProduct>(), link => link.ProductId1 == tote.Id && link.ProductId2 == products["Hiking Socks"].Id);
+        Assert.Contains(await host.GetAllAsync<CrossSellProduct>(), link => link.ProductId1 == tote.Id && link.ProductId2 == beanie.Id);
         Assert.Contains(slugs, slug => slug.EntityName == nameof(Product) && slug.EntityId == beanie.Id && slug.Slug == "wool-beanie");
 
         //reviews, approved and on hold, with the product totals
-        Assert.Equal(3, (await AllAsync<ProductReview>(host)).Length);
+        Assert.Equal(3, (await host.GetAllAsync<ProductReview>()).Length);
         Assert.Equal((1, 5, 1), (tote.ApprovedTotalReviews, tote.ApprovedRatingSum, tote.NotApprovedTotalReviews));
 
         //a second run finds everything up to date
@@ -222,15 +200,15 @@ public class CatalogStepsTests
         }, [MigrationStepType.Products], MigrationStepType.Products);
         var step = (await StepsAsync(host, run.Id))[MigrationStepType.Products];
         Assert.Equal((0, 1, 1), (step.Succeeded, step.Updated, step.Skipped));
-        Assert.Equal(15.9M, (await AllAsync<Product>(host)).Single(product => product.Name == "Hiking Socks").Price);
+        Assert.Equal(15.9M, (await host.GetAllAsync<Product>()).Single(product => product.Name == "Hiking Socks").Price);
         Assert.Equal(counts, await CountAsync(host));
     }
 
     private static async Task<int[]> CountAsync(TestHost host) =>
     [
-        (await AllAsync<Category>(host)).Length, (await AllAsync<Vendor>(host)).Length, (await AllAsync<Product>(host)).Length,
-        (await AllAsync<Picture>(host)).Length, (await AllAsync<ProductPicture>(host)).Length, (await AllAsync<ProductReview>(host)).Length,
-        (await AllAsync<ProductSpecificationAttribute>(host)).Length, (await AllAsync<RelatedProduct>(host)).Length, (await AllAsync<UrlRecord>(host)).Length
+        (await host.GetAllAsync<Category>()).Length, (await host.GetAllAsync<Vendor>()).Length, (await host.GetAllAsync<Product>()).Length,
+        (await host.GetAllAsync<Picture>()).Length, (await host.GetAllAsync<ProductPicture>()).Length, (await host.GetAllAsync<ProductReview>()).Length,
+        (await host.GetAllAsync<ProductSpecificationAttribute>()).Length, (await host.GetAllAsync<RelatedProduct>()).Length, (await host.GetAllAsync<UrlRecord>()).Length
     ];
 
     [Fact]
@@ -241,16 +219,10 @@ public class CatalogStepsTests
         await RunAsync(host, (runId, settings) => StageProductsAsync(shop, runId, settings, 40, 46), [MigrationStepType.Products], MigrationStepType.Products);
 
         //the Store step created the shop's currency, unpublished
-        Assert.Contains(await AllAsync<Currency>(host), currency => currency.CurrencyCode == "EUR" && !currency.Published);
+        Assert.Contains(await host.GetAllAsync<Currency>(), currency => currency.CurrencyCode == "EUR" && !currency.Published);
 
         //a standalone inventory run with the stock the shop now reports
-        await using (var scope = host.CreateScope())
-        {
-            var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-            var settings = await settingService.LoadSettingAsync<WooCommerceMigrationSettings>();
-            settings.ImportProducts = false;
-            await settingService.SaveSettingAsync(settings);
-        }
+        await host.SetAsync<WooCommerceMigrationSettings>(settings => settings.ImportProducts = false);
 
         var run = await RunAsync(host, async (runId, _) => (await ReadAsync(shop, "products")).Where(item => item.GetProperty("id").GetInt64() is 40 or 46).Select((item, index) =>
             Row(runId, MigrationStepType.Inventory, WooEntityType.Product, "product:" + item.GetProperty("id"), null, index,
@@ -258,9 +230,9 @@ public class CatalogStepsTests
 
         var step = (await StepsAsync(host, run.Id))[MigrationStepType.Inventory];
         Assert.Equal((MigrationStepStatus.Completed, 1, 1), (step.Status, step.Updated, step.Skipped));
-        var tote = (await AllAsync<Product>(host)).Single(product => product.Name == "Canvas Tote");
+        var tote = (await host.GetAllAsync<Product>()).Single(product => product.Name == "Canvas Tote");
         Assert.Equal(18, tote.StockQuantity);
-        Assert.Contains(await AllAsync<StockQuantityHistory>(host), entry => entry.ProductId == tote.Id && entry.QuantityAdjustment == -7);
+        Assert.Contains(await host.GetAllAsync<StockQuantityHistory>(), entry => entry.ProductId == tote.Id && entry.QuantityAdjustment == -7);
     }
 
     [Fact]
@@ -284,13 +256,13 @@ public class CatalogStepsTests
 
         var steps = await StepsAsync(host, run.Id);
         Assert.Equal((0, 2), (steps[MigrationStepType.Products].Succeeded, steps[MigrationStepType.Products].Skipped));
-        Assert.Empty(await AllAsync<Product>(host));
-        Assert.Contains(await AllAsync<MigrationLog>(host), log => log.LogLevel == MigrationLogLevel.Warning && log.Message.Contains("grouped product"));
+        Assert.Empty(await host.GetAllAsync<Product>());
+        Assert.Contains(await host.GetAllAsync<MigrationLog>(), log => log.LogLevel == MigrationLogLevel.Warning && log.Message.Contains("grouped product"));
 
         //reviews of products not migrated are skipped; without a brand mode no brand is read
         Assert.Equal((3, 3), (steps[MigrationStepType.Reviews].Extracted, steps[MigrationStepType.Reviews].Skipped));
-        Assert.Empty(await AllAsync<ProductReview>(host));
+        Assert.Empty(await host.GetAllAsync<ProductReview>());
         Assert.Equal(0, steps[MigrationStepType.Brands].Extracted);
-        Assert.Empty(await AllAsync<Vendor>(host));
+        Assert.Empty(await host.GetAllAsync<Vendor>());
     }
 }

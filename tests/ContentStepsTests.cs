@@ -65,7 +65,7 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
                     .Select(step => new KeyValuePair<string, string>("Steps", ((int)step).ToString()))));
             var started = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
             Assert.True(started.GetProperty("success").GetBoolean(), started.GetProperty("message").GetString());
-            await WaitAsync(started.GetProperty("runId").GetInt32());
+            await Host.WaitForRunAsync(started.GetProperty("runId").GetInt32());
 
             await SetAsync(settings =>
             {
@@ -83,33 +83,12 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
             await StagePostsAsync(services, run);
 
             Assert.True(await services.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
-            await WaitAsync(run.Id);
+            await Host.WaitForRunAsync(run.Id);
         }
 
         public Task SetAsync(Action<WooCommerceMigrationSettings> change) => SetAsync<WooCommerceMigrationSettings>(change);
 
-        public async Task SetAsync<TSettings>(Action<TSettings> change) where TSettings : ISettings, new()
-        {
-            await using var scope = Host.CreateScope();
-            var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-            var settings = await settingService.LoadSettingAsync<TSettings>();
-            change(settings);
-            await settingService.SaveSettingAsync(settings);
-        }
-
-        private async Task WaitAsync(int runId)
-        {
-            for (var attempt = 0; attempt < 3000; attempt++)
-            {
-                await using var scope = Host.CreateScope();
-                var run = await scope.ServiceProvider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId);
-                if (run.FinishedOnUtc != null && !await scope.ServiceProvider.GetRequiredService<MigrationJobRunner>().IsRunningAsync())
-                    return;
-                await Task.Delay(100);
-            }
-
-            throw new TimeoutException($"Run {runId} did not finish.");
-        }
+        public Task SetAsync<TSettings>(Action<TSettings> change) where TSettings : ISettings, new() => Host.SetAsync(change);
 
         /// <summary>
         /// The canvas tote as the Products step leaves it (its status list is stopped too): product, slug and map row

@@ -13,7 +13,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Data;
-using Nop.Services.Configuration;
 using WooCommerce.Stub;
 using Xunit;
 using WooCommerceMigrationSettings = MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.WooCommerceMigrationSettings;
@@ -29,27 +28,6 @@ public class MigrationJobRunnerTests
 
     private static readonly MigrationRunStatus[] Final =
         [MigrationRunStatus.Completed, MigrationRunStatus.CompletedWithErrors, MigrationRunStatus.Failed, MigrationRunStatus.Cancelled];
-
-    private static async Task SetAsync(TestHost host, Action<WooCommerceMigrationSettings> change)
-    {
-        await using var scope = host.CreateScope();
-        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<WooCommerceMigrationSettings>();
-        settings.Enabled = true;
-        change(settings);
-        await settingService.SaveSettingAsync(settings);
-    }
-
-    private static Task ConfigureAsync(TestHost host, WooShopServer shop, Action<WooCommerceMigrationSettings> change = null) =>
-        SetAsync(host, settings =>
-        {
-            settings.SiteUrl = shop.BaseUrl;
-            settings.ConsumerKey = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9";
-            settings.ConsumerSecret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
-            settings.WordPressUsername = "shopadmin";
-            settings.WordPressApplicationPassword = "Fern 2025 Wood Shop Test Pass";
-            change?.Invoke(settings);
-        });
 
     private static async Task<JsonElement> PostAsync(TestHost host, string action, params (string Name, string Value)[] fields)
     {
@@ -68,28 +46,8 @@ public class MigrationJobRunnerTests
         return result.GetProperty("runId").GetInt32();
     }
 
-    /// <summary>
-    /// Waits until the run has one of the statuses and the runner let go of it
-    /// </summary>
-    private static async Task<MigrationRun> WaitAsync(TestHost host, int runId, params MigrationRunStatus[] statuses)
-    {
-        for (var attempt = 0; attempt < 1200; attempt++)
-        {
-            await using var scope = host.CreateScope();
-            var run = await scope.ServiceProvider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId);
-            if (statuses.Contains(run.Status) && !await scope.ServiceProvider.GetRequiredService<MigrationJobRunner>().IsRunningAsync())
-                return run;
-            await Task.Delay(100);
-        }
-
-        throw new TimeoutException($"Run {runId} did not reach {string.Join("/", statuses)}.");
-    }
-
-    private static async Task<T[]> GetAllAsync<T>(TestHost host) where T : Nop.Core.BaseEntity
-    {
-        await using var scope = host.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<IRepository<T>>().Table.ToArray();
-    }
+    private static Task<MigrationRun> WaitAsync(TestHost host, int runId, params MigrationRunStatus[] statuses) =>
+        host.WaitForRunAsync(runId, run => statuses.Contains(run.Status));
 
     private static async Task<IList<MigrationStep>> GetStepsAsync(TestHost host, int runId)
     {
@@ -102,7 +60,7 @@ public class MigrationJobRunnerTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        await ConfigureAsync(host, shop);
+        await host.ConnectAsync(shop);
 
         var steps = MigrationSteps.GetSelectableSteps().ToArray();
         var run = await WaitAsync(host, await StartAsync(host, false, steps), Final);
@@ -115,7 +73,7 @@ public class MigrationJobRunnerTests
         Assert.Equal(steps.Prepend(MigrationStepType.Store), recorded.Select(step => step.StepType));
         Assert.All(recorded, step => Assert.NotNull(step.FinishedOnUtc));
         Assert.Equal(MigrationStepStatus.Completed, recorded[0].Status);
-        Assert.NotEmpty(await GetAllAsync<Category>(host));
+        Assert.NotEmpty(await host.GetAllAsync<Category>());
 
         using var summary = JsonDocument.Parse(run.SummaryJson);
         Assert.Equal(recorded.Count, summary.RootElement.GetProperty("Steps").GetArrayLength());
@@ -126,15 +84,15 @@ public class MigrationJobRunnerTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        await ConfigureAsync(host, shop);
-        var categories = (await GetAllAsync<Category>(host)).Length;
+        await host.ConnectAsync(shop);
+        var categories = (await host.GetAllAsync<Category>()).Length;
 
         var run = await WaitAsync(host, await StartAsync(host, true, MigrationStepType.Categories, MigrationStepType.Products), Final);
 
         Assert.Contains(run.Status, new[] { MigrationRunStatus.Completed, MigrationRunStatus.CompletedWithErrors });
-        Assert.Equal(categories, (await GetAllAsync<Category>(host)).Length);
-        Assert.Empty(await GetAllAsync<Product>(host));
-        Assert.Empty(await GetAllAsync<MigrationMap>(host));
+        Assert.Equal(categories, (await host.GetAllAsync<Category>()).Length);
+        Assert.Empty(await host.GetAllAsync<Product>());
+        Assert.Empty(await host.GetAllAsync<MigrationMap>());
 
         //what an import would bring shows in the summary
         using var summary = JsonDocument.Parse(run.SummaryJson);
@@ -147,14 +105,14 @@ public class MigrationJobRunnerTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        await ConfigureAsync(host, shop);
-        var before = (await GetAllAsync<Category>(host)).Select(category => category.Id).ToHashSet();
+        await host.ConnectAsync(shop);
+        var before = (await host.GetAllAsync<Category>()).Select(category => category.Id).ToHashSet();
         await using (var scope = host.CreateScope())
             await scope.ServiceProvider.GetRequiredService<IRepository<Customer>>().InsertAsync(new Customer { Email = "anna.berg@example.com", Active = true });
 
         var import = await WaitAsync(host, await StartAsync(host, false, MigrationStepType.Categories, MigrationStepType.Customers), Final);
-        Assert.NotNull((await GetAllAsync<Customer>(host)).Single(customer => customer.Email == "anna.berg@example.com").BillingAddressId);
-        var created = (await GetAllAsync<Category>(host)).Where(category => !before.Contains(category.Id)).Select(category => category.Id).ToArray();
+        Assert.NotNull((await host.GetAllAsync<Customer>()).Single(customer => customer.Email == "anna.berg@example.com").BillingAddressId);
+        var created = (await host.GetAllAsync<Category>()).Where(category => !before.Contains(category.Id)).Select(category => category.Id).ToArray();
         Assert.NotEmpty(created);
 
         var undo = await PostAsync(host, "Undo", ("id", import.Id.ToString()));
@@ -162,19 +120,19 @@ public class MigrationJobRunnerTests
         Assert.Equal(MigrationRunStatus.Completed, (await WaitAsync(host, undo.GetProperty("runId").GetInt32(), Final)).Status);
 
         //soft deleted, and the run's map rows forgotten
-        Assert.All((await GetAllAsync<Category>(host)).Where(category => created.Contains(category.Id)), category => Assert.True(category.Deleted));
-        Assert.DoesNotContain(await GetAllAsync<MigrationMap>(host), map => map.CreatedByRunId == import.Id && map.CreatedByPlugin);
+        Assert.All((await host.GetAllAsync<Category>()).Where(category => created.Contains(category.Id)), category => Assert.True(category.Deleted));
+        Assert.DoesNotContain(await host.GetAllAsync<MigrationMap>(), map => map.CreatedByRunId == import.Id && map.CreatedByPlugin);
 
         //the customer who was there before stays, without the addresses the run gave her
-        var anna = (await GetAllAsync<Customer>(host)).Single(customer => customer.Email == "anna.berg@example.com");
+        var anna = (await host.GetAllAsync<Customer>()).Single(customer => customer.Email == "anna.berg@example.com");
         Assert.Equal((false, null, null), (anna.Deleted, anna.BillingAddressId, anna.ShippingAddressId));
-        Assert.Empty(await GetAllAsync<Address>(host));
+        Assert.Empty(await host.GetAllAsync<Address>());
 
         //a new import creates them again, and undo all with hard delete removes the rows
         await WaitAsync(host, await StartAsync(host, false, MigrationStepType.Categories), Final);
         var undoAll = await PostAsync(host, "UndoAll", ("hardDelete", "true"));
         await WaitAsync(host, undoAll.GetProperty("runId").GetInt32(), Final);
-        Assert.Equal(before.Count + created.Length, (await GetAllAsync<Category>(host)).Length);
+        Assert.Equal(before.Count + created.Length, (await host.GetAllAsync<Category>()).Length);
     }
 
     [Fact]
@@ -182,7 +140,7 @@ public class MigrationJobRunnerTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        await ConfigureAsync(host, shop, settings => settings.RequestDelayMs = 300);
+        await host.ConnectAsync(shop, settings => settings.RequestDelayMs = 300);
 
         var runId = await StartAsync(host, false, MigrationStepType.Categories, MigrationStepType.Products);
 
@@ -200,7 +158,7 @@ public class MigrationJobRunnerTests
         Assert.All(await GetStepsAsync(host, runId), step => Assert.NotNull(step.FinishedOnUtc));
 
         //the resumed run made each category once
-        var maps = (await GetAllAsync<MigrationMap>(host)).Where(map => map.EntityType == WooEntityType.Category).ToArray();
+        var maps = (await host.GetAllAsync<MigrationMap>()).Where(map => map.EntityType == WooEntityType.Category).ToArray();
         Assert.NotEmpty(maps);
         Assert.Equal(maps.Length, maps.Select(map => map.NopEntityId).Distinct().Count());
     }
@@ -227,11 +185,11 @@ public class MigrationJobRunnerTests
         }
 
         //without auto resume the run stays interrupted
-        await SetAsync(host, settings => settings.AutoResumeAfterRestart = false);
+        await host.SetAsync<WooCommerceMigrationSettings>(settings => (settings.Enabled, settings.AutoResumeAfterRestart) = (true, false));
         await RunWatchdogAsync();
         await WaitAsync(host, runId, MigrationRunStatus.Interrupted);
 
-        await SetAsync(host, settings => settings.AutoResumeAfterRestart = true);
+        await host.SetAsync<WooCommerceMigrationSettings>(settings => (settings.Enabled, settings.AutoResumeAfterRestart) = (true, true));
         await RunWatchdogAsync();
         Assert.Equal(MigrationRunStatus.Completed, (await WaitAsync(host, runId, Final)).Status);
     }

@@ -21,8 +21,6 @@ using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Data;
-using Nop.Services.Configuration;
 using WooCommerce.Stub;
 using Xunit;
 using WooCommerceMigrationSettings = MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.WooCommerceMigrationSettings;
@@ -35,22 +33,6 @@ namespace Tests;
 /// </summary>
 public class SalesStepsTests
 {
-    private static async Task<WooCommerceMigrationSettings> ConfigureAsync(TestHost host, WooShopServer shop, Action<WooCommerceMigrationSettings> change = null)
-    {
-        await using var scope = host.CreateScope();
-        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-        var settings = await settingService.LoadSettingAsync<WooCommerceMigrationSettings>();
-        settings.Enabled = true;
-        settings.SiteUrl = shop.BaseUrl;
-        settings.ConsumerKey = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9";
-        settings.ConsumerSecret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
-        settings.WordPressUsername = "shopadmin";
-        settings.WordPressApplicationPassword = "Fern 2025 Wood Shop Test Pass";
-        change?.Invoke(settings);
-        await settingService.SaveSettingAsync(settings);
-        return settings;
-    }
-
     private static MigrationStaging Row(MigrationStepType step, WooEntityType type, string key, string parentKey, int position, string json) => new()
     {
         StepType = step, EntityType = type, SourceKey = key, ParentKey = parentKey, SortOrder = position, Json = json,
@@ -121,33 +103,18 @@ public class SalesStepsTests
             Assert.True(await services.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
         }
 
-        for (var attempt = 0; attempt < 3000; attempt++)
-        {
-            await using var scope = host.CreateScope();
-            var run = await scope.ServiceProvider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId);
-            if (run.FinishedOnUtc != null && !await scope.ServiceProvider.GetRequiredService<MigrationJobRunner>().IsRunningAsync())
-                return run;
-            await Task.Delay(100);
-        }
-
-        throw new TimeoutException($"Run {runId} did not finish.");
-    }
-
-    private static async Task<T[]> GetAllAsync<T>(TestHost host) where T : BaseEntity
-    {
-        await using var scope = host.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<IRepository<T>>().Table.ToArray();
+        return await host.WaitForRunAsync(runId);
     }
 
     private static async Task<int> GetNopIdAsync(TestHost host, string sourceKey) =>
-        (await GetAllAsync<MigrationMap>(host)).Single(map => map.SourceKey == sourceKey).NopEntityId;
+        (await host.GetAllAsync<MigrationMap>()).Single(map => map.SourceKey == sourceKey).NopEntityId;
 
     [Fact]
     public async Task CustomersStepImportsCustomersWithRolesAndAddresses()
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        await ConfigureAsync(host, shop, settings =>
+        await host.ConnectAsync(shop, settings =>
         {
             settings.CustomerRoles = "customer, subscriber";
             settings.ImportWordPressRolesAsRoles = true;
@@ -157,22 +124,22 @@ public class SalesStepsTests
         var run = await RunAsync(host, [MigrationStepType.Customers]);
 
         Assert.True(run.Status == MigrationRunStatus.Completed, run.SummaryJson);
-        var customers = (await GetAllAsync<Customer>(host)).Where(customer => customer.Email?.EndsWith("@example.com") == true).ToDictionary(customer => customer.Email);
+        var customers = (await host.GetAllAsync<Customer>()).Where(customer => customer.Email?.EndsWith("@example.com") == true).ToDictionary(customer => customer.Email);
         Assert.Equal(["anna.berg@example.com", "jonas.weber@example.com", "lea.schmidt@example.com", "tom.keller@example.com"], customers.Keys.Order());
         Assert.Equal(("Jonas", "Weber", "Weber Outdoor GmbH"), (customers["jonas.weber@example.com"].FirstName, customers["jonas.weber@example.com"].LastName, customers["jonas.weber@example.com"].Company));
         Assert.All(customers.Values, customer => Assert.True(customer.Active && customer.MustChangePassword));
-        Assert.Equal(customers.Values.Select(customer => customer.Id).Order(), (await GetAllAsync<CustomerPassword>(host)).Select(password => password.CustomerId).Order());
+        Assert.Equal(customers.Values.Select(customer => customer.Id).Order(), (await host.GetAllAsync<CustomerPassword>()).Select(password => password.CustomerId).Order());
 
         //the default role, the extra role and the WordPress roles as roles
-        var roles = (await GetAllAsync<CustomerRole>(host)).ToDictionary(role => role.Id, role => role.SystemName);
-        var mappings = await GetAllAsync<CustomerCustomerRoleMapping>(host);
+        var roles = (await host.GetAllAsync<CustomerRole>()).ToDictionary(role => role.Id, role => role.SystemName);
+        var mappings = await host.GetAllAsync<CustomerCustomerRoleMapping>();
         string[] RolesOf(string email) => mappings.Where(mapping => mapping.CustomerId == customers[email].Id).Select(mapping => roles[mapping.CustomerRoleId]).Order().ToArray();
         Assert.Equal(["Registered", "WooCommerce", "WooCommerce_customer"], RolesOf("anna.berg@example.com"));
         Assert.Equal(["Registered", "WooCommerce", "WooCommerce_subscriber"], RolesOf("tom.keller@example.com"));
 
         //billing and shipping addresses, one address when the shipping block is empty
-        var addresses = (await GetAllAsync<Address>(host)).ToDictionary(address => address.Id);
-        var countries = (await GetAllAsync<Country>(host)).ToDictionary(country => country.TwoLetterIsoCode, country => country.Id);
+        var addresses = (await host.GetAllAsync<Address>()).ToDictionary(address => address.Id);
+        var countries = (await host.GetAllAsync<Country>()).ToDictionary(country => country.TwoLetterIsoCode, country => country.Id);
         var jonas = customers["jonas.weber@example.com"];
         Assert.Equal(("Marktplatz 1", "2. OG", "1010", countries["AT"]), (addresses[jonas.BillingAddressId!.Value].Address1, addresses[jonas.BillingAddressId.Value].Address2,
             addresses[jonas.BillingAddressId.Value].ZipPostalCode, addresses[jonas.BillingAddressId.Value].CountryId));
@@ -180,10 +147,10 @@ public class SalesStepsTests
         var lea = customers["lea.schmidt@example.com"];
         Assert.Equal(lea.BillingAddressId, lea.ShippingAddressId);
         Assert.Equal(("Genève", countries["CH"]), (addresses[lea.BillingAddressId!.Value].City, addresses[lea.BillingAddressId.Value].CountryId));
-        Assert.Equal(2, (await GetAllAsync<CustomerAddressMapping>(host)).Count(mapping => mapping.CustomerId == jonas.Id));
+        Assert.Equal(2, (await host.GetAllAsync<CustomerAddressMapping>()).Count(mapping => mapping.CustomerId == jonas.Id));
 
         //the recovery e-mail is only queued by its password mode
-        Assert.DoesNotContain(await GetAllAsync<GenericAttribute>(host), attribute => attribute.Key == WooCommerceMigrationDefaults.PasswordRecoveryPendingAttribute);
+        Assert.DoesNotContain(await host.GetAllAsync<GenericAttribute>(), attribute => attribute.Key == WooCommerceMigrationDefaults.PasswordRecoveryPendingAttribute);
     }
 
     [Fact]
@@ -191,13 +158,13 @@ public class SalesStepsTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        await ConfigureAsync(host, shop, settings => settings.PasswordMode = PasswordMode.RandomPasswordAndQueuePasswordRecovery);
+        await host.ConnectAsync(shop, settings => settings.PasswordMode = PasswordMode.RandomPasswordAndQueuePasswordRecovery);
         var run = await RunAsync(host, [MigrationStepType.Customers]);
         Assert.True(run.Status == MigrationRunStatus.Completed, run.SummaryJson);
 
         //only the paying customers are pending
-        var customers = (await GetAllAsync<Customer>(host)).ToDictionary(customer => customer.Id, customer => customer.Email);
-        Assert.Equal(["anna.berg@example.com", "jonas.weber@example.com"], (await GetAllAsync<GenericAttribute>(host))
+        var customers = (await host.GetAllAsync<Customer>()).ToDictionary(customer => customer.Id, customer => customer.Email);
+        Assert.Equal(["anna.berg@example.com", "jonas.weber@example.com"], (await host.GetAllAsync<GenericAttribute>())
             .Where(attribute => attribute.Key == WooCommerceMigrationDefaults.PasswordRecoveryPendingAttribute).Select(attribute => customers[attribute.EntityId]).Order());
 
         for (var tick = 0; tick < 2; tick++)
@@ -206,10 +173,10 @@ public class SalesStepsTests
             await ActivatorUtilities.CreateInstance<MigrationWatchdogTask>(scope.ServiceProvider).ExecuteAsync();
         }
 
-        var emails = await GetAllAsync<QueuedEmail>(host);
+        var emails = await host.GetAllAsync<QueuedEmail>();
         Assert.Equal(["anna.berg@example.com", "jonas.weber@example.com"], emails.Select(email => email.To).Order());
         Assert.All(emails, email => Assert.Contains("passwordrecovery/confirm?token=", email.Body));
-        var attributes = await GetAllAsync<GenericAttribute>(host);
+        var attributes = await host.GetAllAsync<GenericAttribute>();
         Assert.DoesNotContain(attributes, attribute => attribute.Key == WooCommerceMigrationDefaults.PasswordRecoveryPendingAttribute);
         Assert.Equal(2, attributes.Count(attribute => attribute.Key == WooCommerceMigrationDefaults.PasswordRecoverySentAttribute));
     }
@@ -219,12 +186,12 @@ public class SalesStepsTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        var settings = await ConfigureAsync(host, shop);
+        var settings = await host.ConnectAsync(shop);
 
         var run = await RunAsync(host, [MigrationStepType.Categories, MigrationStepType.Products, MigrationStepType.Coupons], await ReadStagedAsync(host, settings));
 
         Assert.True(run.Status != MigrationRunStatus.Failed, run.SummaryJson);
-        var discounts = (await GetAllAsync<Discount>(host)).ToDictionary(discount => discount.Name);
+        var discounts = (await host.GetAllAsync<Discount>()).ToDictionary(discount => discount.Name);
         Assert.Equal(["clothing20 — 20% off clothing", "fiveoff — 5 euro off any order", "freeship (Free shipping)", "spring10 — Spring sale, 10% off", "winter15 — Last winter's promotion"],
             discounts.Keys.Order());
 
@@ -243,10 +210,10 @@ public class SalesStepsTests
         //product and category restrictions; an expired coupon is imported inactive by default
         var winter = discounts["winter15 — Last winter's promotion"];
         Assert.Equal((DiscountType.AssignedToSkus, 2, false), (winter.DiscountType, winter.MaximumDiscountedQuantity, winter.IsActive));
-        Assert.Equal([await GetNopIdAsync(host, "product:41")], (await GetAllAsync<DiscountProductMapping>(host)).Where(mapping => mapping.DiscountId == winter.Id).Select(mapping => mapping.EntityId));
+        Assert.Equal([await GetNopIdAsync(host, "product:41")], (await host.GetAllAsync<DiscountProductMapping>()).Where(mapping => mapping.DiscountId == winter.Id).Select(mapping => mapping.EntityId));
         var clothing = discounts["clothing20 — 20% off clothing"];
         Assert.Equal((DiscountType.AssignedToCategories, DiscountLimitationType.NTimesPerCustomer, 2), (clothing.DiscountType, clothing.DiscountLimitation, clothing.LimitationTimes));
-        Assert.Equal([await GetNopIdAsync(host, "category:11")], (await GetAllAsync<DiscountCategoryMapping>(host)).Where(mapping => mapping.DiscountId == clothing.Id).Select(mapping => mapping.EntityId));
+        Assert.Equal([await GetNopIdAsync(host, "category:11")], (await host.GetAllAsync<DiscountCategoryMapping>()).Where(mapping => mapping.DiscountId == clothing.Id).Select(mapping => mapping.EntityId));
     }
 
     [Fact]
@@ -254,13 +221,13 @@ public class SalesStepsTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        var settings = await ConfigureAsync(host, shop);
+        var settings = await host.ConnectAsync(shop);
 
         var run = await RunAsync(host, [MigrationStepType.Categories, MigrationStepType.Products, MigrationStepType.Customers, MigrationStepType.Coupons, MigrationStepType.Orders],
             await ReadStagedAsync(host, settings));
 
         Assert.True(run.Status != MigrationRunStatus.Failed, run.SummaryJson);
-        var orders = (await GetAllAsync<Order>(host)).ToDictionary(order => order.CustomOrderNumber);
+        var orders = (await host.GetAllAsync<Order>()).ToDictionary(order => order.CustomOrderNumber);
         Assert.Equal(["1001", "1002", "1003", "1004", "1005"], orders.Keys.Order());
 
         //amounts, statuses, payment, the customer and addresses of a completed order
@@ -269,31 +236,31 @@ public class SalesStepsTests
             (completed.OrderTotal, completed.OrderTax, completed.OrderStatus, completed.PaymentStatus, completed.ShippingStatus, completed.CaptureTransactionId, completed.PaidDateUtc));
         Assert.Equal(await GetNopIdAsync(host, "customer:3"), completed.CustomerId);
         Assert.Contains("Order_Currency", completed.CustomValuesXml);
-        var addresses = (await GetAllAsync<Address>(host)).ToDictionary(address => address.Id);
+        var addresses = (await host.GetAllAsync<Address>()).ToDictionary(address => address.Id);
         Assert.Equal(("Kaiserstraße 5", "anna.berg@example.com"), (addresses[completed.BillingAddressId].Address1, addresses[completed.BillingAddressId].Email));
         Assert.Equal("Karlsruhe", addresses[completed.ShippingAddressId!.Value].City);
 
         //items on the imported products, a placeholder for the product that is not in the catalog
-        var items = await GetAllAsync<OrderItem>(host);
+        var items = await host.GetAllAsync<OrderItem>();
         Assert.Equal([await GetNopIdAsync(host, "product:40"), await GetNopIdAsync(host, "product:41")], items.Where(item => item.OrderId == completed.Id).Select(item => item.ProductId).Order());
         var guestItems = items.Where(item => item.OrderId == orders["1004"].Id).Select(item => item.ProductId).ToArray();
         Assert.Equal(await GetNopIdAsync(host, "product:44"), guestItems[0]);
-        Assert.Equal(("general:FW-MUG", false), (await GetAllAsync<Product>(host)).Where(product => product.Id == guestItems[1]).Select(product => (product.Sku, product.Published)).Single());
+        Assert.Equal(("general:FW-MUG", false), (await host.GetAllAsync<Product>()).Where(product => product.Id == guestItems[1]).Select(product => (product.Sku, product.Published)).Single());
 
         //the import note, the shop's notes, the shipment from tracking and the coupon usage
-        var notes = (await GetAllAsync<OrderNote>(host)).Where(note => note.OrderId == completed.Id).ToList();
+        var notes = (await host.GetAllAsync<OrderNote>()).Where(note => note.OrderId == completed.Id).ToList();
         Assert.Contains(notes, note => note.Note.StartsWith("Original WooCommerce order ID: 80"));
         Assert.Contains(notes, note => note.Note == "Your parcel is on its way with DHL." && note.DisplayToCustomer);
-        var shipment = Assert.Single(await GetAllAsync<Shipment>(host), item => item.OrderId == completed.Id);
+        var shipment = Assert.Single(await host.GetAllAsync<Shipment>(), item => item.OrderId == completed.Id);
         Assert.Equal("00340434161234567890", shipment.TrackingNumber);
-        Assert.Equal(3, (await GetAllAsync<ShipmentItem>(host)).Where(item => item.ShipmentId == shipment.Id).Sum(item => item.Quantity));
-        Assert.Equal([await GetNopIdAsync(host, "code:70")], (await GetAllAsync<DiscountUsageHistory>(host)).Where(usage => usage.OrderId == completed.Id).Select(usage => usage.DiscountId));
+        Assert.Equal(3, (await host.GetAllAsync<ShipmentItem>()).Where(item => item.ShipmentId == shipment.Id).Sum(item => item.Quantity));
+        Assert.Equal([await GetNopIdAsync(host, "code:70")], (await host.GetAllAsync<DiscountUsageHistory>()).Where(usage => usage.OrderId == completed.Id).Select(usage => usage.DiscountId));
 
         //a refund, a guest, a pickup order with a status of the shop's own
         var refunded = orders["1003"];
         Assert.Equal((PaymentStatus.Refunded, 34.85m), (refunded.PaymentStatus, refunded.RefundedAmount));
-        Assert.Contains(await GetAllAsync<OrderNote>(host), note => note.OrderId == refunded.Id && note.Note.Contains("Damaged on arrival, Items: Canvas Tote x 1"));
-        var guest = (await GetAllAsync<Customer>(host)).Single(customer => customer.Id == orders["1004"].CustomerId);
+        Assert.Contains(await host.GetAllAsync<OrderNote>(), note => note.OrderId == refunded.Id && note.Note.Contains("Damaged on arrival, Items: Canvas Tote x 1"));
+        var guest = (await host.GetAllAsync<Customer>()).Single(customer => customer.Id == orders["1004"].CustomerId);
         Assert.Equal(("Mia", "Gast", null), (guest.FirstName, guest.LastName, guest.Email));
         Assert.Contains("mia.gast@example.com", guest.AdminComment);
         Assert.True(orders["1005"].PickupInStore);
@@ -304,7 +271,7 @@ public class SalesStepsTests
     {
         await using var shop = await WooShopServer.StartAsync();
         await using var host = await TestHost.StartAsync();
-        var settings = await ConfigureAsync(host, shop, settings =>
+        var settings = await host.ConnectAsync(shop, settings =>
         {
             settings.ImportCustomersWithoutEmailAsGuests = false;
             settings.ImportExpiredCoupons = false;
@@ -326,14 +293,14 @@ public class SalesStepsTests
         var run = await RunAsync(host, [MigrationStepType.Customers, MigrationStepType.Coupons, MigrationStepType.Orders], staged);
 
         Assert.True(run.Status == MigrationRunStatus.Completed, run.SummaryJson);
-        Assert.All(await GetAllAsync<MigrationStaging>(host), row => Assert.Equal(StagingStatus.Skipped, row.Status));
-        Assert.Single(await GetAllAsync<Customer>(host));
-        Assert.Empty(await GetAllAsync<Discount>(host));
-        Assert.Empty(await GetAllAsync<Order>(host));
+        Assert.All(await host.GetAllAsync<MigrationStaging>(), row => Assert.Equal(StagingStatus.Skipped, row.Status));
+        Assert.Single(await host.GetAllAsync<Customer>());
+        Assert.Empty(await host.GetAllAsync<Discount>());
+        Assert.Empty(await host.GetAllAsync<Order>());
 
         //with guests allowed the customer comes in under a placeholder address
-        await ConfigureAsync(host, shop, settings => settings.ImportCustomersWithoutEmailAsGuests = true);
+        await host.ConnectAsync(shop, settings => settings.ImportCustomersWithoutEmailAsGuests = true);
         await RunAsync(host, [MigrationStepType.Customers], [Row(MigrationStepType.Customers, WooEntityType.Customer, "customer:6", null, 0, customer.ToJsonString())]);
-        Assert.Contains(await GetAllAsync<Customer>(host), guest => guest.Email == "6@no-email.invalid" && guest.LastName == "Keller");
+        Assert.Contains(await host.GetAllAsync<Customer>(), guest => guest.Email == "6@no-email.invalid" && guest.LastName == "Keller");
     }
 }

@@ -3,11 +3,20 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
+using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services;
+using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core;
+using Nop.Core.Configuration;
+using Nop.Data;
+using Nop.Services.Configuration;
 using Nop.Web;
+using WooCommerce.Stub;
 using Xunit;
+using WooCommerceMigrationSettings = MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.WooCommerceMigrationSettings;
 
 //the host publishes its services through one static engine context, so tests run one after another
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,6 +78,57 @@ public sealed class TestHost : IAsyncDisposable
     }
 
     public AsyncServiceScope CreateScope() => App.Services.CreateAsyncScope();
+
+    /// <summary>
+    /// Loads the settings of all stores, changes and saves them
+    /// </summary>
+    public async Task<TSettings> SetAsync<TSettings>(Action<TSettings> change) where TSettings : ISettings, new()
+    {
+        await using var scope = CreateScope();
+        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
+        var settings = await settingService.LoadSettingAsync<TSettings>();
+        change(settings);
+        await settingService.SaveSettingAsync(settings);
+        return settings;
+    }
+
+    /// <summary>
+    /// Enables the plug-in on the shop stand-in with its consumer key and WordPress user, and the given changes
+    /// </summary>
+    public Task<WooCommerceMigrationSettings> ConnectAsync(WooShopServer shop, Action<WooCommerceMigrationSettings> change = null) =>
+        SetAsync<WooCommerceMigrationSettings>(settings =>
+        {
+            settings.Enabled = true;
+            settings.SiteUrl = shop.BaseUrl;
+            settings.ConsumerKey = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9";
+            settings.ConsumerSecret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
+            settings.WordPressUsername = "shopadmin";
+            settings.WordPressApplicationPassword = "Fern 2025 Wood Shop Test Pass";
+            change?.Invoke(settings);
+        });
+
+    public async Task<T[]> GetAllAsync<T>() where T : BaseEntity
+    {
+        await using var scope = CreateScope();
+        return scope.ServiceProvider.GetRequiredService<IRepository<T>>().Table.ToArray();
+    }
+
+    /// <summary>
+    /// Waits until the run has finished (or is as <paramref name="until"/> asks) and the runner let go of it
+    /// </summary>
+    public async Task<MigrationRun> WaitForRunAsync(int runId, Func<MigrationRun, bool> until = null)
+    {
+        for (var attempt = 0; attempt < 3000; attempt++)
+        {
+            await using var scope = CreateScope();
+            var run = await scope.ServiceProvider.GetRequiredService<MigrationRunService>().GetRunByIdAsync(runId);
+            if ((until?.Invoke(run) ?? run.FinishedOnUtc != null) && !await scope.ServiceProvider.GetRequiredService<MigrationJobRunner>().IsRunningAsync())
+                return run;
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException($"Run {runId} did not end.");
+    }
 
     public async ValueTask DisposeAsync()
     {
