@@ -312,7 +312,8 @@ public class WooCommerceMigrationDefaults
         "on-hold",
         "failed",
         "checkout-draft",
-        "refunded"
+        "refunded",
+        "cancelled"
     ];
 
     /// <summary>

@@ -73,6 +73,7 @@ public class MigrationJobRunnerTests
         Assert.Equal(steps.Prepend(MigrationStepType.Store), recorded.Select(step => step.StepType));
         Assert.All(recorded, step => Assert.NotNull(step.FinishedOnUtc));
         Assert.Equal(MigrationStepStatus.Completed, recorded[0].Status);
+        Assert.StartsWith("Fernwood Outfitters, WooCommerce 9.4.2, EUR", recorded[0].Message);
         Assert.NotEmpty(await host.GetAllAsync<Category>());
 
         using var summary = JsonDocument.Parse(run.SummaryJson);

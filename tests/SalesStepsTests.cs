@@ -298,6 +298,13 @@ public class SalesStepsTests
         Assert.Empty(await host.GetAllAsync<Discount>());
         Assert.Empty(await host.GetAllAsync<Order>());
 
+        //cancelled orders are asked for only while the setting is on, and then once
+        var store = new WooStoreInfo { OrderStatuses = ["cancelled", "pickup"] };
+        settings.ImportCancelledOrders = false;
+        Assert.Equal("pending,on-hold,processing,completed,refunded,pickup", MigrationSettingsService.BuildOrdersFilter(settings, store).Query.Single(pair => pair.Key == "status").Value);
+        settings.ImportCancelledOrders = true;
+        Assert.Single(MigrationSettingsService.BuildOrdersFilter(settings, store).Query.Single(pair => pair.Key == "status").Value.Split(','), status => status == "cancelled");
+
         //with guests allowed the customer comes in under a placeholder address
         await host.ConnectAsync(shop, settings => settings.ImportCustomersWithoutEmailAsGuests = true);
         await RunAsync(host, [MigrationStepType.Customers], [Row(MigrationStepType.Customers, WooEntityType.Customer, "customer:6", null, 0, customer.ToJsonString())]);

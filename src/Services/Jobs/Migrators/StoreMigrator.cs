@@ -16,9 +16,9 @@ public class StoreMigrator(
 
     protected static string GetRequirementText(StepRequirement requirement) => requirement switch
     {
-        StepRequirement.WordPressAuth => "RedirectionPlugin — to resolve legacy WordPress link paths to imported nopCommerce nodes",
-        StepRequirement.RedirectionPlugin => "WordPressContent — to discover the source pages and articles",
-        StepRequirement.WordPressContent => "WordPressAuth — to read posts, pages, and product categories through /wp/v2",
+        StepRequirement.WordPressAuth => "WordPressAuth — to read posts, pages, and product categories through /wp/v2",
+        StepRequirement.RedirectionPlugin => "RedirectionPlugin — to resolve legacy WordPress link paths to imported nopCommerce nodes",
+        StepRequirement.WordPressContent => "WordPressContent — to discover the source pages and articles",
         _ => "additional source access"
     };
 
@@ -168,10 +168,11 @@ public class StoreMigrator(
         // Stash tax classes for the tax rate step.
         context.Bag["TaxClasses"] = store.TaxClasses;
 
-        context.Step.Message = $"{store.SiteName}, WooCommerce {store.WcVersion}, {store.CurrencyCode}, {store.WeightUnit} / {store.DimensionUnit}, " +
-            $"tax included in price: {store.PricesIncludeTax}, authentication: {store.AuthMode}";
         context.Step.Succeeded = 1;
 
         await EndExtractAsync(context, 1);
+
+        context.Step.Message = $"{store.SiteName}, WooCommerce {store.WcVersion}, {store.CurrencyCode}, {store.WeightUnit} / {store.DimensionUnit}, " +
+            $"tax included in price: {store.PricesIncludeTax}, authentication: {store.AuthMode}";
     }
 }
