@@ -34,15 +34,18 @@ namespace Tests;
 public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
 {
     /// <summary>
-    /// The sample shop imported twice, as an admin would: without the WordPress user (pages), then with it (posts, policies,
-    /// menus, Redirection rules). With the user set, the posts' status list is stopped by the hidden strings, so the Posts step
-    /// loads the rows its extract would have stored, read from the shop one status at a time.
+    /// The sample shop imported twice, as an admin would: without the WordPress user (pages, published posts with their approved
+    /// comments, policies; menus are skipped), then with it (drafts and held comments, menus, Redirection rules). With the user set,
+    /// the posts' status list is stopped by the hidden strings, so the Posts step loads the rows its extract would have stored,
+    /// read from the shop one status at a time.
     /// </summary>
     public sealed class ImportedShop : IAsyncLifetime
     {
         public WooShopServer Shop { get; private set; }
 
         public TestHost Host { get; private set; }
+
+        public int AnonymousRunId { get; private set; }
 
         public async Task InitializeAsync()
         {
@@ -61,11 +64,12 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
 
             //the dashboard's start action, without the WordPress user
             var response = await Host.Client.PostAsync("/Admin/WooCommerceMigrationRun/Start", new FormUrlEncodedContent(
-                new[] { MigrationStepType.Pages, MigrationStepType.Policies, MigrationStepType.Redirects }
+                new[] { MigrationStepType.Pages, MigrationStepType.Posts, MigrationStepType.Policies, MigrationStepType.Menus, MigrationStepType.Redirects }
                     .Select(step => new KeyValuePair<string, string>("Steps", ((int)step).ToString()))));
             var started = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
             Assert.True(started.GetProperty("success").GetBoolean(), started.GetProperty("message").GetString());
-            await Host.WaitForRunAsync(started.GetProperty("runId").GetInt32());
+            AnonymousRunId = started.GetProperty("runId").GetInt32();
+            await Host.WaitForRunAsync(AnonymousRunId);
 
             await SetAsync(settings =>
             {
@@ -79,7 +83,7 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
 
             var runService = services.GetRequiredService<MigrationRunService>();
             var run = await runService.CreateRunAsync(1, Shop.BaseUrl, MigrationRunMode.Import,
-                [MigrationStepType.Categories, MigrationStepType.Brands, MigrationStepType.Posts, MigrationStepType.Policies, MigrationStepType.Menus, MigrationStepType.Redirects], null, 1);
+                [MigrationStepType.Categories, MigrationStepType.Brands, MigrationStepType.Posts, MigrationStepType.Menus, MigrationStepType.Redirects], null, 1);
             await StagePostsAsync(services, run);
 
             Assert.True(await services.GetRequiredService<MigrationJobRunner>().TryStartAsync(run.Id));
@@ -178,7 +182,8 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         var topics = GetAll<Topic>();
         var about = Assert.Single(topics, topic => topic.SystemName == "woo_page_about-us");
         Assert.Equal("About us", about.Title);
-        Assert.Contains("Who we are", about.Body);
+        Assert.StartsWith("<h2>Who we are", about.Body);
+        Assert.DoesNotContain("[", about.Body);
         Assert.True(about.Published);
         Assert.NotEqual(0, about.TopicTemplateId);
         Assert.Contains(GetAll<Nop.Core.Domain.Seo.UrlRecord>(), url => url.EntityName == nameof(Topic) && url.EntityId == about.Id && url.Slug == "about-us");
@@ -190,13 +195,16 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
     [Fact]
     public void PostsComeWithTagsImageCommentsAndTermMaps()
     {
+        //read without the WordPress user too
+        Assert.Equal(MigrationStepStatus.Completed, GetAll<MigrationStep>().Single(step => step.RunId == _shop.AnonymousRunId && step.StepType == MigrationStepType.Posts).Status);
+
         var posts = GetAll<BlogPost>();
         Assert.Equal(3, posts.Length);
         Assert.All(posts, post => Assert.Equal(1, post.LanguageId));
 
         var hike = Assert.Single(posts, post => post.Title == "Packing for a weekend hike");
         Assert.Equal("Guides,Hiking,Packing", hike.Tags);
-        Assert.Contains("<img", hike.Body);
+        Assert.Contains("alt=\"A forest trail\"", hike.Body);
         Assert.True(hike.AllowComments);
         Assert.Equal("Caring for wool & merino", Assert.Single(posts, post => post.Tags == string.Empty).Title);
 
@@ -229,6 +237,9 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
     [Fact]
     public void MenusLinkTheImportedContent()
     {
+        //without the WordPress user the step is left out, saying what it needs
+        Assert.Contains(GetAll<MigrationLog>(), log => log.RunId == _shop.AnonymousRunId && log.Message.Contains("recommends WordPressAuth —"));
+
         var menus = GetAll<Menu>();
         var header = Assert.Single(menus, menu => menu.Name == "Header navigation");
         Assert.Equal((int)MenuType.Main, header.MenuTypeId);

@@ -21,8 +21,8 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
         private static readonly Regex _blockCommentRegex = new(@"<!--[\s\S]*?-->", RegexOptions.Compiled);
 
         // Matches WordPress-style shortcode blocks; each block is then checked for the shortcode tags inside it.
-        private static readonly Regex _shortcodeTokenRegex = new(@"\[/?[A-Za-z][\w-]*", RegexOptions.Compiled);
-        private static readonly Regex _shortcodeAttributesRegex = new(@"\[[A-Za-z][\w-]*(?<attrs>(?:\s+[A-Za-z][\w-]*=""[^""\r\n]*"")*)",
+        private static readonly Regex _shortcodeTokenRegex = new(@"\[/?[A-Za-z][\w-]*[^\[\]]*(?<close>\])?", RegexOptions.Compiled);
+        private static readonly Regex _shortcodeAttributesRegex = new(@"\[(?<name>[A-Za-z][\w-]*)(?<attrs>(?:\s+[A-Za-z][\w-]*=""[^""\r\n]*"")*)\s*(?<singular>/)?\]",
             RegexOptions.Compiled);
 
         // Plain lowercase words inside square brackets that are treated as shortcodes even without attributes.

@@ -100,7 +100,8 @@ public class RestApiSource : IWooCommerceSource
         var filtered = filter?.Query ?? new List<KeyValuePair<string, string>>();
         foreach (var pair in endpoint.Defaults)
         {
-            if (!filtered.Any(item => item.Key == pair.Key))
+            //the edit context needs the WordPress login
+            if (!filtered.Any(item => item.Key == pair.Key) && !(pair.Key == "context" && IsAnonymous(settings, endpoint)))
             {
                 query.Add(pair);
             }
@@ -610,8 +611,7 @@ public class RestApiSource : IWooCommerceSource
             {
                 foreach (var page in await _pagedReader.ReadAllAsync(settings, WooApi.WordPress, "pages", new List<KeyValuePair<string, string>>
                          {
-                             new("include", string.Join(',', pageIds)),
-                             new("context", "edit")
+                             new("include", string.Join(',', pageIds))
                          }, true, true, true, cancellationToken))
                 {
                     var id = WooJson.Int(page, "id") ?? 0;
@@ -862,7 +862,7 @@ public class RestApiSource : IWooCommerceSource
             {
                 Api = endpoint.Api,
                 Route = endpoint.Route + "/" + id.ToString(CultureInfo.InvariantCulture),
-                Query = new List<KeyValuePair<string, string>>(1) { new("context", "edit") },
+                Query = editable ? new List<KeyValuePair<string, string>>(1) { new("context", "edit") } : new List<KeyValuePair<string, string>>(),
                 Anonymous = !editable
             }, cancellationToken);
         }
@@ -873,9 +873,10 @@ public class RestApiSource : IWooCommerceSource
                 return null;
             }
 
-            var query = new List<KeyValuePair<string, string>>() { new("slug", slug.Trim()), new("context", "edit") };
+            var query = new List<KeyValuePair<string, string>>() { new("slug", slug.Trim()) };
             if (editable)
             {
+                query.Add(new KeyValuePair<string, string>("context", "edit"));
                 query.Add(new KeyValuePair<string, string>("_fields", "id,slug,link,title,content,excerpt,status,date,modified,parent,yoast_head_json"));
             }
 

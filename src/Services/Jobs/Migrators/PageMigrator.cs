@@ -51,7 +51,7 @@ public class PageMigrator : TopicMigratorBase
         var settings = context.Settings;
         var slug = WooJson.Str(json, "slug");
         var title = Nop.Core.CommonHelper.EnsureMaximumLength(
-            System.Net.WebUtility.HtmlDecode(WooJson.Str(json, "title") ?? slug ?? row.SourceKey),
+            System.Net.WebUtility.HtmlDecode(WooJson.Str(json, "title.rendered") ?? slug ?? row.SourceKey),
             400);
 
         if (GetSkipReason(context, json) is { } skipReason)
@@ -118,12 +118,12 @@ public class PageMigrator : TopicMigratorBase
         }
 
         topic.Title = title;
-        topic.Body = await CleanHtmlAsync(context, WooJson.Str(json, "content"), title);
+        topic.Body = await CleanHtmlAsync(context, WooJson.Str(json, "content.rendered"), title);
         topic.MetaTitle = Nop.Core.CommonHelper.EnsureMaximumLength(
-            System.Net.WebUtility.HtmlDecode(WooJson.Str(json, "title") ?? title),
+            System.Net.WebUtility.HtmlDecode(WooJson.Str(json, "title.rendered") ?? title),
             400);
-        topic.MetaDescription = WooJson.Str(json, "excerpt")
-            ?? HtmlHelper.Truncate(HtmlHelper.SingleLine(HtmlHelper.TextFromHtml(WooJson.Str(json, "content") ?? topic.Body)), 400);
+        topic.MetaDescription = WooJson.Str(json, "excerpt.rendered")
+            ?? HtmlHelper.Truncate(HtmlHelper.SingleLine(HtmlHelper.TextFromHtml(WooJson.Str(json, "content.rendered") ?? topic.Body)), 400);
         topic.LimitedToStores = settings.LimitToTargetStore;
 
         if (isNew)
@@ -155,7 +155,7 @@ public class PageMigrator : TopicMigratorBase
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Page, row.SourceKey, "Topic", topic.Id, context.Run.Id,
             createdByPlugin, slug: slug ?? string.Empty, modifiedAt: modifiedAt, contentHash: hash,
             extraJson: sourceMeta.ToJsonString(),
-            sourcePath: GetSourcePath(context, WooJson.Str(json, "source_url")));
+            sourcePath: GetSourcePath(context, WooJson.Str(json, "link")));
 
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);
     }
@@ -164,7 +164,7 @@ public class PageMigrator : TopicMigratorBase
     {
         var settings = context.Settings;
         var store = context.Store;
-        var wpId = WooJson.Int(json, "wordpress_page_id") ?? 0;
+        var wpId = WooJson.Int(json, "id") ?? 0;
         var slug = WooJson.Str(json, "slug");
 
         if (settings.SkipWooCommerceSystemPages && store is not null && wpId > 0

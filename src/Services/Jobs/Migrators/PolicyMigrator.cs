@@ -94,7 +94,7 @@ public class PolicyMigrator : TopicMigratorBase
         var type = row.SourceKey[(row.SourceKey.IndexOf(':') + 1)..];
         var slug = WooJson.Str(json, "slug");
 
-        var title = CommonHelper.EnsureMaximumLength(WebUtility.HtmlDecode(WooJson.Str(json, "title") ?? type), 400);
+        var title = CommonHelper.EnsureMaximumLength(WebUtility.HtmlDecode(WooJson.Str(json, "title.rendered") ?? type), 400);
         var body = await CleanHtmlAsync(context, WooJson.Str(json, path: "content.rendered"), title);
         if (string.IsNullOrWhiteSpace(body))
             return LoadResult.Skipped("The " + type + " page has no content.");

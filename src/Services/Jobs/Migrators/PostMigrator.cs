@@ -361,7 +361,7 @@ public class PostMigrator : EntityMigratorBase
         if (!context.Settings.EmbedFeaturedImageInBody || string.IsNullOrEmpty(url))
             return string.Empty;
 
-        var alt = HtmlHelper.SingleLine(string.IsNullOrWhiteSpace(WooJson.Str(json, "img_alt")) ? title : WooJson.Str(json, "img_alt"));
+        var alt = HtmlHelper.SingleLine(string.IsNullOrWhiteSpace(WooJson.Str(json, "imageAlt")) ? title : WooJson.Str(json, "imageAlt"));
 
         if (!context.Settings.DownloadImages)
             return $"<img src=\"{WebUtility.HtmlEncode(url)}\" alt=\"{WebUtility.HtmlEncode(alt)}\" data-galrora-migrated=\"remote\"/>";
