@@ -71,11 +71,11 @@ public class AdminPagesTests
         return await scope.ServiceProvider.GetRequiredService<ISettingService>().LoadSettingAsync<WooCommerceMigrationSettings>(storeId);
     }
 
-    private static Dictionary<string, string> ShopSettings(WooShopServer shop, string secret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0") => new()
+    private static Dictionary<string, string> ShopSettings(WooShopServer shop, string secret = TestHost.ConsumerSecret) => new()
     {
         ["Enabled"] = "true",
         ["SiteUrl"] = shop.BaseUrl,
-        ["ConsumerKey"] = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9",
+        ["ConsumerKey"] = TestHost.ConsumerKey,
         ["ConsumerSecret"] = secret
     };
 

@@ -31,8 +31,6 @@ namespace Tests;
 /// </summary>
 public class CatalogStepsTests
 {
-    private const string Key = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9";
-    private const string Secret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
 
     private static async Task<TestHost> StartAsync(WooShopServer shop, Action<WooCommerceMigrationSettings> change = null)
     {
@@ -52,7 +50,7 @@ public class CatalogStepsTests
     private static async Task<JsonElement[]> ReadAsync(WooShopServer shop, string route)
     {
         using var client = new HttpClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(Key + ":" + Secret)));
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(TestHost.ConsumerKey + ":" + TestHost.ConsumerSecret)));
         using var document = JsonDocument.Parse(await client.GetStringAsync(shop.BaseUrl + "/wp-json/wc/v3/" + route));
         return document.RootElement.EnumerateArray().Select(item => item.Clone()).ToArray();
     }

@@ -52,12 +52,9 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
             Shop = await WooShopServer.StartAsync();
             Host = await TestHost.StartAsync();
 
-            await SetAsync(settings =>
+            await Host.ConnectAsync(Shop, settings =>
             {
-                settings.Enabled = true;
-                settings.SiteUrl = Shop.BaseUrl;
-                settings.ConsumerKey = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9";
-                settings.ConsumerSecret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
+                (settings.WordPressUsername, settings.WordPressApplicationPassword) = (string.Empty, string.Empty);
                 settings.PrivacyPageSlug = "privacy-policy";
                 settings.MaterializeProductRedirects = true;
             });
@@ -71,11 +68,7 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
             AnonymousRunId = started.GetProperty("runId").GetInt32();
             await Host.WaitForRunAsync(AnonymousRunId);
 
-            await SetAsync(settings =>
-            {
-                settings.WordPressUsername = "shopadmin";
-                settings.WordPressApplicationPassword = "Fern 2025 Wood Shop Test Pass";
-            });
+            await Host.ConnectAsync(Shop);
 
             await using var scope = Host.CreateScope();
             var services = scope.ServiceProvider;

@@ -92,6 +92,9 @@ public sealed class TestHost : IAsyncDisposable
         return settings;
     }
 
+    /// <summary>The shop stand-in's consumer key and secret</summary>
+    public const string ConsumerKey = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9", ConsumerSecret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
+
     /// <summary>
     /// Enables the plug-in on the shop stand-in with its consumer key and WordPress user, and the given changes
     /// </summary>
@@ -100,8 +103,8 @@ public sealed class TestHost : IAsyncDisposable
         {
             settings.Enabled = true;
             settings.SiteUrl = shop.BaseUrl;
-            settings.ConsumerKey = "ck_fernwood0a1b2c3d4e5f60718293a4b5c6d7e8f9";
-            settings.ConsumerSecret = "cs_fernwood9f8e7d6c5b4a39281706f5e4d3c2b1a0";
+            settings.ConsumerKey = ConsumerKey;
+            settings.ConsumerSecret = ConsumerSecret;
             settings.WordPressUsername = "shopadmin";
             settings.WordPressApplicationPassword = "Fern 2025 Wood Shop Test Pass";
             change?.Invoke(settings);
