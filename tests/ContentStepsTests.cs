@@ -283,6 +283,7 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.Equal((HttpStatusCode.MovedPermanently, "/packing-for-a-weekend-hike"), await GetAsync("/2025/03/packing-for-a-weekend-hike/"));
         Assert.Equal((HttpStatusCode.MovedPermanently, "/packing-for-a-weekend-hike"), await GetAsync("/?p=30"));
         Assert.Equal((HttpStatusCode.MovedPermanently, "/canvas-tote"), await GetAsync("/product/canvas-tote/"));
+        Assert.Equal((HttpStatusCode.MovedPermanently, "/"), await GetAsync("/home"));
 
         //the hit is counted on the row
         Assert.NotEqual(0, GetAll<MigrationRedirect>().Single(redirect => redirect.SourcePath == "/old-tote").HitCount);

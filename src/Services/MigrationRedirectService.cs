@@ -633,8 +633,7 @@ public class MigrationRedirectService
         //WordPress's own home page routes redirect to the nopCommerce home page
         if (last is "home" or "index" or "index.php" || path == "/")
         {
-            var homeLanguage = (await _languageService.GetAllLanguagesAsync(false, storeId)).FirstOrDefault();
-            return ($"/{homeLanguage?.Id ?? 1}", null, 0);
+            return ("/", null, 0);
         }
 
         //WooCommerce system pages under their legacy page slug
@@ -827,7 +826,9 @@ public class MigrationRedirectService
         if (now - state.EarliestFlushUtc < TimeSpan.FromSeconds(10))
             return;
 
-        _hitThrottle[id] = (0, now);
+        //a hit counted since is flushed by its own call
+        if (!_hitThrottle.TryUpdate(id, (0, now), state))
+            return;
 
         var redirect = await _redirectRepository.GetByIdAsync(id);
 

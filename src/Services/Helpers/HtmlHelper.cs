@@ -41,12 +41,12 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
         ];
 
         // Attributes removed from an image tag once its source has been replaced.
-        private static readonly Regex _imageSrcRegex = new(@"src=""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _imageSrcRegex = new(@"\ssrcset=""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // Image tags inside HTML and their double- and single-quoted src attributes.
         private static readonly Regex _imageTagRegex = new(@"<img(?=[\s/>])[^>]*>",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex _imgSrcAttrRegex = new(@"src\s*=\s*""(?<url>[^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _imgSrcAttrRegex = new(@"src\s*=\s*(?<quote>"")(?<url>[^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex _imgSrcSingleQuoteAttrRegex = new(@"src\s*=\s*'(?<url>[^']+)'", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         #endregion

@@ -58,7 +58,7 @@ public static class PhpSerializedHelper
         switch (type)
         {
             case 'N':
-                Expect(bytes, ref position, ";");
+                Expect(bytes, ref position, "N;");
                 return null;
 
             case 'b':

@@ -919,7 +919,7 @@ public class RestApiSource : IWooCommerceSource
             var response = await _client.SendAsync(settings, new WooRequest
             {
                 Api = WooApi.WordPress,
-                Route = "posts",
+                Route = "product",
                 Query = new List<KeyValuePair<string, string>>(3)
                 {
                     new("include", string.Join(',', chunk)),

@@ -191,6 +191,7 @@ public static class WooJson
     /// <summary>Array-of-strings accessor that silently drops nulls and blank items.</summary>
     public static IList<string> Strings(this JsonElement element, string path)
         => element.Arr(path)
+            .Where(item => item.ValueKind != JsonValueKind.Null)
             .Select(item => item.ValueKind == JsonValueKind.String ? item.GetString() : item.GetRawText())
             .Where(item => !string.IsNullOrWhiteSpace(item))
             .ToList()!;

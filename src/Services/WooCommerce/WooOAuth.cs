@@ -67,7 +67,7 @@ public static class WooOAuth
         query.Add(new KeyValuePair<string, string>("oauth_signature_method", "HMAC-SHA256"));
         query.Add(new KeyValuePair<string, string>("oauth_timestamp", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture)));
 
-        var parameterString = string.Join("&", query
+        var parameterString = string.Join(RawUrlEncode("&"), query
             .OrderBy(pair => pair.Key, StringComparer.Ordinal)
             .Select(pair => RawUrlEncode(RawUrlEncode(pair.Key) + "=" + RawUrlEncode(pair.Value ?? string.Empty))));
 
