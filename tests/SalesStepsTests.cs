@@ -223,8 +223,24 @@ public class SalesStepsTests
         await using var host = await TestHost.StartAsync();
         var settings = await host.ConnectAsync(shop);
 
+        //the processing order sent with free shipping, two more lines of the guest order on products gone from the shop, their SKU a soft hyphen alone
+        var staged = await ReadStagedAsync(host, settings);
+        void Change(string key, Action<JsonNode> change)
+        {
+            var row = staged.Single(row => row.SourceKey == key);
+            var json = JsonNode.Parse(row.Json)!;
+            change(json);
+            row.Json = json.ToJsonString();
+        }
+        Change("order:81", order => order["shipping_lines"] = JsonNode.Parse("""[{"id": 113, "method_title": "Free shipping", "method_id": "free_shipping", "total": "0.00"}]"""));
+        Change("order:84", order =>
+        {
+            order["line_items"]!.AsArray().Add(JsonNode.Parse("""{"id": 120, "name": "Old Compass", "product_id": 90, "quantity": 1, "total": "9.00", "sku": "\u00AD"}"""));
+            order["line_items"]!.AsArray().Add(JsonNode.Parse("""{"id": 121, "name": "Old Lantern", "product_id": 91, "quantity": 1, "total": "19.00", "sku": "\u00AD"}"""));
+        });
+
         var run = await RunAsync(host, [MigrationStepType.Categories, MigrationStepType.Products, MigrationStepType.Customers, MigrationStepType.Coupons, MigrationStepType.Orders],
-            await ReadStagedAsync(host, settings));
+            staged);
 
         Assert.True(run.Status != MigrationRunStatus.Failed, run.SummaryJson);
         var orders = (await host.GetAllAsync<Order>()).ToDictionary(order => order.CustomOrderNumber);
@@ -246,6 +262,8 @@ public class SalesStepsTests
         var guestItems = items.Where(item => item.OrderId == orders["1004"].Id).Select(item => item.ProductId).ToArray();
         Assert.Equal(await GetNopIdAsync(host, "product:44"), guestItems[0]);
         Assert.Equal(("general:FW-MUG", false), (await host.GetAllAsync<Product>()).Where(product => product.Id == guestItems[1]).Select(product => (product.Sku, product.Published)).Single());
+        Assert.Equal(["Old Compass", "Old Lantern"], (await host.GetAllAsync<Product>()).Where(product => guestItems[2..].Contains(product.Id)).Select(product => product.Name).Order());
+        Assert.Contains(await host.GetAllAsync<OrderNote>(), note => note.OrderId == orders["1004"].Id && note.Note.Contains("Enamel Mug: (missing product, original item #39 not linked)"));
 
         //the import note, the shop's notes, the shipment from tracking and the coupon usage
         var notes = (await host.GetAllAsync<OrderNote>()).Where(note => note.OrderId == completed.Id).ToList();
@@ -256,7 +274,7 @@ public class SalesStepsTests
         Assert.Equal(3, (await host.GetAllAsync<ShipmentItem>()).Where(item => item.ShipmentId == shipment.Id).Sum(item => item.Quantity));
         Assert.Equal([await GetNopIdAsync(host, "code:70")], (await host.GetAllAsync<DiscountUsageHistory>()).Where(usage => usage.OrderId == completed.Id).Select(usage => usage.DiscountId));
 
-        //a refund, a guest, a pickup order with a status of the shop's own
+        //a refund, a guest, a pickup order with a status of the shop's own, free shipping sent to the shipping address
         var refunded = orders["1003"];
         Assert.Equal((PaymentStatus.Refunded, 34.85m), (refunded.PaymentStatus, refunded.RefundedAmount));
         Assert.Contains(await host.GetAllAsync<OrderNote>(), note => note.OrderId == refunded.Id && note.Note.Contains("Damaged on arrival, Items: Canvas Tote x 1"));
@@ -264,6 +282,7 @@ public class SalesStepsTests
         Assert.Equal(("Mia", "Gast", null), (guest.FirstName, guest.LastName, guest.Email));
         Assert.Contains("mia.gast@example.com", guest.AdminComment);
         Assert.True(orders["1005"].PickupInStore);
+        Assert.Equal((false, null, "Wien"), (orders["1002"].PickupInStore, orders["1002"].PickupAddressId, addresses.GetValueOrDefault(orders["1002"].ShippingAddressId ?? 0)?.City));
     }
 
     [Fact]

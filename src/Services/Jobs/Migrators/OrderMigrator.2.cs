@@ -123,7 +123,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         var placeholderId = (!string.IsNullOrEmpty(sku) && sku.Length <= 100)
             ? sku.ToLowerInvariant()
-            : WooRestClient.GetHash(sku ?? name)[..32].ToLowerInvariant();
+            : WooRestClient.GetHash(string.IsNullOrEmpty(sku) ? name : sku)[..32].ToLowerInvariant();
 
         var key = WooKey.For(WooEntityType.PlaceholderProduct, placeholderId);
 

@@ -30,7 +30,7 @@ public partial class OrderMigrator : EntityMigratorBase
         metadata[2] = ("Transaction ID", WooJson.Str(order, "transaction_id"));
         metadata[3] = ("Customer note", string.IsNullOrEmpty(WooJson.Str(order, "customer_note"))
             ? null
-            : WooJson.Str(order, "customer_note") + "\n" + WooJson.Str(order, "customer_note") + ".");
+            : WooJson.Str(order, "customer_note"));
         metadata[4] = ("Order key", WooJson.Str(order, "order_key"));
         metadata[5] = ("Created via", WooJson.Str(order, "created_via"));
         metadata[6] = ("Shipping method", WooJson.Str(order, "shipping_method"));
@@ -97,7 +97,7 @@ public partial class OrderMigrator : EntityMigratorBase
             List<string> list4 = [];
             if (item4.IsPlaceholder)
             {
-                list4.Add("(missing product, original item #image_id:2344 not linked)");
+                list4.Add($"(missing product, original item #{WooJson.Long(item4.Line, "product_id")} not linked)");
             }
             var sku = HtmlHelper.Code(WooJson.Str(item4.Line, "sku"));
             if (!string.IsNullOrEmpty(sku))

@@ -112,7 +112,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
             var customValues = new CustomValues
             {
-                new CustomValue(LegacyOrderCustomValues.Prices_Include_Tax, number, CustomValueDisplayLocation.Orders, false),
+                new CustomValue(LegacyOrderCustomValues.Prices_Include_Tax, pricesIncludeTax.ToString(), CustomValueDisplayLocation.Orders, false),
                 new CustomValue(LegacyOrderCustomValues.Order_Parent_Id, (WooJson.Long(json, WooFieldNames.Id)?.ToString(CultureInfo.InvariantCulture)) ?? string.Empty, CustomValueDisplayLocation.Orders, false),
                 new CustomValue(LegacyOrderCustomValues.Woo_Admin_Metadata, WooJson.Str(json, WooFieldNames.MetaData) ?? string.Empty, CustomValueDisplayLocation.Orders, false),
                 new CustomValue(LegacyOrderCustomValues.Order_Currency, WooJson.Str(json, WooFieldNames.Currency) ?? string.Empty, CustomValueDisplayLocation.Orders, false),
@@ -120,7 +120,7 @@ public partial class OrderMigrator : EntityMigratorBase
             };
 
             var shippingLines = WooJson.Arr(json, WooFieldNames.ShippingLines).ToList();
-            var isPickup = shippable && shippingLines.Any(s => WooJson.Dec(s, WooFieldNames.Total) == decimal.Zero);
+            var isPickup = shippable && shippingLines.Any(s => WooJson.Str(s, "method_id") is "local_pickup" or "pickup_location");
 
             order = new Order
             {
