@@ -21,6 +21,7 @@ using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
+using Nop.Data;
 using WooCommerce.Stub;
 using Xunit;
 using WooCommerceMigrationSettings = MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.WooCommerceMigrationSettings;
@@ -283,6 +284,17 @@ public class SalesStepsTests
         Assert.Contains("mia.gast@example.com", guest.AdminComment);
         Assert.True(orders["1005"].PickupInStore);
         Assert.Equal((false, null, "Wien"), (orders["1002"].PickupInStore, orders["1002"].PickupAddressId, addresses.GetValueOrDefault(orders["1002"].ShippingAddressId ?? 0)?.City));
+
+        //an order cut off before its load finished keeps its one import note when the run goes on
+        await using (var scope = host.CreateScope())
+        {
+            var maps = scope.ServiceProvider.GetRequiredService<IRepository<MigrationMap>>();
+            var map = maps.Table.Single(map => map.SourceKey == "order:80");
+            map.ContentHash = null;
+            await maps.UpdateAsync(map);
+        }
+        await RunAsync(host, [MigrationStepType.Orders], [Row(MigrationStepType.Orders, WooEntityType.Order, "order:80", null, 0, staged.Single(row => row.SourceKey == "order:80").Json)]);
+        Assert.Single(await host.GetAllAsync<OrderNote>(), note => note.Note.StartsWith("Original WooCommerce order ID: 80"));
     }
 
     [Fact]
