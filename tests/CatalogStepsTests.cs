@@ -202,6 +202,32 @@ public class CatalogStepsTests
         Assert.Equal(counts, await CountAsync(host));
     }
 
+    [Fact]
+    public async Task VariablePriceAndSkuShippingOnlyTaxAndBigImageTemplate()
+    {
+        await using var shop = await WooShopServer.StartAsync();
+        await using var host = await StartAsync(shop, settings => settings.ProductSkuForVariable = "WOO-{0}");
+        var template = new ProductTemplate { Name = "Big image " + (int)ProductType.SimpleProduct, ViewPath = "ProductTemplate.BigImage", DisplayOrder = 50 };
+        await using (var scope = host.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IRepository<ProductTemplate>>().InsertAsync(template);
+
+        //a variable product without a price of its own, and a product taxed on shipping only
+        await RunAsync(host, async (runId, settings) =>
+        {
+            var rows = await StageProductsAsync(shop, runId, settings, 40, 41);
+            var beanie = rows.Single(row => row.SourceKey == "product:41");
+            beanie.Json = With(beanie.Json, "price", "");
+            var tote = rows.Single(row => row.SourceKey == "product:40");
+            tote.Json = With(tote.Json, "tax_status", "shipping");
+            return rows;
+        }, [MigrationStepType.Products], MigrationStepType.Products);
+
+        var products = (await host.GetAllAsync<Product>()).ToDictionary(product => product.Name);
+        Assert.Equal((17M, "WOO-Wool Beanie"), (products["Wool Beanie"].Price, products["Wool Beanie"].Sku));
+        Assert.False(products["Canvas Tote"].IsTaxExempt);
+        Assert.All(products.Values, product => Assert.Equal(template.Id, product.ProductTemplateId));
+    }
+
     private static async Task<int[]> CountAsync(TestHost host) =>
     [
         (await host.GetAllAsync<Category>()).Length, (await host.GetAllAsync<Vendor>()).Length, (await host.GetAllAsync<Product>()).Length,

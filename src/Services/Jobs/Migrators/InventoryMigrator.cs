@@ -162,7 +162,6 @@ public class InventoryMigrator : EntityMigratorBase
             if (version != null && version >= WooCommerceMigrationDefaults.ModifiedAfterMinVersion)
             {
                 query.Add(new KeyValuePair<string, string>(WooFields.modified_after, previous.AddMinutes(-10).ToString(WooCommerceMigrationDefaults.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture)));
-                query.Add(new KeyValuePair<string, string>(WooFields.type, WooValues.Type.Variable));
 
                 await LogAsync(context, MigrationLogLevel.Info, $"Only products/variations modified after {previous:u} are re-checked.");
             }

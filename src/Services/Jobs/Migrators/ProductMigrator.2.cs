@@ -242,6 +242,7 @@ public partial class ProductMigrator : EntityMigratorBase
             return json;
 
         product.Remove("date_modified");
+        product.Remove("date_modified_gmt");
         return product.ToJsonString();
     }
 

@@ -234,7 +234,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         int GetMappedPictureId(long id)
         {
-            return targets.TryGetValue(WooKey.For(MigrationEntity.Attachment, id), out var map) && map.NopEntityName == MigrationEntity.Product
+            return targets.TryGetValue(WooKey.For(MigrationEntity.Attachment, id), out var map) && map.NopEntityName == nameof(Picture)
                 ? map.NopEntityId
                 : 0;
         }

@@ -65,7 +65,7 @@ public partial class ProductMigrator : EntityMigratorBase
             product.ShowOnHomepage = WooJson.Bool(json, "featured") && settings.FeaturedProductsOnHomepage;
         }
         // Pricing and variable type come from the source.
-        if (rawType == "grouped")
+        if (rawType == "variable")
         {
             product.Price = MoneyHelper.Round(WooJson.Dec(json, "price") ?? variations.Select(variation => WooJson.Dec(variation.Json, "price") ?? 0m).DefaultIfEmpty(0m).Min());
             product.OldPrice = 0m;
@@ -80,14 +80,14 @@ public partial class ProductMigrator : EntityMigratorBase
         product.DisableBuyButton = rawType == "subscription" || rawType == "external" && settings.ExternalProductsMode == ExternalProductsMode.NonPurchasable;
         product.DisableWishlistButton = rawType == "subscription";
         // SKU / GTIN.
-        product.Sku = rawType == "grouped" && !string.IsNullOrWhiteSpace(settings.ProductSkuForVariable)
+        product.Sku = rawType == "variable" && !string.IsNullOrWhiteSpace(settings.ProductSkuForVariable)
             ? CommonHelper.EnsureMaximumLength(
                 settings.ProductSkuForVariable.Replace("{0}", WooJson.Str(json, "name") ?? string.Empty, StringComparison.OrdinalIgnoreCase), 400)
             : CommonHelper.EnsureMaximumLength(HtmlHelper.Code(WooJson.Str(json, "sku")), 400);
         product.Gtin = CommonHelper.EnsureMaximumLength(HtmlHelper.Code(WooJson.Str(json, "external_id")), 400);
         // Tax.
         var taxStatus = WooJson.Str(json, "tax_status") ?? "taxable";
-        product.IsTaxExempt = taxStatus != "taxable";
+        product.IsTaxExempt = taxStatus == "none";
         if (taxStatus == "shipping")
             await WarnOnceAsync(context, "taxes", "Migration with Tax Status = 'Shipping only' has been mapped to 'Standard Rate'");
         product.TaxCategoryId = product.IsTaxExempt ? 0
@@ -116,7 +116,8 @@ public partial class ProductMigrator : EntityMigratorBase
         var typeId = ((int)product.ProductType).ToString(CultureInfo.InvariantCulture);
         var template = templates.FirstOrDefault(template => template.ViewPath == "ProductTemplate.BigImage");
         if (template == null || !template.Name.Contains(typeId))
-            product.ProductTemplateId = (templates.FirstOrDefault(template => template.Name.Contains(typeId)) ?? templates.FirstOrDefault())?.Id ?? 0;
+            template = templates.FirstOrDefault(template => template.Name.Contains(typeId)) ?? templates.FirstOrDefault();
+        product.ProductTemplateId = template?.Id ?? 0;
         if (isNew)
         {
             product.VisibleIndividually = true;
