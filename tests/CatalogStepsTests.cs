@@ -194,11 +194,14 @@ public class CatalogStepsTests
             var rows = await StageProductsAsync(shop, runId, settings, 40, 46);
             var socks = rows.Single(row => row.SourceKey == "product:46");
             socks.Json = With(socks.Json, "regular_price", "15.90");
+            var care = rows.Single(row => row.SourceKey == "product:40:_fernwood_care");
+            care.Json = With(care.Json, "value", "a:2:{s:4:\"care\";s:10:\"Wipe clean\";s:4:\"wash\";N;}");
             return rows;
-        }, [MigrationStepType.Products], MigrationStepType.Products);
+        }, [MigrationStepType.Products], MigrationStepType.Products, MigrationStepType.ProductMeta);
         var step = (await StepsAsync(host, run.Id))[MigrationStepType.Products];
         Assert.Equal((0, 1, 1), (step.Succeeded, step.Updated, step.Skipped));
         Assert.Equal(15.9M, (await host.GetAllAsync<Product>()).Single(product => product.Name == "Hiking Socks").Price);
+        Assert.Contains(await host.GetAllAsync<ProductSpecificationAttribute>(), specification => specification.ProductId == tote.Id && specification.CustomValue == "care: Wipe clean | wash: ");
         Assert.Equal(counts, await CountAsync(host));
     }
 
