@@ -213,7 +213,7 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
 
         var terms = GetAll<MigrationMap>().Where(map => map.EntityType is WooEntityType.PostCategory or WooEntityType.PostTag or WooEntityType.Author).ToArray();
         Assert.Equal(7, terms.Length);
-        Assert.Contains(terms, map => map.SourceKey == "posttag:4" && map.SourcePath == "/tag/hiking" && map.ExtraJson.Contains("\"url\":\"/blog/tag/hiking\""));
+        Assert.Contains(terms, map => map.SourceKey == "posttag:4" && map.SourcePath == "/tag/hiking" && map.ExtraJson.Contains("\"url\":\"/blog/tag/Hiking\""));
     }
 
     [Fact]
@@ -246,9 +246,9 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.Equal(MenuItemType.Category, Item("Bags").MenuItemType);
         Assert.Equal(MenuItemType.Product, Item("Canvas Tote").MenuItemType);
         Assert.Equal(MenuItemType.TopicPage, Item("About us").MenuItemType);
-        Assert.Equal("/blog/tag/guides", Item("Journal").Url);
+        Assert.Equal("/blog/tag/Guides", Item("Journal").Url);
         Assert.Equal("/packing-for-a-weekend-hike", Item("Weekend hike").Url);
-        Assert.Equal("/blog/tag/hiking", Item("Hiking").Url);
+        Assert.Equal("/blog/tag/Hiking", Item("Hiking").Url);
         Assert.Equal("https://maps.example.org/", Item("Trail maps").Url);
     }
 
@@ -263,8 +263,8 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.Equal("/productsearch", redirects["/shop"].TargetUrl);
         Assert.Equal("/packing-for-a-weekend-hike", redirects["/2025/03/packing-for-a-weekend-hike"].TargetUrl);
         Assert.Equal("/conditions-of-use", redirects["/terms-and-conditions"].TargetUrl);
-        Assert.Equal("/blog/tag/guides", redirects["/category/guides"].TargetUrl);
-        Assert.Equal("/blog/tag/hiking", redirects["/tag/hiking"].TargetUrl);
+        Assert.Equal("/blog/tag/Guides", redirects["/category/guides"].TargetUrl);
+        Assert.Equal("/blog/tag/Hiking", redirects["/tag/hiking"].TargetUrl);
         Assert.Equal("/blog", redirects["/author/mara"].TargetUrl);
         Assert.Equal("/canvas-tote", redirects["/product/canvas-tote"].TargetUrl);
 

@@ -193,7 +193,7 @@ public class PostMigrator : EntityMigratorBase
             }
 
             var author = WebUtility.HtmlDecode(WooJson.Str(json, "author_name") ?? string.Empty).Trim();
-            var createdOn = WooJson.Date(json, "date") ?? DateTime.UtcNow;
+            var createdOn = WooJson.Date(json, "date_gmt") ?? WooJson.Date(json, "date") ?? DateTime.UtcNow;
 
             var customer = await GetOrCreateGuestByEmailAsync(context,
                 WooJson.Str(json, "author_email"),
@@ -408,7 +408,7 @@ public class PostMigrator : EntityMigratorBase
             foreach (var term in terms)
             {
                 var json = WooJson.Parse(term.Json);
-                var name = WebUtility.HtmlDecode(WooJson.Str(json, "title.rendered") ?? WooJson.Str(json, "slug") ?? string.Empty).Trim();
+                var name = WebUtility.HtmlDecode(WooJson.Str(json, "name") ?? WooJson.Str(json, "slug") ?? string.Empty).Trim();
                 var url = entityType switch
                 {
                     WooEntityType.PostCategory when context.Settings.PostCategoriesAsTags && WooJson.Str(json, "slug") != "uncategorized" => "/blog/tag/" + Uri.EscapeDataString(name),

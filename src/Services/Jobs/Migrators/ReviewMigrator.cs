@@ -66,7 +66,7 @@ public class ReviewMigrator : EntityMigratorBase
         }
 
         var reviewer = WebUtility.HtmlDecode(WooJson.Str(json, "author") ?? string.Empty).Trim();
-        var createdOn = WooJson.Date(json, "date_created") ?? DateTime.UtcNow;
+        var createdOn = WooJson.Date(json, "date_created_gmt") ?? WooJson.Date(json, "date_created") ?? DateTime.UtcNow;
         var customer = await GetOrCreateGuestByEmailAsync(context,
             email: WooJson.Str(json, "author_email"),
             name: reviewer,
@@ -74,7 +74,7 @@ public class ReviewMigrator : EntityMigratorBase
             lastName: null,
             phone: null,
             createdOnUtc: createdOn,
-            adminComment: "Guest Customer" + (string.IsNullOrEmpty(reviewer) ? string.Empty : " (" + reviewer),
+            adminComment: "Guest Customer" + (string.IsNullOrEmpty(reviewer) ? string.Empty : " (" + reviewer + ")"),
             placeholderKey: null);
 
         var text = HtmlHelper.TextFromHtml(WooJson.Str(json, "content"));
