@@ -59,6 +59,10 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
                 settings.MaterializeProductRedirects = true;
             });
 
+            //a topic of the store's own under the system name a new privacy policy topic would take
+            await using (var before = Host.CreateScope())
+                await before.ServiceProvider.GetRequiredService<IRepository<Topic>>().InsertAsync(new Topic { SystemName = "PrivacyPolicy", Title = "Privacy in short", Body = "<p>Our own summary.</p>" });
+
             //the dashboard's start action, without the WordPress user
             var response = await Host.Client.PostAsync("/Admin/WooCommerceMigrationRun/Start", new FormUrlEncodedContent(
                 new[] { MigrationStepType.Pages, MigrationStepType.Posts, MigrationStepType.Policies, MigrationStepType.Menus, MigrationStepType.Redirects }
@@ -223,8 +227,9 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.Contains("These terms apply to every order", Assert.Single(topics, topic => topic.SystemName == "ConditionsOfUse").Body);
         Assert.Contains("We keep only what an order needs", Assert.Single(topics, topic => topic.SystemName == "PrivacyInfo").Body);
 
-        //the built-in topics stay the store's own
+        //the built-in topics stay the store's own, and an unmapped topic under the policy's own system name is left alone
         Assert.All(GetAll<MigrationMap>().Where(map => map.EntityType == WooEntityType.Policy), map => Assert.False(map.CreatedByPlugin));
+        Assert.Equal("<p>Our own summary.</p>", Assert.Single(topics, topic => topic.SystemName == "PrivacyPolicy").Body);
     }
 
     [Fact]
@@ -238,10 +243,14 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.Equal((int)MenuType.Main, header.MenuTypeId);
         Assert.Equal((int)MenuType.Footer, Assert.Single(menus, menu => menu.Name == "Footer links").MenuTypeId);
 
+        //the theme location decides where a menu goes
+        var explore = Assert.Single(menus, menu => menu.Name == "More to explore");
+        Assert.Equal(((int)MenuType.Footer, true), (explore.MenuTypeId, explore.Published));
+
         var items = GetAll<MenuItem>();
         MenuItem Item(string title) => Assert.Single(items, item => item.Title == title);
 
-        Assert.Equal(10, items.Length);
+        Assert.Equal(11, items.Length);
         Assert.Equal(Item("Shop").Id, Item("Bags").ParentId);
         Assert.Equal(MenuItemType.Category, Item("Bags").MenuItemType);
         Assert.Equal(MenuItemType.Product, Item("Canvas Tote").MenuItemType);
@@ -250,6 +259,9 @@ public class ContentStepsTests : IClassFixture<ContentStepsTests.ImportedShop>
         Assert.Equal("/packing-for-a-weekend-hike", Item("Weekend hike").Url);
         Assert.Equal("/blog/tag/Hiking", Item("Hiking").Url);
         Assert.Equal("https://maps.example.org/", Item("Trail maps").Url);
+
+        //a blog tag that was not imported links where its old address leads
+        Assert.Equal("/blog/tag/trail-running", Item("Trail running").Url);
     }
 
     [Fact]

@@ -82,7 +82,8 @@ public class MenuMigrator : EntityMigratorBase
     }
 
     /// <summary>
-    /// Saves the items under one source parent in source order, each followed by its own children.
+    /// Saves the items under one source parent in source order, each followed by its own children
+    /// (those of a skipped item go under its parent).
     /// Returns the number of items (children included) whose target could not be resolved.
     /// </summary>
     protected async Task<int> SaveItemsAsync(MigrationContext context, Menu menu,
@@ -120,6 +121,7 @@ public class MenuMigrator : EntityMigratorBase
                 await LogAsync(context, MigrationLogLevel.Info,
                     $"Menu item «{title}» ({WooJson.Str(item, "type")} {WooJson.Str(item, "object_id")}) of menu «{menu.Name}» skipped: its link could not be resolved",
                     entityType: WooEntityType.MenuItem, sourceKey: key);
+                skipped += await SaveItemsAsync(context, menu, items, wpId, parentId, existing, kept);
                 continue;
             }
 
@@ -269,13 +271,13 @@ public class MenuMigrator : EntityMigratorBase
     protected static (MenuType Type, bool Published) GetMenuType(JsonElement json)
     {
         var name = (WooJson.Str(json, "name") ?? string.Empty).ToLowerInvariant();
-        var url = WooJson.Strings(json, "url")
+        var locations = WooJson.Strings(json, "locations")
             .Select(location => location.ToLowerInvariant()).ToList();
 
-        if (url.Any(location => location == "footer" || location.Contains("footer")) || name.Contains("footer"))
+        if (locations.Any(location => location == "footer" || location.Contains("footer")) || name.Contains("footer"))
             return (MenuType.Footer, true);
 
-        if (url.Any(location => location is "primary" or "primary-menu" or "main" or "main-menu" ||
+        if (locations.Any(location => location is "primary" or "primary-menu" or "main" or "main-menu" ||
                 location.Contains("primary") || location.Contains("main")) ||
             name.Contains("navigation") || name.Contains("header"))
             return (MenuType.Main, true);
@@ -471,7 +473,7 @@ public class MenuMigrator : EntityMigratorBase
 
                         var termPath = string.IsNullOrEmpty(termMap?.ExtraJson) ? null : WooJson.Str(WooJson.Parse(termMap.ExtraJson), "url");
 
-                        return await SetCustomUrlAsync(termPath ?? "#");
+                        return termPath is null ? await Url(url) : await SetCustomUrlAsync(termPath);
                     }
                 }
 

@@ -123,9 +123,12 @@ public class PolicyMigrator : TopicMigratorBase
         {
             topic = await GetUnmappedTopicAsync(systemName);
             if (topic != null)
+            {
                 await LogAsync(context, MigrationLogLevel.Info,
                     $"The nopCommerce topic '{title}' already uses this store's system name '{topic.SystemName}' and was not claimed without a WordPress migration map.",
                     entityType: WooEntityType.Policy, sourceKey: row.SourceKey, nopEntityId: topic.Id);
+                topic = null;
+            }
         }
         if (topic == null && settings.MapPoliciesToNopTopics && names.NopName != null)
         {
