@@ -15,6 +15,9 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
 
 public partial class OrderMigrator : EntityMigratorBase
 {
+    //the import note starts with it; a resumed load looks for it
+    protected const string ImportNotePrefix = "Original WooCommerce order ID:";
+
     protected IList<string> BuildNotes(
         MigrationContext context,
         JsonElement order,
@@ -23,7 +26,7 @@ public partial class OrderMigrator : EntityMigratorBase
     {
         var currency = WooJson.Str(order, "currency") ?? context.Store?.CurrencyCode;
         List<string> list = [];
-        var notes = new StringBuilder($"Original WooCommerce order ID: {WooJson.Str(order, "id")} / number: {WooJson.Long(order, "number")}.");
+        var notes = new StringBuilder($"{ImportNotePrefix} {WooJson.Str(order, "id")} / number: {WooJson.Long(order, "number")}.");
         var metadata = new (string Name, string Value)[12];
         metadata[0] = ("Payment method", WooJson.Str(order, "payment_method"));
         metadata[1] = ("Payment method title", WooJson.Str(order, "payment_method_title"));

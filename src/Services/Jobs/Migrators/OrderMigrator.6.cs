@@ -215,7 +215,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if (isUpdate)
         {
             var existingNotes = await _orderService.GetOrderNotesByOrderIdAsync(order.Id);
-            hasImportNotes = existingNotes.Any(n => n.Note?.StartsWith("Original WooCommerce order ID:", StringComparison.Ordinal) == true);
+            hasImportNotes = existingNotes.Any(n => n.Note?.StartsWith(ImportNotePrefix, StringComparison.Ordinal) == true);
         }
 
         if (!hasImportNotes)
