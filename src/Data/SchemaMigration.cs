@@ -20,12 +20,12 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data
     [NopMigration("2026/10/21 09:51:42:3094867", "MelveVo.WooCommerceMigrationToolkit base schema", MigrationProcessType.Installation)]
     public class SchemaMigration : Migration
     {
-        private const string cre = "ZENDATRA_WooCommerceMigration_Run";
-        private const string cst = "ZENDATRA_WooCommerceMigration_Step";
-        private const string cs = "ZENDATRA_WooCommerceMigration_Staging";
-        private const string map = "ZENDATRA_WooCommerceMigration_Map";
-        private const string red = "ZENDATRA_WooCommerceMigration_Redirect";
-        private const string log = "ZENDATRA_WooCommerceMigration_Log";
+        private const string RunIndexPrefix = "ZENDATRA_WooCommerceMigration_Run";
+        private const string StepIndexPrefix = "ZENDATRA_WooCommerceMigration_Step";
+        private const string StagingIndexPrefix = "ZENDATRA_WooCommerceMigration_Staging";
+        private const string MapIndexPrefix = "ZENDATRA_WooCommerceMigration_Map";
+        private const string RedirectIndexPrefix = "ZENDATRA_WooCommerceMigration_Redirect";
+        private const string LogIndexPrefix = "ZENDATRA_WooCommerceMigration_Log";
 
         /// <summary>
         /// Checks if an index exists on a table by name.
@@ -56,26 +56,26 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data
                 Create.TableFor<MigrationLog>();
 
             // Create indexes for MigrationRun
-            if (!IndexExists(nameof(MigrationRun), $"IX_{cre}_ProfileId_StartedUtc"))
+            if (!IndexExists(nameof(MigrationRun), $"IX_{RunIndexPrefix}_ProfileId_StartedUtc"))
             {
-                Create.Index($"IX_{cre}_ProfileId_StartedUtc")
+                Create.Index($"IX_{RunIndexPrefix}_ProfileId_StartedUtc")
                     .OnTable(nameof(MigrationRun))
                     .OnColumn(nameof(MigrationRun.ProfileId)).Ascending()
                     .OnColumn(nameof(MigrationRun.StartedUtc)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationRun), $"IX_{cre}_StatusCode"))
+            if (!IndexExists(nameof(MigrationRun), $"IX_{RunIndexPrefix}_StatusCode"))
             {
-                Create.Index($"IX_{cre}_StatusCode")
+                Create.Index($"IX_{RunIndexPrefix}_StatusCode")
                     .OnTable(nameof(MigrationRun))
                     .OnColumn(nameof(MigrationRun.LastStatusCode)).Descending()
                     .WithOptions().NonClustered();
             }
 
             // Create indexes for MigrationStep
-            if (!IndexExists(nameof(MigrationStep), $"IX_{cst}_RunId_Order"))
+            if (!IndexExists(nameof(MigrationStep), $"IX_{StepIndexPrefix}_RunId_Order"))
             {
-                Create.Index($"IX_{cst}_RunId_Order")
+                Create.Index($"IX_{StepIndexPrefix}_RunId_Order")
                     .OnTable(nameof(MigrationStep))
                     .OnColumn(nameof(MigrationStep.RunId)).Ascending()
                     .OnColumn(nameof(MigrationStep.OrderIndex)).Ascending()
@@ -84,9 +84,9 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data
             }
 
             // Create indexes for MigrationStaging
-            if (!IndexExists(nameof(MigrationStaging), $"IX_{cs}_RunId_Order_StartedUtc_Id"))
+            if (!IndexExists(nameof(MigrationStaging), $"IX_{StagingIndexPrefix}_RunId_Order_StartedUtc_Id"))
             {
-                Create.Index($"IX_{cs}_RunId_Order_StartedUtc_Id")
+                Create.Index($"IX_{StagingIndexPrefix}_RunId_Order_StartedUtc_Id")
                     .OnTable(nameof(MigrationStaging))
                     .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
                     .OnColumn(nameof(MigrationStep.OrderIndex)).Ascending()
@@ -94,17 +94,17 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data
                     .OnColumn(nameof(MigrationStaging.Id)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationStaging), $"IX_{cs}_RunId_MappingStatus"))
+            if (!IndexExists(nameof(MigrationStaging), $"IX_{StagingIndexPrefix}_RunId_MappingStatus"))
             {
-                Create.Index($"IX_{cs}_RunId_MappingStatus")
+                Create.Index($"IX_{StagingIndexPrefix}_RunId_MappingStatus")
                     .OnTable(nameof(MigrationStaging))
                     .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
                     .OnColumn(nameof(MigrationStaging.MappingStatus)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationStaging), $"IX_{cs}_RunId_ExternalId"))
+            if (!IndexExists(nameof(MigrationStaging), $"IX_{StagingIndexPrefix}_RunId_ExternalId"))
             {
-                Create.Index($"IX_{cs}_RunId_ExternalId")
+                Create.Index($"IX_{StagingIndexPrefix}_RunId_ExternalId")
                     .OnTable(nameof(MigrationStaging))
                     .OnColumn(nameof(MigrationStaging.RunId)).Ascending()
                     .OnColumn(nameof(MigrationStaging.ExternalId)).Ascending()
@@ -112,87 +112,87 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Data
             }
 
             // Create indexes for MigrationMap
-            if (!IndexExists(nameof(MigrationMap), $"IX_{map}_Profile_External"))
+            if (!IndexExists(nameof(MigrationMap), $"IX_{MapIndexPrefix}_Profile_External"))
             {
-                Create.Index($"IX_{map}_Profile_External")
+                Create.Index($"IX_{MapIndexPrefix}_Profile_External")
                     .OnTable(nameof(MigrationMap))
                     .OnColumn(nameof(MigrationRun.ProfileId)).Ascending()
                     .OnColumn(nameof(MigrationMap.ExternalId)).Ascending()
                     .WithOptions().Unique()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationMap), $"IX_{map}_TargetType_NopId"))
+            if (!IndexExists(nameof(MigrationMap), $"IX_{MapIndexPrefix}_TargetType_NopId"))
             {
-                Create.Index($"IX_{map}_TargetType_NopId")
+                Create.Index($"IX_{MapIndexPrefix}_TargetType_NopId")
                     .OnTable(nameof(MigrationMap))
                     .OnColumn(nameof(MigrationMap.TargetType)).Ascending()
                     .OnColumn(nameof(MigrationMap.NopId)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationMap), $"IX_{map}_Profile_TargetType_Decision"))
+            if (!IndexExists(nameof(MigrationMap), $"IX_{MapIndexPrefix}_Profile_TargetType_Decision"))
             {
-                Create.Index($"IX_{map}_Profile_TargetType_Decision")
+                Create.Index($"IX_{MapIndexPrefix}_Profile_TargetType_Decision")
                     .OnTable(nameof(MigrationMap))
                     .OnColumn(nameof(MigrationRun.ProfileId)).Ascending()
                     .OnColumn(nameof(MigrationMap.TargetType)).Ascending()
                     .OnColumn(nameof(MigrationMap.Decision)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationMap), $"IX_{map}_Profile_SourceSlug"))
+            if (!IndexExists(nameof(MigrationMap), $"IX_{MapIndexPrefix}_Profile_SourceSlug"))
             {
-                Create.Index($"IX_{map}_Profile_SourceSlug")
+                Create.Index($"IX_{MapIndexPrefix}_Profile_SourceSlug")
                     .OnTable(nameof(MigrationMap))
                     .OnColumn(nameof(MigrationRun.ProfileId)).Ascending()
                     .OnColumn(nameof(MigrationRedirect.SourceSlug)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationMap), $"IX_{map}_Profile_Kind_TargetType"))
+            if (!IndexExists(nameof(MigrationMap), $"IX_{MapIndexPrefix}_Profile_Kind_TargetType"))
             {
-                Create.Index($"IX_{map}_Profile_Kind_TargetType")
+                Create.Index($"IX_{MapIndexPrefix}_Profile_Kind_TargetType")
                     .OnTable(nameof(MigrationMap))
                     .OnColumn(nameof(MigrationRun.ProfileId)).Ascending()
                     .OnColumn(nameof(MigrationMap.Kind)).Ascending()
                     .OnColumn(nameof(MigrationMap.TargetType)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationMap), $"IX_{map}_RunId"))
+            if (!IndexExists(nameof(MigrationMap), $"IX_{MapIndexPrefix}_RunId"))
             {
-                Create.Index($"IX_{map}_RunId")
+                Create.Index($"IX_{MapIndexPrefix}_RunId")
                     .OnTable(nameof(MigrationMap))
                     .OnColumn(nameof(MigrationMap.RunId)).Ascending()
                     .WithOptions().NonClustered();
             }
 
             // Create indexes for MigrationRedirect
-            if (!IndexExists(nameof(MigrationRedirect), $"IX_{red}_Profile_SourceSlug"))
+            if (!IndexExists(nameof(MigrationRedirect), $"IX_{RedirectIndexPrefix}_Profile_SourceSlug"))
             {
-                Create.Index($"IX_{red}_Profile_SourceSlug")
+                Create.Index($"IX_{RedirectIndexPrefix}_Profile_SourceSlug")
                     .OnTable(nameof(MigrationRedirect))
                     .OnColumn(nameof(MigrationRun.ProfileId)).Ascending()
                     .OnColumn(nameof(MigrationRedirect.SourceSlug)).Ascending()
                     .WithOptions().Unique()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationRedirect), $"IX_{red}_RunId"))
+            if (!IndexExists(nameof(MigrationRedirect), $"IX_{RedirectIndexPrefix}_RunId"))
             {
-                Create.Index($"IX_{red}_RunId")
+                Create.Index($"IX_{RedirectIndexPrefix}_RunId")
                     .OnTable(nameof(MigrationRedirect))
                     .OnColumn(nameof(MigrationRedirect.RunId)).Ascending()
                     .WithOptions().NonClustered();
             }
 
             // Create indexes for MigrationLog
-            if (!IndexExists(nameof(MigrationLog), $"IX_{log}_Run_StatusCode"))
+            if (!IndexExists(nameof(MigrationLog), $"IX_{LogIndexPrefix}_Run_StatusCode"))
             {
-                Create.Index($"IX_{log}_Run_StatusCode")
+                Create.Index($"IX_{LogIndexPrefix}_Run_StatusCode")
                     .OnTable(nameof(MigrationLog))
                     .OnColumn(nameof(MigrationLog.RunId)).Ascending()
                     .OnColumn(nameof(MigrationRun.LastStatusCode)).Ascending()
                     .WithOptions().NonClustered();
             }
-            if (!IndexExists(nameof(MigrationLog), $"IX_{log}_StatusCode"))
+            if (!IndexExists(nameof(MigrationLog), $"IX_{LogIndexPrefix}_StatusCode"))
             {
-                Create.Index($"IX_{log}_StatusCode")
+                Create.Index($"IX_{LogIndexPrefix}_StatusCode")
                     .OnTable(nameof(MigrationLog))
                     .OnColumn(nameof(MigrationRun.LastStatusCode)).Descending()
                     .WithOptions().NonClustered();
