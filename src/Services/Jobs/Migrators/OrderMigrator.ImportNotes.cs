@@ -22,11 +22,11 @@ public partial class OrderMigrator : EntityMigratorBase
         MigrationContext context,
         JsonElement order,
         string orderKey,
-        IList<OrderMigrator.PreparedItem> items)
+        IList<PreparedItem> items)
     {
         var currency = WooJson.Str(order, "currency") ?? context.Store?.CurrencyCode;
-        List<string> list = [];
-        var notes = new StringBuilder($"{ImportNotePrefix} {WooJson.Str(order, "id")} / number: {WooJson.Long(order, "number")}.");
+        List<string> notes = [];
+        var importNote = new StringBuilder($"{ImportNotePrefix} {WooJson.Str(order, "id")} / number: {WooJson.Long(order, "number")}.");
         var metadata = new (string Name, string Value)[12];
         metadata[0] = ("Payment method", WooJson.Str(order, "payment_method"));
         metadata[1] = ("Payment method title", WooJson.Str(order, "payment_method_title"));
@@ -45,85 +45,83 @@ public partial class OrderMigrator : EntityMigratorBase
 
         foreach (var item in metadata)
         {
-            var text = item.Name;
-            var text2 = item.Value;
-            if (!string.IsNullOrWhiteSpace(text2))
+            if (!string.IsNullOrWhiteSpace(item.Value))
             {
-                notes.Append($"\n{text}: {text2}");
+                importNote.Append($"\n{item.Name}: {item.Value}");
             }
         }
-        list.Add(notes.ToString());
+        notes.Add(importNote.ToString());
 
         if (!string.IsNullOrWhiteSpace(WooJson.Str(order, "customer_user_agent")))
         {
-            list.Add($"Customer user agent: {WooJson.Str(order, "customer_user_agent")}");
+            notes.Add($"Customer user agent: {WooJson.Str(order, "customer_user_agent")}");
         }
-        var record = WooJson.Arr(order, "fee_lines").ToList();
-        if (record.Any())
+        var feeLines = WooJson.Arr(order, "fee_lines").ToList();
+        if (feeLines.Any())
         {
-            list.Add($"Fee lines: {string.Join("\n", record.Select(delegate (JsonElement x)
+            notes.Add($"Fee lines: {string.Join("\n", feeLines.Select(delegate (JsonElement fee)
             {
-                var num = WooJson.Dec(x, "total") ?? 0;
-                var num2 = (WooJson.Dec(x, "total_tax") ?? 0);
-                var num3 = num + num2;
-                return $"{WooJson.Str(x, "name")}: {string.Format(CultureInfo.InvariantCulture, "{0:0.##}", num3)} ({string.Format(CultureInfo.InvariantCulture, "{0:0.##}", num)} + {string.Format(CultureInfo.InvariantCulture, "{0:0.##}", num2)} tax)";
+                var total = WooJson.Dec(fee, "total") ?? 0;
+                var tax = WooJson.Dec(fee, "total_tax") ?? 0;
+                var totalWithTax = total + tax;
+                return $"{WooJson.Str(fee, "name")}: {string.Format(CultureInfo.InvariantCulture, "{0:0.##}", totalWithTax)} ({string.Format(CultureInfo.InvariantCulture, "{0:0.##}", total)} + {string.Format(CultureInfo.InvariantCulture, "{0:0.##}", tax)} tax)";
             }))}");
         }
-        var element3 = WooJson.Arr(order, "coupon_lines").ToList();
-        if (element3.Any())
+        var couponLines = WooJson.Arr(order, "coupon_lines").ToList();
+        if (couponLines.Any())
         {
-            list.Add($"Coupons used: {string.Join(", ", element3.Select((JsonElement x) => WooJson.Str(x, "code")))}");
+            notes.Add($"Coupons used: {string.Join(", ", couponLines.Select(coupon => WooJson.Str(coupon, "code")))}");
         }
-        var element5 = WooJson.Arr(order, "payment_tokens").ToList();
-        if (element5.Any())
+        var paymentTokens = WooJson.Arr(order, "payment_tokens").ToList();
+        if (paymentTokens.Any())
         {
-            list.Add($"Payment tokens: {string.Join("\n", element5.Select((JsonElement x) => WooJson.Str(x, "token")))}");
+            notes.Add($"Payment tokens: {string.Join("\n", paymentTokens.Select(token => WooJson.Str(token, "token")))}");
         }
-        IList<JsonElement> children = GetChildren(orderKey, WooEntityType.OrderRefund);
+        IList<JsonElement> refundRows = GetChildren(orderKey, WooEntityType.OrderRefund);
         foreach (var refund in WooJson.Arr(order, "refunds"))
         {
-            var jsonElement = children.FirstOrDefault((JsonElement row) => WooJson.Long(row, "id") == WooJson.Long(refund, "id"));
-            var text3 = (jsonElement.ValueKind == JsonValueKind.Object) ? string.Join(", ", WooJson.Arr(jsonElement, "line_items").Select((JsonElement i) => $"{WooJson.Str(i, "name")} x {Math.Abs(WooJson.Long(i, "quantity") ?? 0L)}")) : string.Empty;
-            list.Add("Refund from Woo:" + ((jsonElement.ValueKind == JsonValueKind.Object) ? (" #" + WooJson.Str(jsonElement, "number")) : string.Empty) + ": " + string.Format(CultureInfo.InvariantCulture, "{0:0.##}", Math.Abs(WooJson.Dec(refund, "total") ?? 0)) + ((!string.IsNullOrWhiteSpace(WooJson.Str(refund, "reason"))) ? (": " + WooJson.Str(refund, "reason")) : string.Empty) + ((!string.IsNullOrEmpty(text3)) ? (", Items: " + text3) : string.Empty) + ((jsonElement.ValueKind == JsonValueKind.Object && WooJson.Bool(jsonElement, "refunded_by_api", false)) ? " (API)" : string.Empty));
+            var refundRow = refundRows.FirstOrDefault(row => WooJson.Long(row, "id") == WooJson.Long(refund, "id"));
+            var refundedItems = (refundRow.ValueKind == JsonValueKind.Object) ? string.Join(", ", WooJson.Arr(refundRow, "line_items").Select(i => $"{WooJson.Str(i, "name")} x {Math.Abs(WooJson.Long(i, "quantity") ?? 0L)}")) : string.Empty;
+            notes.Add("Refund from Woo:" + ((refundRow.ValueKind == JsonValueKind.Object) ? (" #" + WooJson.Str(refundRow, "number")) : string.Empty) + ": " + string.Format(CultureInfo.InvariantCulture, "{0:0.##}", Math.Abs(WooJson.Dec(refund, "total") ?? 0)) + ((!string.IsNullOrWhiteSpace(WooJson.Str(refund, "reason"))) ? (": " + WooJson.Str(refund, "reason")) : string.Empty) + ((!string.IsNullOrEmpty(refundedItems)) ? (", Items: " + refundedItems) : string.Empty) + ((refundRow.ValueKind == JsonValueKind.Object && WooJson.Bool(refundRow, "refunded_by_api", false)) ? " (API)" : string.Empty));
         }
-        foreach (JsonElement item3 in WooJson.Arr(order, "shipping_lines"))
+        foreach (var shippingLine in WooJson.Arr(order, "shipping_lines"))
         {
-            var text4 = string.IsNullOrWhiteSpace(WooJson.Str(item3, "method_title")) ? WooJson.Str(item3, "method_id") : WooJson.Str(item3, "method_title");
-            var shippedDate = GetShippedDate(item3);
-            var text5 = shippedDate.HasValue ? $" shipped {shippedDate.Value:yyyy-MM-dd}" : string.Empty;
-            var text6 = string.IsNullOrWhiteSpace(WooJson.Str(item3, "total")) ? string.Empty : (": " + WooJson.Str(item3, "total"));
-            list.Add("Shipping: " + text4 + ": " + WooJson.Str(item3, "instance_id") + text5 + text6);
+            var method = string.IsNullOrWhiteSpace(WooJson.Str(shippingLine, "method_title")) ? WooJson.Str(shippingLine, "method_id") : WooJson.Str(shippingLine, "method_title");
+            var shippedDate = GetShippedDate(shippingLine);
+            var shipped = shippedDate.HasValue ? $" shipped {shippedDate.Value:yyyy-MM-dd}" : string.Empty;
+            var total = string.IsNullOrWhiteSpace(WooJson.Str(shippingLine, "total")) ? string.Empty : (": " + WooJson.Str(shippingLine, "total"));
+            notes.Add("Shipping: " + method + ": " + WooJson.Str(shippingLine, "instance_id") + shipped + total);
         }
-        List<string> list3 = [];
-        foreach (PreparedItem item4 in items)
+        List<string> lineChanges = [];
+        foreach (var item in items)
         {
-            List<string> list4 = [];
-            if (item4.IsPlaceholder)
+            List<string> changes = [];
+            if (item.IsPlaceholder)
             {
-                list4.Add($"(missing product, original item #{WooJson.Long(item4.Line, "product_id")} not linked)");
+                changes.Add($"(missing product, original item #{WooJson.Long(item.Line, "product_id")} not linked)");
             }
-            var sku = HtmlHelper.Code(WooJson.Str(item4.Line, "sku"));
+            var sku = HtmlHelper.Code(WooJson.Str(item.Line, "sku"));
             if (!string.IsNullOrEmpty(sku))
             {
-                var ProductSku = item4.Combination?.Sku ?? item4.Product.Sku;
-                if (!string.Equals(sku, ProductSku, StringComparison.OrdinalIgnoreCase))
+                var productSku = item.Combination?.Sku ?? item.Product.Sku;
+                if (!string.Equals(sku, productSku, StringComparison.OrdinalIgnoreCase))
                 {
-                    list4.Add("SKU changed from " + sku);
+                    changes.Add("SKU changed from " + sku);
                 }
             }
-            if (list4.Any())
+            if (changes.Any())
             {
-                list3.Add(HtmlHelper.SingleLine(WooJson.Str(item4.Line, "name")) + ": " + string.Join(", ", list4));
+                lineChanges.Add(HtmlHelper.SingleLine(WooJson.Str(item.Line, "name")) + ": " + string.Join(", ", changes));
             }
         }
-        if (list3.Any())
+        if (lineChanges.Any())
         {
-            list.Add("Line items changes after migration: " + string.Join("\n", list3));
+            notes.Add("Line items changes after migration: " + string.Join("\n", lineChanges));
         }
         if (context.StoreCurrency == null && !string.Equals(currency, context.PrimaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
         {
-            list.Add("Source store order currency differed from the selected nopCommerce store currency and was preserved: " + currency + ".");
+            notes.Add("Source store order currency differed from the selected nopCommerce store currency and was preserved: " + currency + ".");
         }
-        return list;
+        return notes;
     }
 }
