@@ -68,12 +68,12 @@ public partial class OrderMigrator
 
         for (var index = 0; index < expanded; index++)
         {
-            var r = index == 0 ? variationMap : await _services.MapService.GetAsync(context.StoreId,
+            var map = index == 0 ? variationMap : await _services.MapService.GetAsync(context.StoreId,
                     variationMap.SourceKey + ".expanded." + index.ToString(CultureInfo.InvariantCulture));
-            if (r?.NopEntityName != WooEntityType.ProductAttributeCombination.ToString())
+            if (map?.NopEntityName != WooEntityType.ProductAttributeCombination.ToString())
                 continue;
 
-            var combination = await _productAttributeService.GetProductAttributeCombinationByIdAsync(r.NopEntityId);
+            var combination = await _productAttributeService.GetProductAttributeCombinationByIdAsync(map.NopEntityId);
             if (combination == null)
                 continue;
 
