@@ -69,7 +69,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var feeTotal = WooJson.Arr(json, WooFieldNames.FeeLines).Sum(f => WooJson.Money(f, WooFieldNames.Total));
         var feeTax = WooJson.Arr(json, WooFieldNames.FeeLines).Sum(f => WooJson.Money(f, WooFieldNames.TotalTax));
         var checkoutDiscount = Money(WooFieldNames.DiscountTotal);
-        var cartDiscount = Money(WooFieldNames.DiscountTax);
+        var discountTax = Money(WooFieldNames.DiscountTax);
 
         var pricesIncludeTax = settings.PricesIncludeTaxMode switch
         {
@@ -95,7 +95,7 @@ public partial class OrderMigrator : EntityMigratorBase
             rate = foreign is { Rate: > 0 } ? foreign.Rate / primaryRate : 1m;
         }
 
-        var externalOrderNumber = WooJson.Str(json, WooFieldNames.TransactionId);
+        var transactionId = WooJson.Str(json, WooFieldNames.TransactionId);
 
         if (!isUpdate)
         {
@@ -138,7 +138,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 OrderSubtotalExclTax = await ToPrimaryAsync(context, itemSubtotal, currency),
                 OrderSubtotalInclTax = await ToPrimaryAsync(context, itemSubtotal + itemSubtotalTax, currency),
                 OrderSubTotalDiscountExclTax = await ToPrimaryAsync(context, checkoutDiscount, currency),
-                OrderSubTotalDiscountInclTax = await ToPrimaryAsync(context, checkoutDiscount + cartDiscount, currency),
+                OrderSubTotalDiscountInclTax = await ToPrimaryAsync(context, checkoutDiscount + discountTax, currency),
                 OrderShippingExclTax = await ToPrimaryAsync(context, shipping, currency),
                 OrderShippingInclTax = await ToPrimaryAsync(context, shipping + shippingTax, currency),
                 PaymentMethodAdditionalFeeExclTax = await ToPrimaryAsync(context, feeTotal, currency),
@@ -154,8 +154,8 @@ public partial class OrderMigrator : EntityMigratorBase
                 CustomerLanguageId = context.DefaultLanguage?.Id ?? 0,
                 AffiliateId = 0,
                 CustomerIp = WooJson.Str(json, WooFieldNames.CustomerIpAddress),
-                PaymentMethodSystemName = settings.PaymentMethodFromWooCommerce && !string.IsNullOrWhiteSpace(externalOrderNumber)
-                    ? CommonHelper.EnsureMaximumLength(WooCommerceMigrationDefaults.PaymentMethodPrefix + externalOrderNumber.Trim(), 400)
+                PaymentMethodSystemName = settings.PaymentMethodFromWooCommerce && !string.IsNullOrWhiteSpace(transactionId)
+                    ? CommonHelper.EnsureMaximumLength(WooCommerceMigrationDefaults.PaymentMethodPrefix + transactionId.Trim(), 400)
                     : WooCommerceMigrationDefaults.PaymentMethodSystemName,
                 ShippingMethod = string.Join(" ", shippingLines.Select(s => WooJson.Str(s, WooFieldNames.MethodTitle)).Where(s => !string.IsNullOrEmpty(s))),
                 ShippingRateComputationMethodSystemName = WooCommerceMigrationDefaults.ShippingRateComputationMethodSystemName,
@@ -266,7 +266,7 @@ public partial class OrderMigrator : EntityMigratorBase
             }
         }
 
-        if (prepared.Any(i => i.NotYetInBase))
+        if (prepared.Any(i => i.IsPlaceholder))
             context.Bag[WooCommerceMigrationDefaults.ContextBagUnmatchedProducts] = (context.Bag.TryGetValue(WooCommerceMigrationDefaults.ContextBagUnmatchedProducts, out var unmatched) && unmatched is int un ? un : 0) + 1;
 
         //keep the oldest imported order date
@@ -280,7 +280,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 [WooFieldNames.Status] = wooStatus,
                 [WooFieldNames.Total] = WooJson.Str(json, WooFieldNames.Total),
                 [WooFieldNames.CurrencyCode] = currency,
-                [WooFieldNames.TransactionId] = externalOrderNumber,
+                [WooFieldNames.TransactionId] = transactionId,
                 [WooFieldNames.HposEnabled] = context.Store?.HposEnabled ?? false
             }.ToJsonString());
 

@@ -14,11 +14,7 @@ public partial class OrderMigrator : EntityMigratorBase
     /// <summary>
     /// An order line resolved to its nopCommerce product, ready to be inserted.
     /// </summary>
-    public record PreparedItem(OrderItem Item, string LineKey, JsonElement Line, Product Product, bool IsPlaceholder, ProductAttributeCombination Combination)
-    {
-        /// <summary>Whether the line's product is not in the nopCommerce catalog, so a placeholder stands in for it.</summary>
-        public bool NotYetInBase => IsPlaceholder;
-    }
+    public record PreparedItem(OrderItem Item, string LineKey, JsonElement Line, Product Product, bool IsPlaceholder, ProductAttributeCombination Combination);
 
     #endregion
 
