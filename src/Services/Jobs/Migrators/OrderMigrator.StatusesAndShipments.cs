@@ -26,10 +26,10 @@ public partial class OrderMigrator : EntityMigratorBase
             return 0;
 
         var entries = settings.CreateShipmentsFromTracking ? WooJson.Arr(json, "shipment_tracking").ToList() : [];
-        var shippedAt = WooJson.Str(json, WooFieldNames.Status) is WooCommerceMigrationDefaults.CompletedStatus or WooCommerceMigrationDefaults.LegacyCompletedStatus &&
+        var isCompleted = WooJson.Str(json, WooFieldNames.Status) is WooCommerceMigrationDefaults.CompletedStatus or WooCommerceMigrationDefaults.LegacyCompletedStatus &&
             WooJson.Date(json, WooCommerceMigrationDefaults.CompletedDateMeta).HasValue;
 
-        if (entries.Count == 0 && !(settings.CreateShipmentsForCompletedOrders && shippedAt))
+        if (entries.Count == 0 && !(settings.CreateShipmentsForCompletedOrders && isCompleted))
             return 0;
 
         var shippable = new List<(Nop.Core.Domain.Orders.OrderItem Item, int Quantity)>();
