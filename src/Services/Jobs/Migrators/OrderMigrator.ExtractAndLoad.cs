@@ -69,7 +69,7 @@ public partial class OrderMigrator : EntityMigratorBase
             return await ToPrimaryAsync(context, amount);
 
         if (string.Equals(currencyCode, context.PrimaryCurrency?.CurrencyCode, StringComparison.OrdinalIgnoreCase))
-            return MoneyHelper.Round(amount);  // già nella valuta primaria
+            return MoneyHelper.Round(amount);  // already in the primary currency
 
         var currency = await context.GetOrAddAsync("currency:" + currencyCode.ToUpperInvariant(),
             async () => await _services.CurrencyService.GetCurrencyByCodeAsync(currencyCode));
@@ -93,7 +93,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if (wooCustomerId > 0)
         {
             var nopId = await _services.MapService.GetNopIdAsync(context.StoreId, WooKey.For(WooEntityType.Customer, wooCustomerId));
-            var mapped = nopId > 0 ? await _customerService.GetCustomerByIdAsync(nopId) : null;   // customers step debe aver già creato questo utente
+            var mapped = nopId > 0 ? await _customerService.GetCustomerByIdAsync(nopId) : null;   // the customers step should have created this customer already
             if (mapped is { Deleted: false })
                 return mapped;
 
@@ -101,7 +101,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 "Some orders reference a WooCommerce customer that's not in the current import plan (e.g. deleted, or the Customers step was excluded) — those orders are attached to guest customers instead.");
         }
 
-        // Email dell'ordine, non dell'account (per ospiti usiamo quella).
+        // The order's email, not the account's (a guest goes by it).
         var email = WooJson.Str(order, "billing.email");
         if (string.IsNullOrWhiteSpace(email) || !CommonHelper.IsValidEmail(email.Trim()))
         {
