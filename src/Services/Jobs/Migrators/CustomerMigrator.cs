@@ -123,12 +123,12 @@ public class CustomerMigrator : EntityMigratorBase
 
         if (customer == null && !guestPlaceholder)
         {
-            var slug = await _services.MapService.GetBySlugAsync(context.StoreId, WooEntityType.Customer, email);
-            var existing = slug?.NopEntityId > 0 ? await _customerService.GetCustomerByIdAsync(slug.NopEntityId) : null;
+            var guestMap = await _services.MapService.GetBySlugAsync(context.StoreId, WooEntityType.Customer, email);
+            var existing = guestMap?.NopEntityId > 0 ? await _customerService.GetCustomerByIdAsync(guestMap.NopEntityId) : null;
             if (existing != null && !existing.Deleted && await _customerService.IsGuestAsync(existing))
             {
                 customer = existing;
-                createdByPlugin = slug!.CreatedByPlugin;
+                createdByPlugin = guestMap!.CreatedByPlugin;
             }
         }
 
