@@ -209,20 +209,20 @@ public class CouponMigrator : EntityMigratorBase
             // any type ending in 'percent' is a percentage; percentages and 'fixed_product' target the coupon's products or
             // categories when it has them, everything else applies to the order subtotal
             var percent = type is not null && type.EndsWith("percent", StringComparison.OrdinalIgnoreCase);
-            var fixedProduct = percent || type == "fixed_product";
+            var perProductLine = percent || type == "fixed_product";
 
             var productIds = WooJson.Ids(coupon, "product_ids");
             var categoryIds = WooJson.Ids(coupon, "product_categories");
 
-            discount.DiscountType = fixedProduct && productIds.Any()
+            discount.DiscountType = perProductLine && productIds.Any()
                 ? DiscountType.AssignedToSkus
-                : fixedProduct && categoryIds.Any()
+                : perProductLine && categoryIds.Any()
                     ? DiscountType.AssignedToCategories
                     : DiscountType.AssignedToOrderSubTotal;
 
             if (type != "percent" && type != "fixed_cart" && type != "fixed_product")
             {
-                await WarnOnceAsync(context, "CouponType:" + type, $"Coupon discount type \"{type}\" is not one nopCommerce has — it was migrated as a {(percent ? "percentage" : "fixed amount")} discount ({(fixedProduct ? "per product line" : "off the whole order")}).");
+                await WarnOnceAsync(context, "CouponType:" + type, $"Coupon discount type \"{type}\" is not one nopCommerce has — it was migrated as a {(percent ? "percentage" : "fixed amount")} discount ({(perProductLine ? "per product line" : "off the whole order")}).");
             }
 
             if (type == "fixed_product" && discount.DiscountType == DiscountType.AssignedToOrderSubTotal)
