@@ -135,8 +135,8 @@ public class PageMigrator : TopicMigratorBase
         else
             await _topicService.UpdateTopicAsync(topic);
 
-        var slugExists = isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, "Topic"));
-        if (slugExists)
+        var setSlug = isNew || settings.OverwriteAdminEditableFields || string.IsNullOrEmpty(await _services.UrlRecordService.GetActiveSlugAsync(topic.Id, "Topic"));
+        if (setSlug)
             await _services.SlugHelper.EnsureSlugAsync(topic, slug, title);
 
         await SaveStoreMappingAsync(context, topic);
