@@ -102,8 +102,8 @@ public class MenuMigrator : EntityMigratorBase
             var title = CommonHelper.EnsureMaximumLength(
                 WebUtility.HtmlDecode(WooJson.Str(item, "title") ?? WooJson.Str(item, "label") ?? string.Empty), 400);
 
-            var menuItem = existing.TryGetValue(key, out var mis)
-                ? await _menuService.GetMenuItemByIdAsync(mis.NopEntityId)
+            var menuItem = existing.TryGetValue(key, out var itemMap)
+                ? await _menuService.GetMenuItemByIdAsync(itemMap.NopEntityId)
                 : null;
             var isNew = menuItem is null;
             menuItem ??= new MenuItem
@@ -230,14 +230,14 @@ public class MenuMigrator : EntityMigratorBase
 
         await SaveStoreMappingAsync(context, menu);
 
-        // Existing item policies of this menu keep their Nop id across re-runs.
+        // Existing item maps of this menu keep their Nop id across re-runs.
         var existing = new Dictionary<string, MigrationMap>(StringComparer.Ordinal);
 
         if (!isNew)
         {
-            foreach (var policy in (await _services.MapService.GetByTypeAsync(context.StoreId, WooEntityType.MenuItem))
+            foreach (var itemMap in (await _services.MapService.GetByTypeAsync(context.StoreId, WooEntityType.MenuItem))
                 .Where(item => item.NopEntityName == NopIdType.MenuItem && item.ParentNopEntityId == menu.Id))
-                existing[policy.SourceKey] = policy;
+                existing[itemMap.SourceKey] = itemMap;
         }
 
         var kept = new HashSet<int>();
@@ -340,7 +340,7 @@ public class MenuMigrator : EntityMigratorBase
             return Task.FromResult(true);
         }
 
-        async Task<bool> Url(string? value)
+        async Task<bool> SetUrlAsync(string? value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return false;
@@ -361,7 +361,7 @@ public class MenuMigrator : EntityMigratorBase
             return await SetCustomUrlAsync(match?.TargetUrl ?? path);
         }
 
-        async Task<bool> Key(string key, MenuItemType itemType, params string[] entityNames)
+        async Task<bool> SetEntityAsync(string key, MenuItemType itemType, params string[] entityNames)
         {
             // An imported target gets its structured link.
             var map = await _services.MapService.GetAsync(context.StoreId, key);
@@ -374,12 +374,12 @@ public class MenuMigrator : EntityMigratorBase
                 return true;
             }
 
-            return await Url(url);
+            return await SetUrlAsync(url);
         }
 
-        // A route policy matches when the object id it recorded is this item's.
-        Func<MigrationMap, bool> objectMatches = policy => !string.IsNullOrEmpty(policy.ExtraJson) &&
-            WooJson.Long(WooJson.Parse(policy.ExtraJson), "object_id") == objectId;
+        // A route map matches when the object id it recorded is this item's.
+        Func<MigrationMap, bool> objectMatches = map => !string.IsNullOrEmpty(map.ExtraJson) &&
+            WooJson.Long(WooJson.Parse(map.ExtraJson), "object_id") == objectId;
 
         switch (type)
         {
@@ -403,7 +403,7 @@ public class MenuMigrator : EntityMigratorBase
 
                         var storePage = await _services.MapService.GetAsync(context.StoreId, WooKey.For(WooEntityType.Page, objectId));
 
-                        var publishedPolicy = storePage ?? (await _services.MapService.GetManyAsync(
+                        var pageMap = storePage ?? (await _services.MapService.GetManyAsync(
                             context.StoreId,
                             [
                                 WooKey.For(WooEntityType.Route, "my-account"),
@@ -411,26 +411,26 @@ public class MenuMigrator : EntityMigratorBase
                             ]))
                             .Values.FirstOrDefault(objectMatches);
 
-                        if (publishedPolicy is { NopEntityId: > 0 } && publishedPolicy.NopEntityName == NopRoute.Page)
+                        if (pageMap is { NopEntityId: > 0 } && pageMap.NopEntityName == NopRoute.Page)
                         {
                             menuItem.MenuItemType = MenuItemType.TopicPage;
-                            menuItem.EntityId = publishedPolicy.NopEntityId;
+                            menuItem.EntityId = pageMap.NopEntityId;
 
                             return true;
                         }
 
-                        return await Url(url);
+                        return await SetUrlAsync(url);
                     }
 
                     case "product":
-                        return await Key(WooKey.For(WooEntityType.Product, objectId), MenuItemType.Product, NopRoute.Product);
+                        return await SetEntityAsync(WooKey.For(WooEntityType.Product, objectId), MenuItemType.Product, NopRoute.Product);
 
                     case "post":
                     {
                         var nopPost = await _services.MapService.GetNopIdAsync(context.StoreId, WooKey.For(WooEntityType.Post, objectId));
                         var blogPath = nopPost > 0 ? await _services.UrlRecordService.GetActiveSlugAsync(nopPost, NopRoute.BlogPost, 0) : null;
 
-                        return string.IsNullOrEmpty(blogPath) ? await Url(url) : await SetCustomUrlAsync($"/{blogPath}");
+                        return string.IsNullOrEmpty(blogPath) ? await SetUrlAsync(url) : await SetCustomUrlAsync($"/{blogPath}");
                     }
                 }
 
@@ -440,7 +440,7 @@ public class MenuMigrator : EntityMigratorBase
                 switch (linkType)
                 {
                     case "product_cat":
-                        return await Key(WooKey.For(WooEntityType.Category, objectId), MenuItemType.Category, NopRoute.Category);
+                        return await SetEntityAsync(WooKey.For(WooEntityType.Category, objectId), MenuItemType.Category, NopRoute.Category);
 
                     case "product_brand":
                     {
@@ -454,7 +454,7 @@ public class MenuMigrator : EntityMigratorBase
                             return true;
                         }
 
-                        return await Url(url);
+                        return await SetUrlAsync(url);
                     }
 
                     case "product_tag":
@@ -462,7 +462,7 @@ public class MenuMigrator : EntityMigratorBase
                         var nopTag = await _services.MapService.GetNopIdAsync(context.StoreId, WooKey.For(WooEntityType.Tag, objectId));
                         var tagPath = nopTag > 0 ? await _redirectService.GetEntityPathAsync(NopRoute.ProductTag, nopTag, 0) : null;
 
-                        return tagPath is null ? await Url(url) : await SetCustomUrlAsync(tagPath);
+                        return tagPath is null ? await SetUrlAsync(url) : await SetCustomUrlAsync(tagPath);
                     }
 
                     case "category":
@@ -473,7 +473,7 @@ public class MenuMigrator : EntityMigratorBase
 
                         var termPath = string.IsNullOrEmpty(termMap?.ExtraJson) ? null : WooJson.Str(WooJson.Parse(termMap.ExtraJson), "url");
 
-                        return termPath is null ? await Url(url) : await SetCustomUrlAsync(termPath);
+                        return termPath is null ? await SetUrlAsync(url) : await SetCustomUrlAsync(termPath);
                     }
                 }
 
@@ -486,6 +486,6 @@ public class MenuMigrator : EntityMigratorBase
                 break;
         }
 
-        return await Url(url);
+        return await SetUrlAsync(url);
     }
 }
