@@ -1,11 +1,14 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Ganss.Xss;
 
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
 {
     public static class HtmlHelper
     {
         #region Properties
+
+        private static readonly HtmlSanitizer _htmlSanitizer = new();
 
         private static readonly Regex _scriptRegex = new(@"<script[^>]*>[\s\S]*?</script>|<script\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
@@ -56,7 +59,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
         public static string Sanitize(string html, bool sanitize)
         {
             return !string.IsNullOrEmpty(html) && sanitize
-                ? HtmlSanitizer.Sanitize(html).Trim()
+                ? _htmlSanitizer.Sanitize(html).Trim()
                 : (html ?? string.Empty);
         }
 
