@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
         ];
 
         // Attributes removed from an image tag once its source has been replaced.
-        private static readonly Regex _imageSrcRegex = new(@"\ssrcset=""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _imageSrcsetRegex = new(@"\ssrcset=""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // Image tags inside HTML and their double- and single-quoted src attributes.
         private static readonly Regex _imageTagRegex = new(@"<img(?=[\s/>])[^>]*>",
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
                         .Insert(sourceMatch.Index, "src=" + sourceMatch.Groups["quote"].Value + encodedNewUrl + sourceMatch.Groups["quote"].Value)
                     : tagText.Insert("<img".Length, " src=\"" + encodedNewUrl + "\"");
 
-                return _imageSrcRegex.Replace(tagText, string.Empty);
+                return _imageSrcsetRegex.Replace(tagText, string.Empty);
             });
         }
 
