@@ -119,7 +119,7 @@ public class ContentImageService
 
             using var gate = new SemaphoreSlim(Math.Clamp(settings.ImageDownloadParallelism, 1, 16));
 
-            async Task<(IGrouping<string, (string Written, string Url, string Key)> Group, (byte[] Bytes, string Mime, string Extension) Result)> RecoverAsync(
+            async Task<(IGrouping<string, (string Written, string Url, string Key)> Group, (byte[] Bytes, string Mime, string Error) Result)> RecoverAsync(
                 IGrouping<string, (string Written, string Url, string Key)> group)
             {
                 await gate.WaitAsync(context.CancellationToken);
