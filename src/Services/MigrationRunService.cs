@@ -6,7 +6,7 @@ using Nop.Data;
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services;
 
 /// <summary>
-/// Run/Step Lifecycle-Verwaltung (Auftrag §7.1, §17.8–17.10) – CRUD, Statuswechsel, Query.
+/// Run/Step Lifecycle-Verwaltung – CRUD, Statuswechsel, Query.
 /// </summary>
 public class MigrationRunService
 {
@@ -30,7 +30,7 @@ public class MigrationRunService
     public static bool HasStep(MigrationRun run, MigrationStepType stepType)
         => (run.StepsMask & StepBit(stepType)) != 0;
 
-    /// <summary>Legt einen neuen Run an (§17.8).</summary>
+    /// <summary>Legt einen neuen Run an.</summary>
     public virtual async Task<MigrationRun> CreateRunAsync(int storeId, string siteUrl, MigrationRunMode mode,
         IEnumerable<MigrationStepType> steps, string? optionsJson, int customerId)
     {
@@ -57,7 +57,7 @@ public class MigrationRunService
     public virtual async Task<MigrationRun?> GetRunByIdAsync(int runId)
         => await _runRepository.Table.Where(run => run.Id == runId).FirstOrDefaultAsync();
 
-    /// <summary>Liefert den zuletzt angelegten Run eines Shops (§6.1 – „letzten Lauf prüfen").</summary>
+    /// <summary>Liefert den zuletzt angelegten Run eines Shops.</summary>
     public virtual async Task<MigrationRun?> GetLatestRunAsync(int storeId)
         => await _runRepository.Table
             .Where(run => run.StoreId == storeId)
@@ -71,8 +71,8 @@ public class MigrationRunService
     public virtual async Task<MigrationRun?> GetLastCompletedImportRunAsync(int storeId, int beforeRunId,
         params MigrationStepType[] withAnyStep)
     {
-        var importMode = 10;
-        var completed = new[] { 30, 40 };
+        var importMode = (int)MigrationRunMode.Import;
+        var completed = new[] { (int)MigrationRunStatus.Completed, (int)MigrationRunStatus.CompletedWithErrors };
 
         var baseQuery = _runRepository.Table.Where(run =>
             run.StoreId == storeId &&
@@ -105,7 +105,7 @@ public class MigrationRunService
         }
     }
 
-    /// <summary>Paginierte Liste der Runs (§7.3 – Übersicht).</summary>
+    /// <summary>Paginierte Liste der Runs.</summary>
     public virtual async Task<IPagedList<MigrationRun>> SearchRunsAsync(int? storeId = null,
         int pageIndex = 0, int pageSize = int.MaxValue)
     {
@@ -119,7 +119,7 @@ public class MigrationRunService
             .ToPagedListAsync(pageIndex, pageSize);
     }
 
-    /// <summary>Liefert Runs mit einem der angegebenen Status (§16.1 – Retention).</summary>
+    /// <summary>Liefert Runs mit einem der angegebenen Status.</summary>
     public virtual async Task<IList<MigrationRun>> GetRunsByStatusAsync(params MigrationRunStatus[] statuses)
     {
         var statusIds = statuses.Select(status => (int)status).ToArray();
@@ -130,7 +130,7 @@ public class MigrationRunService
             .ToListAsync();
     }
 
-    /// <summary>Liefert abgeschlossene Runs, die vor dem Stichtag beendet wurden (§16.1 – Retention).</summary>
+    /// <summary>Liefert abgeschlossene Runs, die vor dem Stichtag beendet wurden.</summary>
     public virtual async Task<IList<MigrationRun>> GetFinishedRunsAsync(DateTime finishedBeforeUtc)
         => await _runRepository.Table
             .Where(run => run.FinishedOnUtc.HasValue && run.FinishedOnUtc < finishedBeforeUtc)
@@ -147,7 +147,7 @@ public class MigrationRunService
         await _runRepository.UpdateAsync(run, false);
     }
 
-    /// <summary>Löscht einen Lauf inkl. Stufen (§7.3 – Löschen).</summary>
+    /// <summary>Löscht einen Lauf inkl. Stufen.</summary>
     public virtual async Task DeleteRunAsync(MigrationRun run)
     {
         await _stepRepository.DeleteAsync(step => step.RunId == run.Id);
@@ -189,7 +189,7 @@ public class MigrationRunService
     }
 
     /// <summary>
-    /// Prüft, ob ein Lauf im Status Running länger als der angegebene Zeitraum keinen Herzschlag (Heartbeat) hatte (§7.2 – Stale-Run).
+    /// Prüft, ob ein Lauf im Status Running länger als der angegebene Zeitraum keinen Herzschlag (Heartbeat) hatte.
     /// </summary>
     public static bool IsStale(MigrationRun run, TimeSpan staleAfter)
     {
@@ -201,7 +201,7 @@ public class MigrationRunService
         return DateTime.UtcNow - lastActivityUtc > staleAfter;
     }
 
-    /// <summary>Prüft, ob der Run einen Endstatus hat (§17.10).</summary>
+    /// <summary>Prüft, ob der Run einen Endstatus hat.</summary>
     public static bool IsFinal(MigrationRun run)
     {
         return run.Status switch
@@ -216,7 +216,7 @@ public class MigrationRunService
 
     #region Steps
 
-    /// <summary>Liefert alle Stufen eines Runs in Reihenfolge (§17.9).</summary>
+    /// <summary>Liefert alle Stufen eines Runs in Reihenfolge.</summary>
     public virtual async Task<IList<MigrationStep>> GetStepsAsync(int runId)
         => await _stepRepository.Table
             .Where(step => step.RunId == runId)
@@ -257,7 +257,7 @@ public class MigrationRunService
     }
 
     /// <summary>
-    /// Macht einen (nicht sauber beendeten) Lauf wieder fortsetzbar (§6.1).
+    /// Macht einen (nicht sauber beendeten) Lauf wieder fortsetzbar.
     /// Nur Stufen mit Status CompletedWithErrors, Failed oder Cancelled werden angefasst. Wurden bereits
     /// Zeilen verarbeitet (bzw. bei CompletedWithErrors oder ProductMeta), werden fehlgeschlagene
     /// Staging-Zeilen auf pending zurueckgesetzt, die Zaehler korrigiert und die Stufe laedt erneut.
