@@ -289,7 +289,7 @@ public class MigrationRedirectService
         if (value.Length == 0)
             value = "/";
 
-        return CommonHelper.EnsureMaximumLength(value, 2000);
+        return CommonHelper.EnsureMaximumLength(value, WooCommerceMigrationDefaults.PathMaxLength);
     }
 
     /// <summary>
@@ -859,7 +859,7 @@ public class MigrationRedirectService
         var inserted = redirect == null;
         redirect ??= new MigrationRedirect { StoreId = storeId, SourcePath = normalized, SourcePathHash = hash, IsActive = true, CreatedOnUtc = DateTime.UtcNow };
 
-        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), 2000);
+        redirect.TargetUrl = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(targetUrl) ? "/" : targetUrl.Trim(), WooCommerceMigrationDefaults.PathMaxLength);
         redirect.Kind = kind;
         redirect.NopEntityName = nopEntityId > 0 ? nopEntityName : null;
         redirect.NopEntityId = nopEntityId;
@@ -963,7 +963,7 @@ public class MigrationRedirectService
                 var target = await GetEntityPathAsync(redirect.NopEntityName, redirect.NopEntityId);
                 if (!string.IsNullOrEmpty(target) && !string.Equals(target, redirect.TargetUrl, StringComparison.Ordinal))
                 {
-                    redirect.TargetUrl = CommonHelper.EnsureMaximumLength(target, 2000);
+                    redirect.TargetUrl = CommonHelper.EnsureMaximumLength(target, WooCommerceMigrationDefaults.PathMaxLength);
                     await _redirectRepository.UpdateAsync(redirect, false);
 
                     changed++;
