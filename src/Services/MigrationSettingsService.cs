@@ -476,9 +476,9 @@ public class MigrationSettingsService
         result.PermalinkStructure = store.PlainPermalinks
             ? await GetResourceAsync("WooCommerceMigration.PermalinksPlain")
             : string.Format(await GetResourceAsync("WooCommerceMigration.PermalinksPretty"),
-                (object)JoinPermalinkBase(store.ProductBase, (store.ProductBaseHasCategory ? "/%cat%" : string.Empty) + "/%slug%"),
-                (object)JoinPermalinkBase(store.CategoryBase, "/%slug%"), (object)JoinPermalinkBase(store.TagBase, "/%slug%"),
-                (object)(store.PostPermalinkSample ?? "/%postname%/"));
+                JoinPermalinkBase(store.ProductBase, (store.ProductBaseHasCategory ? "/%cat%" : string.Empty) + "/%slug%"),
+                JoinPermalinkBase(store.CategoryBase, "/%slug%"), JoinPermalinkBase(store.TagBase, "/%slug%"),
+                store.PostPermalinkSample ?? "/%postname%/");
 
         result.DetectedPlugins = store.ActivePlugins
             .Where(plugin => store.DetectedPlugins.Contains(plugin.Plugin.Split('/')[0]))
