@@ -58,7 +58,7 @@ public class ContentImageService
     protected static bool IsSiteImage(Uri image, string siteUrl)
     {
         static string Bare(string host) =>
-            host.StartsWith(@"www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;
+            host.StartsWith(WooCommerceMigrationDefaults.WwwPrefix, StringComparison.OrdinalIgnoreCase) ? host[WooCommerceMigrationDefaults.WwwPrefix.Length..] : host;
 
         if (image == null || !Uri.TryCreate(siteUrl, UriKind.Absolute, out var site))
         {

@@ -34,7 +34,7 @@ public class MigrationLogService
     /// Writes a log line unless the log mode of the settings leaves out its level (a mode keeps the levels from its own value up).
     /// </summary>
     public virtual async Task LogAsync(WooCommerceMigrationSettings settings, int runId, MigrationStepType? stepType, MigrationLogLevel level,
-        string message, string details = null, WooEntityType? entityType = null, string gid = null, int nopEntityId = 0)
+        string message, string details = null, WooEntityType? entityType = null, string sourceKey = null, int nopEntityId = 0)
     {
         if ((int)level < (int)settings.LogMode)
             return;
@@ -47,7 +47,7 @@ public class MigrationLogService
             Message = message,
             Details = details,
             EntityTypeId = (int?)entityType,
-            SourceKey = gid,
+            SourceKey = sourceKey,
             NopEntityId = nopEntityId,
             CreatedOnUtc = DateTime.UtcNow
         }, false);

@@ -799,8 +799,8 @@ public abstract class EntityMigratorBase : IEntityMigrator
 
             name ??= slug == WooCommerceMigrationDefaults.TaxClassDefault ? WooCommerceMigrationDefaults.TaxClassStandard : slug;
 
-            string gid = WooKey.For(WooEntityType.TaxClass, slug);
-            MigrationMap map = await _services.MapService.GetAsync(context.StoreId, gid);
+            string sourceKey = WooKey.For(WooEntityType.TaxClass, slug);
+            MigrationMap map = await _services.MapService.GetAsync(context.StoreId, sourceKey);
 
             if (map != null)
             {
@@ -835,7 +835,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
             await _services.MapService.SaveAsync(
                 context.StoreId,
                 WooEntityType.TaxClass,
-                gid,
+                sourceKey,
                 WooCommerceMigrationDefaults.ExternalNameTaxClass,
                 category.Id,
                 context.Run.Id,
@@ -942,7 +942,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
     // A www prefix marks the same site as the bare name.
     private static string Bare(string host) =>
         host.StartsWith(WooCommerceMigrationDefaults.WwwPrefix, StringComparison.OrdinalIgnoreCase)
-            ? host[4..]
+            ? host[WooCommerceMigrationDefaults.WwwPrefix.Length..]
             : host;
 
     /// <summary>
@@ -1001,17 +1001,16 @@ public abstract class EntityMigratorBase : IEntityMigrator
                 await gate.WaitAsync(context.CancellationToken);
                 try
                 {
-                    string imageUrl = url;
                     (byte[] bytes, string mimeType, string error) = await _services.FileDownloader
                         .DownloadAsync(url, maxBytes, context.CancellationToken);
-                    return (imageUrl, (bytes, mimeType, error));
+                    return (url, (bytes, mimeType, error));
                 }
                 finally
                 {
                     gate.Release();
                 }
             }).ToList()))
-            .ToDictionary(item => item.imageUrl, item => RejectSvgWhenNotAllowed(item.Item2));
+            .ToDictionary(item => item.url, item => RejectSvgWhenNotAllowed(item.Item2));
     }
 
     /// <summary>
@@ -1090,7 +1089,7 @@ public abstract class EntityMigratorBase : IEntityMigrator
     public virtual Task<int?> CountAsync(
         MigrationContext context)
     {
-        return Task.FromResult(context.GetCount(StepType).Item1);
+        return Task.FromResult(context.GetCount(StepType).Count);
     }
 
     public virtual async Task ExtractAsync(
