@@ -58,7 +58,7 @@ public class ContentImageService
     protected static bool IsSiteImage(Uri image, string siteUrl)
     {
         static string Bare(string host) =>
-            host.StartsWith(@"www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;
+            host.StartsWith(WooCommerceMigrationDefaults.WwwPrefix, StringComparison.OrdinalIgnoreCase) ? host[WooCommerceMigrationDefaults.WwwPrefix.Length..] : host;
 
         if (image == null || !Uri.TryCreate(siteUrl, UriKind.Absolute, out var site))
         {
@@ -119,7 +119,7 @@ public class ContentImageService
 
             using var gate = new SemaphoreSlim(Math.Clamp(settings.ImageDownloadParallelism, 1, 16));
 
-            async Task<(IGrouping<string, (string Written, string Url, string Key)> Group, (byte[] Bytes, string Mime, string Extension) Result)> RecoverAsync(
+            async Task<(IGrouping<string, (string Written, string Url, string Key)> Group, (byte[] Bytes, string Mime, string Error) Result)> RecoverAsync(
                 IGrouping<string, (string Written, string Url, string Key)> group)
             {
                 await gate.WaitAsync(context.CancellationToken);

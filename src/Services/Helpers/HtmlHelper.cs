@@ -1,11 +1,14 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Ganss.Xss;
 
 namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
 {
     public static class HtmlHelper
     {
         #region Properties
+
+        private static readonly HtmlSanitizer _htmlSanitizer = new();
 
         private static readonly Regex _scriptRegex = new(@"<script[^>]*>[\s\S]*?</script>|<script\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
@@ -41,7 +44,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
         ];
 
         // Attributes removed from an image tag once its source has been replaced.
-        private static readonly Regex _imageSrcRegex = new(@"\ssrcset=""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _imageSrcsetRegex = new(@"\ssrcset=""([^""]+)""", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // Image tags inside HTML and their double- and single-quoted src attributes.
         private static readonly Regex _imageTagRegex = new(@"<img(?=[\s/>])[^>]*>",
@@ -56,7 +59,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
         public static string Sanitize(string html, bool sanitize)
         {
             return !string.IsNullOrEmpty(html) && sanitize
-                ? HtmlSanitizer.Sanitize(html).Trim()
+                ? _htmlSanitizer.Sanitize(html).Trim()
                 : (html ?? string.Empty);
         }
 
@@ -210,7 +213,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Helpers
                         .Insert(sourceMatch.Index, "src=" + sourceMatch.Groups["quote"].Value + encodedNewUrl + sourceMatch.Groups["quote"].Value)
                     : tagText.Insert("<img".Length, " src=\"" + encodedNewUrl + "\"");
 
-                return _imageSrcRegex.Replace(tagText, string.Empty);
+                return _imageSrcsetRegex.Replace(tagText, string.Empty);
             });
         }
 
