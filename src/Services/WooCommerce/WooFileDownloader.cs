@@ -75,9 +75,9 @@ public class WooFileDownloader
         //svg is the only non binary type here, anything else masquerading as an image is HTML (an error or login page)
         var head = System.Text.Encoding.UTF8.GetString(bytes, 0, Math.Min(bytes.Length, 512)).TrimStart('\uFEFF', ' ', '\r', '\n', '\t');
         if (mimeType == MimeTypes.ImageSvgXml)
-            return head.StartsWith(Regexp.Svg.Literal, StringComparison.OrdinalIgnoreCase) ||
-                   head.StartsWith(Regexp.Svg.Xml, StringComparison.OrdinalIgnoreCase) ||
-                   head.StartsWith(Regexp.Svg.Doctype, StringComparison.OrdinalIgnoreCase) && head.Contains(Regexp.Svg.Literal, StringComparison.OrdinalIgnoreCase);
+            return head.StartsWith(FileSignatures.Svg.Literal, StringComparison.OrdinalIgnoreCase) ||
+                   head.StartsWith(FileSignatures.Svg.Xml, StringComparison.OrdinalIgnoreCase) ||
+                   head.StartsWith(FileSignatures.Svg.Doctype, StringComparison.OrdinalIgnoreCase) && head.Contains(FileSignatures.Svg.Literal, StringComparison.OrdinalIgnoreCase);
         return !head.StartsWith('<');
     }
     #endregion

@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>
 /// Text starts that identify file contents
 /// </summary>
-public static class Regexp
+public static class FileSignatures
 {
     /// <summary>
     /// SVG documents
