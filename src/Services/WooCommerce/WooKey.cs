@@ -49,7 +49,7 @@ public static class WooKey
     public const string TermsPolicy = "terms";
 
     /// <summary>The nopCommerce entity name of imported reviews in the map.</summary>
-    public const string Checksum = "ProductReview";
+    public const string ReviewEntityName = "ProductReview";
 
     /// <summary>Product fields listing linked product ids.</summary>
     public const string GroupedProducts = "grouped_products";

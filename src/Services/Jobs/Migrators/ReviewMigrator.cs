@@ -60,7 +60,7 @@ public class ReviewMigrator : EntityMigratorBase
             review.IsApproved = approved;
             await _productReviewService.UpdateProductReviewAsync(review);
             products.Add(product.Id);
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductReview, row.SourceKey, WooKey.Checksum,
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductReview, row.SourceKey, WooKey.ReviewEntityName,
                 review.Id, context.Run.Id, map!.CreatedByPlugin, parentNopEntityId: product.Id, contentHash: hash);
             return LoadResult.Updated(review.Id);
         }
@@ -106,7 +106,7 @@ public class ReviewMigrator : EntityMigratorBase
             ["verified"] = WooJson.Bool(json, "verified"),
             ["status"] = WooJson.Str(json, "status")
         });
-        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductReview, row.SourceKey, WooKey.Checksum,
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductReview, row.SourceKey, WooKey.ReviewEntityName,
             review.Id, context.Run.Id, createdByPlugin: true, parentNopEntityId: product.Id, contentHash: hash, extraJson: sourceData);
         return LoadResult.Inserted(review.Id);
     }
