@@ -156,7 +156,7 @@ public class ContentImageService
                     seName,
                     validateBinary: !isSvg);
 
-                await _mapService.SaveAsync(context.StoreId, Domain.WooEntityType.SiteFile, item.Key, WooEntityMap.W_IMAGE,
+                await _mapService.SaveAsync(context.StoreId, Domain.WooEntityType.SiteFile, item.Key, WooEntityMap.Picture,
                     picture.Id, context.Run.Id, true, extraJson: JsonSerializer.Serialize(new Dictionary<string, string>
                     {
                         [@"src"] = item.Url

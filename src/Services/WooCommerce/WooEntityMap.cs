@@ -5,5 +5,5 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// </summary>
 public static class WooEntityMap
 {
-    public const string W_IMAGE = "Picture";
+    public const string Picture = "Picture";
 }
