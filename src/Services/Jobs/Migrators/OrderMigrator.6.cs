@@ -185,7 +185,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, LegacyOrderSqlMappings.Entity, order.Id, context.Run.Id, true, number);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, OrderEntityNames.Order, order.Id, context.Run.Id, true, number);
         }
 
         var insertedItems = new List<PreparedItem>();
@@ -201,7 +201,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
             item.Item.OrderId = order.Id;
             await _orderService.InsertOrderItemAsync(item.Item);
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderLineItem, item.LineKey, LegacyOrderSqlMappings.OrderDt, item.Item.Id, context.Run.Id, true, null, order.Id);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderLineItem, item.LineKey, OrderEntityNames.OrderItem, item.Item.Id, context.Run.Id, true, null, order.Id);
 
             insertedItems.Add(item);
         }
@@ -273,7 +273,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if (!context.Bag.TryGetValue(WooCommerceMigrationDefaults.ContextBagOrdersLastDate, out var storedDate) || storedDate is not DateTime stored || order.CreatedOnUtc < stored)
             context.Bag[WooCommerceMigrationDefaults.ContextBagOrdersLastDate] = order.CreatedOnUtc;
 
-        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, LegacyOrderSqlMappings.Entity, order.Id, context.Run.Id, true, number, 0, dateModified, hash,
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, OrderEntityNames.Order, order.Id, context.Run.Id, true, number, 0, dateModified, hash,
             new JsonObject
             {
                 [WooFieldNames.Number] = number,

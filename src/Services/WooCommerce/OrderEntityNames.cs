@@ -3,8 +3,8 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>
 /// nopCommerce entity names of imported orders and order items
 /// </summary>
-public static class LegacyOrderSqlMappings
+public static class OrderEntityNames
 {
-    public const string Entity = "Order";
-    public const string OrderDt = "OrderItem";
+    public const string Order = "Order";
+    public const string OrderItem = "OrderItem";
 }
