@@ -105,7 +105,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if (shippable)
             {
                 var shipBlock = WooJson.Get(json, WooFieldNames.Shipping);
-                shippingAddress = string.IsNullOrWhiteSpace(shipBlock.HasValue ? WooJson.Str(shipBlock.Value, PhpSerializedFields.AddressIndex1) : null)
+                shippingAddress = string.IsNullOrWhiteSpace(shipBlock.HasValue ? WooJson.Str(shipBlock.Value, WooAddressFields.Address1) : null)
                     ? await SaveAddressAsync(context, WooJson.Get(json, WooFieldNames.Billing), json, customer)
                     : await SaveAddressAsync(context, shipBlock, json, customer);
             }

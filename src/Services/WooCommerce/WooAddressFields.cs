@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>
 /// WooCommerce address fields
 /// </summary>
-public static class PhpSerializedFields
+public static class WooAddressFields
 {
-    public const string AddressIndex1 = "address_1";
+    public const string Address1 = "address_1";
 }
