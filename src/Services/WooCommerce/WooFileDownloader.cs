@@ -88,7 +88,7 @@ public class WooFileDownloader
     public virtual async Task<(byte[] Bytes, string MimeType, string Error)> DownloadAsync(string url, long maxBytes, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(url))
-            return (null, null, $"{MigrationConversionHints.EmptyUrl}.");
+            return (null, null, $"{DownloadMessages.EmptyUrl}.");
         string error = null;
         for (var attempt = 1; attempt <= 3; attempt++)
         {
@@ -99,7 +99,7 @@ public class WooFileDownloader
                 using var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, attemptCts.Token);
                 if (!response.IsSuccessStatusCode)
                 {
-                    error = $"{MigrationConversionHints.StatusCodeError}{(int)response.StatusCode}";
+                    error = $"{DownloadMessages.StatusCodeError}{(int)response.StatusCode}";
                     //a 403, 404 or 410 is final for that URL
                     if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.Gone)
                         return (null, null, error);
@@ -107,24 +107,24 @@ public class WooFileDownloader
                 else
                 {
                     if (maxBytes > 0 && response.Content.Headers.ContentLength > maxBytes)
-                        return (null, null, $"{MigrationConversionHints.ExceedsImageSize}{maxBytes / 1024 / 1024} {MigrationConversionHints.ImageMegabytes}.");
+                        return (null, null, $"{DownloadMessages.ExceedsImageSize}{maxBytes / 1024 / 1024} {DownloadMessages.ImageMegabytes}.");
                     var mimeType = GetImageMimeType(response.Content.Headers.ContentType, url);
                     if (string.IsNullOrEmpty(mimeType))
-                        return (null, null, $"{MigrationConversionHints.WrongFileType}{response.Content.Headers.ContentType?.MediaType} {MigrationConversionHints.NotAnImage}.");
+                        return (null, null, $"{DownloadMessages.WrongFileType}{response.Content.Headers.ContentType?.MediaType} {DownloadMessages.NotAnImage}.");
                     var bytes = await response.Content.ReadAsByteArrayAsync(attemptCts.Token);
                     if (maxBytes > 0 && bytes.Length > maxBytes)
-                        return (null, null, $"{MigrationConversionHints.ExceedsImageSize}{maxBytes / 1024 / 1024} {MigrationConversionHints.ImageMegabytes}.");
+                        return (null, null, $"{DownloadMessages.ExceedsImageSize}{maxBytes / 1024 / 1024} {DownloadMessages.ImageMegabytes}.");
                     if (bytes.Length == 0)
                         //a redirect to nothing or a truncated connection, fail rather than importing garbage
-                        return (null, null, MigrationConversionHints.EmptyDownload);
+                        return (null, null, DownloadMessages.EmptyDownload);
                     if (!LooksLikeImage(bytes, mimeType))
-                        return (null, null, $"{MigrationConversionHints.ServerReturned}{(response.Content.Headers.ContentType?.MediaType ?? MigrationConversionHints.NoType)} {MigrationConversionHints.NotAnImage}.");
+                        return (null, null, $"{DownloadMessages.ServerReturned}{(response.Content.Headers.ContentType?.MediaType ?? DownloadMessages.NoType)} {DownloadMessages.NotAnImage}.");
                     return (bytes, mimeType, null);
                 }
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
-                error = MigrationConversionHints.DownloadTimedOut;
+                error = DownloadMessages.DownloadTimedOut;
             }
             catch (HttpRequestException exception)
             {
@@ -140,7 +140,7 @@ public class WooFileDownloader
     public virtual async Task<(byte[] Bytes, string ContentType, string FileName, string Error)> DownloadFileAsync(string url, long maxBytes, string basicAuthorization, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out var uri))
-            return (null, null, null, MigrationConversionHints.DownloadInvalidAddress);
+            return (null, null, null, DownloadMessages.DownloadInvalidAddress);
         string error = null;
         for (var attempt = 1; attempt <= 3; attempt++)
         {
@@ -154,7 +154,7 @@ public class WooFileDownloader
                 using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, attemptCts.Token);
                 if (!response.IsSuccessStatusCode)
                 {
-                    error = $"{MigrationConversionHints.ArchiveEndpointReplied}{(int)response.StatusCode}";
+                    error = $"{DownloadMessages.ArchiveEndpointReplied}{(int)response.StatusCode}";
                     //auth and missing endpoint errors never improve on retry
                     if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.Gone)
                         return (null, null, null, error);
@@ -162,16 +162,16 @@ public class WooFileDownloader
                 else
                 {
                     if (maxBytes > 0 && response.Content.Headers.ContentLength > maxBytes)
-                        return (null, null, null, $"{MigrationConversionHints.DownloadOverLimit}{maxBytes / 1024 / 1024} {MigrationConversionHints.ImageMegabytes}.");
+                        return (null, null, null, $"{DownloadMessages.DownloadOverLimit}{maxBytes / 1024 / 1024} {DownloadMessages.ImageMegabytes}.");
                     var contentType = response.Content.Headers.ContentType?.MediaType ?? MimeTypes.ApplicationOctetStream;
                     if (contentType.StartsWith(MimeTypes.TextHtml, StringComparison.OrdinalIgnoreCase))
                         //several security plugins answer a blocked request with a 200 html page instead of a 403
-                        return (null, null, null, MigrationConversionHints.ReportedHTML);
+                        return (null, null, null, DownloadMessages.ReportedHTML);
                     var bytes = await response.Content.ReadAsByteArrayAsync(attemptCts.Token);
                     if (maxBytes > 0 && bytes.Length > maxBytes)
-                        return (null, null, null, $"{MigrationConversionHints.DownloadOverLimit}{maxBytes / 1024 / 1024} {MigrationConversionHints.ImageMegabytes}.");
+                        return (null, null, null, $"{DownloadMessages.DownloadOverLimit}{maxBytes / 1024 / 1024} {DownloadMessages.ImageMegabytes}.");
                     if (bytes.Length == 0)
-                        return (null, null, null, MigrationConversionHints.DownloadArchiveEmpty);
+                        return (null, null, null, DownloadMessages.DownloadArchiveEmpty);
                     var fileName = response.Content.Headers.ContentDisposition?.FileNameStar ?? response.Content.Headers.ContentDisposition?.FileName;
                     fileName = string.IsNullOrWhiteSpace(fileName) ? Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath)) : fileName.Trim('"');
                     return (bytes, contentType, fileName, null);
@@ -179,7 +179,7 @@ public class WooFileDownloader
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
-                error = MigrationConversionHints.DownloadArchiveTimedOut;
+                error = DownloadMessages.DownloadArchiveTimedOut;
             }
             catch (HttpRequestException exception)
             {

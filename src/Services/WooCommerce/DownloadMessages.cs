@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>
 /// Message parts of failed downloads
 /// </summary>
-public static class MigrationConversionHints
+public static class DownloadMessages
 {
     public const string EmptyUrl = "The address is empty";
     public const string StatusCodeError = "The server answered with HTTP status ";
