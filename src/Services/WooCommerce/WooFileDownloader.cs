@@ -150,7 +150,7 @@ public class WooFileDownloader
                 attemptCts.CancelAfter(TimeSpan.FromSeconds(300));
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
                 if (!string.IsNullOrEmpty(basicAuthorization))
-                    request.Headers.Authorization = new AuthenticationHeaderValue(MigrationValidationHints.BasicAuth, basicAuthorization);
+                    request.Headers.Authorization = new AuthenticationHeaderValue(DownloadAuthSchemes.Basic, basicAuthorization);
                 using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, attemptCts.Token);
                 if (!response.IsSuccessStatusCode)
                 {

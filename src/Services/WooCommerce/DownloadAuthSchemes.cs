@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>
 /// Authentication schemes of downloads
 /// </summary>
-public static class MigrationValidationHints
+public static class DownloadAuthSchemes
 {
-    public const string BasicAuth = "Basic";
+    public const string Basic = "Basic";
 }
