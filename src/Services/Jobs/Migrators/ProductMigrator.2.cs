@@ -48,11 +48,11 @@ public partial class ProductMigrator : EntityMigratorBase
                     WooFamily.ShippingClass, SourceFilter.None, context.CancellationToken);
                 await _services.StagingService.InsertBatchAsync(shippingClasses
                     .Select((item, index) => NewRow(context, WooEntityType.ShippingClass,
-                        WooKey.For(WooPath.ShippingClass, WooJson.Long(item, WooPath.Id) ?? 0), null, index, item.GetRawText())).ToList());
+                        WooKey.For(ProductStepStrings.ShippingClass, WooJson.Long(item, ProductStepStrings.Id) ?? 0), null, index, item.GetRawText())).ToList());
             }
             catch (WooApiException ex)
             {
-                await WarnAsync(context, WooPath.StagingShippingClassSkipped + ex.Message);
+                await WarnAsync(context, ProductStepStrings.StagingShippingClassSkipped + ex.Message);
             }
         }
 
@@ -181,7 +181,7 @@ public partial class ProductMigrator : EntityMigratorBase
         switch (context.Settings.MatchExistingProductsBy)
         {
             case MatchExistingProductsBy.Sku:
-                var skus = new[] { WooJson.Str(json, WooPath.Sku) }.Concat(variations.Select(variation => WooJson.Str(variation.Json, WooPath.Sku)))
+                var skus = new[] { WooJson.Str(json, ProductStepStrings.Sku) }.Concat(variations.Select(variation => WooJson.Str(variation.Json, ProductStepStrings.Sku)))
                     .Select(HtmlHelper.Code).Where(sku => !string.IsNullOrEmpty(sku)).Distinct();
                 foreach (var sku in skus)
                 {
@@ -199,9 +199,9 @@ public partial class ProductMigrator : EntityMigratorBase
                 }
                 return null;
             case MatchExistingProductsBy.Slug:
-                if (!string.IsNullOrWhiteSpace(WooJson.Str(json, WooPath.Slug)))
+                if (!string.IsNullOrWhiteSpace(WooJson.Str(json, ProductStepStrings.Slug)))
                 {
-                    var urlRecord = await _services.UrlRecordService.GetBySlugAsync(Uri.UnescapeDataString(WooJson.Str(json, WooPath.Slug))
+                    var urlRecord = await _services.UrlRecordService.GetBySlugAsync(Uri.UnescapeDataString(WooJson.Str(json, ProductStepStrings.Slug))
                         .Trim().ToLowerInvariant());
 
                     if (urlRecord?.EntityName != NopEntityNames.Product)
@@ -227,7 +227,7 @@ public partial class ProductMigrator : EntityMigratorBase
         {
             ProductPublishMode.AllUnpublished => false,
             ProductPublishMode.AllPublished => true,
-            _ => WooJson.Str(json, WooPath.Status) == WooPath.StatusPublished,
+            _ => WooJson.Str(json, ProductStepStrings.Status) == ProductStepStrings.StatusPublished,
         };
     }
 
@@ -261,7 +261,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var (weight, converted) = await _services.WeightHelper.ToBaseWeightAsync(value.Value, unit);
         if (!converted)
-            await WarnOnceAsync(context, "weight-unit-" + unit, WooPath.Unit + unit + WooPath.UnitNotSupported);
+            await WarnOnceAsync(context, "weight-unit-" + unit, ProductStepStrings.Unit + unit + ProductStepStrings.UnitNotSupported);
 
         return weight;
     }
@@ -281,7 +281,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
         var (dimension, converted) = await _services.DimensionHelper.ToBaseDimensionAsync(value.Value, unit);
         if (!converted)
-            await WarnOnceAsync(context, "dimension-unit-" + unit, WooPath.Unit + unit + WooPath.DimensionNotSupported);
+            await WarnOnceAsync(context, "dimension-unit-" + unit, ProductStepStrings.Unit + unit + ProductStepStrings.DimensionNotSupported);
 
         return dimension;
     }

@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// <summary>
 /// WooCommerce product fields and messages of the product step
 /// </summary>
-public static class WooPath
+public static class ProductStepStrings
 {
     public const string Id = "id";
     public const string Sku = "sku";
