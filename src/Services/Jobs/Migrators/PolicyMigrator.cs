@@ -112,8 +112,8 @@ public class PolicyMigrator : TopicMigratorBase
             ? JsonNode.Parse(map.ExtraJson) as JsonObject ?? new JsonObject()
             : new JsonObject();
         extra["policyType"] = type;
-        extra[nameof(WooJson.MediaId)] = WooJson.Long(json, WooField.WpId);
-        extra[nameof(WooJson.Link)] = WooJson.Str(json, WooField.Link);
+        extra[nameof(WooJson.MediaId)] = WooJson.Long(json, PolicyPageFields.WpId);
+        extra[nameof(WooJson.Link)] = WooJson.Str(json, PolicyPageFields.Link);
 
         //the standard nopCommerce topic for this type (when the settings map it); new types and nop topics that are
         //not mapped get a matching new topic instead. A row already in the map always keeps its own topic.
@@ -167,7 +167,7 @@ public class PolicyMigrator : TopicMigratorBase
             await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Policy, row.SourceKey,
                 nameof(Topic), topic.Id, context.Run.Id, createdByPlugin: true,
                 slug: slug ?? type,
-                wpId: WooJson.Long(json, WooField.WpId) ?? 0L);
+                wpId: WooJson.Long(json, PolicyPageFields.WpId) ?? 0L);
         }
         else
             await _topicService.UpdateTopicAsync(topic);
@@ -183,8 +183,8 @@ public class PolicyMigrator : TopicMigratorBase
         await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Policy, row.SourceKey,
             nameof(Topic), topic.Id, context.Run.Id, createdByPlugin,
             slug: slug ?? type, modifiedAt: modifiedAt, contentHash: hash, extraJson: extra.ToJsonString(),
-            sourcePath: EntityMigratorBase.GetSourcePath(context, WooJson.Str(json, WooField.Link)),
-            wpId: WooJson.Long(json, WooField.WpId) ?? 0L);
+            sourcePath: EntityMigratorBase.GetSourcePath(context, WooJson.Str(json, PolicyPageFields.Link)),
+            wpId: WooJson.Long(json, PolicyPageFields.WpId) ?? 0L);
         return isNew ? LoadResult.Inserted(topic.Id) : LoadResult.Updated(topic.Id);
     }
 }
