@@ -36,7 +36,7 @@ public static class WooFieldNames
     public const string ShippingLines = "shipping_lines";
     public const string MethodTitle = "method_title";
     public const string FeeLines = "fee_lines";
-    public const string CouponCodes = "coupon_lines";
+    public const string CouponLines = "coupon_lines";
     public const string Code = "code";
     public const string HposEnabled = "hpos_enabled";
 }

@@ -237,7 +237,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         if (settings.RecordCouponUsage)
         {
-            foreach (var couponCode in WooJson.Arr(json, WooFieldNames.CouponCodes).Select(c => WooJson.Str(c, WooFieldNames.Code)).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var couponCode in WooJson.Arr(json, WooFieldNames.CouponLines).Select(c => WooJson.Str(c, WooFieldNames.Code)).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var discountMap = await _services.MapService.GetBySlugAsync(context.StoreId, WooEntityType.Coupon, couponCode!);
                 if (discountMap == null || await _discountService.GetDiscountByIdAsync(discountMap.NopEntityId) == null || (isUpdate && (await _discountService.GetAllDiscountUsageHistoryAsync(discountId: discountMap.NopEntityId, orderId: order.Id, pageIndex: 0, pageSize: 1)).Any()))
