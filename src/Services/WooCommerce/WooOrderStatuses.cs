@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.WooCommerce;
 /// </summary>
 public static class WooOrderStatuses
 {
-    public const string Auto = "auto-draft";
+    public const string AutoDraft = "auto-draft";
     public const string CheckoutDraft = "checkout-draft";
     public const string Cancelled = "cancelled";
     public const string Failed = "failed";

@@ -30,7 +30,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var number = WooJson.Str(json, WooFieldNames.Number) ?? row.SourceKey;
         var wooStatus = WooJson.Str(json, WooFieldNames.Status);
 
-        if (wooStatus == WooOrderStatuses.CheckoutDraft || wooStatus == WooOrderStatuses.Auto || !MigrationSettingsService.BuildOrderStatuses(settings).Contains(wooStatus) && WooCommerceMigrationDefaults.DefaultOrderStatuses.Contains(wooStatus))
+        if (wooStatus == WooOrderStatuses.CheckoutDraft || wooStatus == WooOrderStatuses.AutoDraft || !MigrationSettingsService.BuildOrderStatuses(settings).Contains(wooStatus) && WooCommerceMigrationDefaults.DefaultOrderStatuses.Contains(wooStatus))
             return LoadResult.Skipped(wooStatus + " order status is not configured", 0);
 
         var dateModified = WooJson.Date(json, WooFieldNames.DateModified);
