@@ -331,7 +331,7 @@ public class RestApiSource : IWooCommerceSource
                         node["authorUrl"] = WooJson.Str(authors.Value, "url");
                     }
 
-                    var gallery = new JsonArray();
+                    var terms = new JsonArray();
                     foreach (var group in WooJson.Arr(embedded.Value, "wp:term"))
                     {
                         if (group.ValueKind != JsonValueKind.Array)
@@ -341,7 +341,7 @@ public class RestApiSource : IWooCommerceSource
 
                         foreach (var term in group.EnumerateArray())
                         {
-                            gallery.Add(new JsonObject
+                            terms.Add(new JsonObject
                             {
                                 ["id"] = WooJson.Long(term, "id"),
                                 ["name"] = WooJson.Str(term, "name"),
@@ -352,9 +352,9 @@ public class RestApiSource : IWooCommerceSource
                         }
                     }
 
-                    if (gallery.Count > 0)
+                    if (terms.Count > 0)
                     {
-                        node["categories"] = gallery;
+                        node["categories"] = terms;
                     }
                 }
 
