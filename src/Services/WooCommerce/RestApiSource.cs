@@ -456,7 +456,7 @@ public class RestApiSource : IWooCommerceSource
         if (index.IsSuccess && index.Json.ValueKind == JsonValueKind.Object)
         {
             store.RestIndexReachable = true;
-            store.SiteName = WebUtilityDecode(WooJson.Str(index.Json, "name"));
+            store.SiteName = HtmlDecode(WooJson.Str(index.Json, "name"));
             store.HomeUrl = (WooJson.Str(index.Json, "url") ?? clean).TrimEnd('/');
             store.Namespaces = WooJson.Strings(index.Json, "namespaces");
         }
@@ -670,7 +670,7 @@ public class RestApiSource : IWooCommerceSource
                 : defaultValue;
     }
 
-    protected static string WebUtilityDecode(string text)
+    protected static string HtmlDecode(string text)
     {
         if (string.IsNullOrEmpty(text))
         {
