@@ -513,7 +513,7 @@ public class RestApiSource : IWooCommerceSource
             var type = WooJson.Str(count, "type");
             if (!string.IsNullOrEmpty(type))
             {
-                store.PostTypeCounts[type] = (int)(WooJson.Int(count, "count") ?? 0);
+                store.PostTypeCounts[type] = WooJson.Int(count, "count") ?? 0;
             }
         }
 
