@@ -186,9 +186,9 @@ public class WooPagedReader(WooRestClient client)
         {
             prefetchCancellation.Cancel();
 
-            foreach (var pending2 in pending)
+            foreach (var abandoned in pending)
             {
-                _ = pending2.ContinueWith(item => item.Exception, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
+                _ = abandoned.ContinueWith(task => task.Exception, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
             }
         }
     }
