@@ -119,7 +119,7 @@ public static class WooKey
             return null;
 
         key = key.Trim();
-        if (key.Length <= 255)
+        if (key.Length <= WooCommerceMigrationDefaults.KeyMaxLength)
             return key;
 
         var hash = WooRestClient.GetHash(key)[..32];
