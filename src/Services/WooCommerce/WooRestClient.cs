@@ -394,7 +394,7 @@ public class WooRestClient
             var canRetry = false;
             string? redirectedTo = null;
             var delay = TimeSpan.Zero;
-            var stopwatch = new System.Diagnostics.Stopwatch();
+            var stopwatch = new Stopwatch();
 
             //request start is paced per host; the slot is held while the response body is read
             using (await AcquireAsync(state, settings, cancellationToken))
