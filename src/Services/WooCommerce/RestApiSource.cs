@@ -144,7 +144,7 @@ public class RestApiSource : IWooCommerceSource
         }
 
         var parts = cursor[1..].Split('@');
-        if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var offset))
+        if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var page))
         {
             return 0;
         }
@@ -153,7 +153,7 @@ public class RestApiSource : IWooCommerceSource
                        int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var size)
             ? size
             : WooCommerceMigrationDefaults.DefaultPageSize;
-        return (long)offset * pageSize;
+        return (long)page * pageSize;
     }
 
     #endregion
