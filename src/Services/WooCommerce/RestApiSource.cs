@@ -144,7 +144,7 @@ public class RestApiSource : IWooCommerceSource
         }
 
         var parts = cursor[1..].Split('@');
-        if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var offset))
+        if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var page))
         {
             return 0;
         }
@@ -153,7 +153,7 @@ public class RestApiSource : IWooCommerceSource
                        int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var size)
             ? size
             : WooCommerceMigrationDefaults.DefaultPageSize;
-        return (long)offset * pageSize;
+        return (long)page * pageSize;
     }
 
     #endregion
@@ -331,7 +331,7 @@ public class RestApiSource : IWooCommerceSource
                         node["authorUrl"] = WooJson.Str(authors.Value, "url");
                     }
 
-                    var gallery = new JsonArray();
+                    var terms = new JsonArray();
                     foreach (var group in WooJson.Arr(embedded.Value, "wp:term"))
                     {
                         if (group.ValueKind != JsonValueKind.Array)
@@ -341,7 +341,7 @@ public class RestApiSource : IWooCommerceSource
 
                         foreach (var term in group.EnumerateArray())
                         {
-                            gallery.Add(new JsonObject
+                            terms.Add(new JsonObject
                             {
                                 ["id"] = WooJson.Long(term, "id"),
                                 ["name"] = WooJson.Str(term, "name"),
@@ -352,9 +352,9 @@ public class RestApiSource : IWooCommerceSource
                         }
                     }
 
-                    if (gallery.Count > 0)
+                    if (terms.Count > 0)
                     {
-                        node["categories"] = gallery;
+                        node["categories"] = terms;
                     }
                 }
 
@@ -456,7 +456,7 @@ public class RestApiSource : IWooCommerceSource
         if (index.IsSuccess && index.Json.ValueKind == JsonValueKind.Object)
         {
             store.RestIndexReachable = true;
-            store.SiteName = WebUtilityDecode(WooJson.Str(index.Json, "name"));
+            store.SiteName = HtmlDecode(WooJson.Str(index.Json, "name"));
             store.HomeUrl = (WooJson.Str(index.Json, "url") ?? clean).TrimEnd('/');
             store.Namespaces = WooJson.Strings(index.Json, "namespaces");
         }
@@ -513,7 +513,7 @@ public class RestApiSource : IWooCommerceSource
             var type = WooJson.Str(count, "type");
             if (!string.IsNullOrEmpty(type))
             {
-                store.PostTypeCounts[type] = (int)(WooJson.Int(count, "count") ?? 0);
+                store.PostTypeCounts[type] = WooJson.Int(count, "count") ?? 0;
             }
         }
 
@@ -670,7 +670,7 @@ public class RestApiSource : IWooCommerceSource
                 : defaultValue;
     }
 
-    protected static string WebUtilityDecode(string text)
+    protected static string HtmlDecode(string text)
     {
         if (string.IsNullOrEmpty(text))
         {

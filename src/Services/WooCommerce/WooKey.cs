@@ -49,7 +49,7 @@ public static class WooKey
     public const string TermsPolicy = "terms";
 
     /// <summary>The nopCommerce entity name of imported reviews in the map.</summary>
-    public const string Checksum = "ProductReview";
+    public const string ReviewEntityName = "ProductReview";
 
     /// <summary>Product fields listing linked product ids.</summary>
     public const string GroupedProducts = "grouped_products";
@@ -119,7 +119,7 @@ public static class WooKey
             return null;
 
         key = key.Trim();
-        if (key.Length <= 255)
+        if (key.Length <= WooCommerceMigrationDefaults.KeyMaxLength)
             return key;
 
         var hash = WooRestClient.GetHash(key)[..32];

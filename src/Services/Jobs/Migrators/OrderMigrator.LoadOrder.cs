@@ -30,7 +30,7 @@ public partial class OrderMigrator : EntityMigratorBase
         var number = WooJson.Str(json, WooFieldNames.Number) ?? row.SourceKey;
         var wooStatus = WooJson.Str(json, WooFieldNames.Status);
 
-        if (wooStatus == WooOrderStatuses.CheckoutDraft || wooStatus == WooOrderStatuses.Auto || !MigrationSettingsService.BuildOrderStatuses(settings).Contains(wooStatus) && WooCommerceMigrationDefaults.DefaultOrderStatuses.Contains(wooStatus))
+        if (wooStatus == WooOrderStatuses.CheckoutDraft || wooStatus == WooOrderStatuses.AutoDraft || !MigrationSettingsService.BuildOrderStatuses(settings).Contains(wooStatus) && WooCommerceMigrationDefaults.DefaultOrderStatuses.Contains(wooStatus))
             return LoadResult.Skipped(wooStatus + " order status is not configured", 0);
 
         var dateModified = WooJson.Date(json, WooFieldNames.DateModified);
@@ -105,7 +105,7 @@ public partial class OrderMigrator : EntityMigratorBase
             if (shippable)
             {
                 var shipBlock = WooJson.Get(json, WooFieldNames.Shipping);
-                shippingAddress = string.IsNullOrWhiteSpace(shipBlock.HasValue ? WooJson.Str(shipBlock.Value, PhpSerializedFields.AddressIndex1) : null)
+                shippingAddress = string.IsNullOrWhiteSpace(shipBlock.HasValue ? WooJson.Str(shipBlock.Value, WooAddressFields.Address1) : null)
                     ? await SaveAddressAsync(context, WooJson.Get(json, WooFieldNames.Billing), json, customer)
                     : await SaveAddressAsync(context, shipBlock, json, customer);
             }
@@ -185,7 +185,7 @@ public partial class OrderMigrator : EntityMigratorBase
                 await _orderService.UpdateOrderAsync(order);
             }
 
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, LegacyOrderSqlMappings.Entity, order.Id, context.Run.Id, true, number);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, OrderEntityNames.Order, order.Id, context.Run.Id, true, number);
         }
 
         var insertedItems = new List<PreparedItem>();
@@ -201,7 +201,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
             item.Item.OrderId = order.Id;
             await _orderService.InsertOrderItemAsync(item.Item);
-            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderLineItem, item.LineKey, LegacyOrderSqlMappings.OrderDt, item.Item.Id, context.Run.Id, true, null, order.Id);
+            await _services.MapService.SaveAsync(context.StoreId, WooEntityType.OrderLineItem, item.LineKey, OrderEntityNames.OrderItem, item.Item.Id, context.Run.Id, true, null, order.Id);
 
             insertedItems.Add(item);
         }
@@ -237,7 +237,7 @@ public partial class OrderMigrator : EntityMigratorBase
 
         if (settings.RecordCouponUsage)
         {
-            foreach (var couponCode in WooJson.Arr(json, WooFieldNames.CouponCodes).Select(c => WooJson.Str(c, WooFieldNames.Code)).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var couponCode in WooJson.Arr(json, WooFieldNames.CouponLines).Select(c => WooJson.Str(c, WooFieldNames.Code)).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var discountMap = await _services.MapService.GetBySlugAsync(context.StoreId, WooEntityType.Coupon, couponCode!);
                 if (discountMap == null || await _discountService.GetDiscountByIdAsync(discountMap.NopEntityId) == null || (isUpdate && (await _discountService.GetAllDiscountUsageHistoryAsync(discountId: discountMap.NopEntityId, orderId: order.Id, pageIndex: 0, pageSize: 1)).Any()))
@@ -273,7 +273,7 @@ public partial class OrderMigrator : EntityMigratorBase
         if (!context.Bag.TryGetValue(WooCommerceMigrationDefaults.ContextBagOrdersLastDate, out var storedDate) || storedDate is not DateTime stored || order.CreatedOnUtc < stored)
             context.Bag[WooCommerceMigrationDefaults.ContextBagOrdersLastDate] = order.CreatedOnUtc;
 
-        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, LegacyOrderSqlMappings.Entity, order.Id, context.Run.Id, true, number, 0, dateModified, hash,
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Order, row.SourceKey, OrderEntityNames.Order, order.Id, context.Run.Id, true, number, 0, dateModified, hash,
             new JsonObject
             {
                 [WooFieldNames.Number] = number,
