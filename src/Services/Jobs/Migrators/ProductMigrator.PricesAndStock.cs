@@ -16,41 +16,41 @@ public partial class ProductMigrator : EntityMigratorBase
 {
     protected static (decimal Price, decimal OldPrice, (decimal SpecialPrice, DateTime? Start, DateTime? End)? Sale) GetPrices(MigrationContext context, JsonElement json)
     {
-        var regular = WooJson.Dec(json, "price");
-        var sale = WooJson.Dec(json, "regular_price");
-        var saleFinal = WooJson.Dec(json, "sale_price");
+        var price = WooJson.Dec(json, "price");
+        var regularPrice = WooJson.Dec(json, "regular_price");
+        var salePrice = WooJson.Dec(json, "sale_price");
         var start = WooJson.Date(json, "date_on_sale_from");
         var end = WooJson.Date(json, "date_on_sale_to");
-        if (!saleFinal.HasValue || !sale.HasValue || saleFinal.Value >= sale.Value)
-            return (MoneyHelper.Round(sale ?? regular ?? 0), 0, null);
+        if (!salePrice.HasValue || !regularPrice.HasValue || salePrice.Value >= regularPrice.Value)
+            return (MoneyHelper.Round(regularPrice ?? price ?? 0), 0, null);
 
         if ((start.HasValue || end.HasValue) && context.Settings.ScheduledSaleMode == ScheduledSaleMode.TierPrice)
-            return (MoneyHelper.Round(sale.Value), 0, (MoneyHelper.Round(saleFinal.Value), start, end));
+            return (MoneyHelper.Round(regularPrice.Value), 0, (MoneyHelper.Round(salePrice.Value), start, end));
 
-        var final = (!start.HasValue && !end.HasValue) ? saleFinal.Value : (regular ?? sale.Value);
-        return (MoneyHelper.Round(final), final < sale.Value ? MoneyHelper.Round(sale.Value) : 0, null);
+        var final = (!start.HasValue && !end.HasValue) ? salePrice.Value : (price ?? regularPrice.Value);
+        return (MoneyHelper.Round(final), final < regularPrice.Value ? MoneyHelper.Round(regularPrice.Value) : 0, null);
     }
 
     protected static string BuildAdminComment(JsonElement json, string shippingClass)
     {
-        var log = new StringBuilder($"WooCommerce ID {WooJson.Long(json, "id")}, Zugriff {WooJson.Str(json, "catalog_visibility")}, Kundenbearbeitung {WooJson.Str(json, "reviews_allowed")}");
+        var comment = new StringBuilder($"WooCommerce ID {WooJson.Long(json, "id")}, Zugriff {WooJson.Str(json, "catalog_visibility")}, Kundenbearbeitung {WooJson.Str(json, "reviews_allowed")}");
         if (!string.IsNullOrEmpty(WooJson.Str(json, "purchase_note")) && WooJson.Str(json, "purchase_note") != "UnmappedPurchaseNote")
-            log.Append($", erforderlich {WooJson.Str(json, "purchase_note")}");
+            comment.Append($", erforderlich {WooJson.Str(json, "purchase_note")}");
 
         if (!string.IsNullOrWhiteSpace(WooJson.Str(json, "short_description")))
-            log.Append($", Anhang {HtmlHelper.SingleLine(HtmlHelper.TextFromHtml(WooJson.Str(json, "short_description")))}");
+            comment.Append($", Anhang {HtmlHelper.SingleLine(HtmlHelper.TextFromHtml(WooJson.Str(json, "short_description")))}");
 
         if (!string.IsNullOrEmpty(shippingClass))
-            log.Append($", {nameof(shippingClass)} {shippingClass}");
+            comment.Append($", {nameof(shippingClass)} {shippingClass}");
 
         if (!string.IsNullOrEmpty(WooJson.Str(json, "external_url")))
-            log.Append($", Externe-URL {WooJson.Str(json, "external_url")}");
+            comment.Append($", Externe-URL {WooJson.Str(json, "external_url")}");
 
         var galleryFiles = WooJson.Arr(json, "images").ToList();
         if (galleryFiles.Count > 1)
-            log.Append($", weitere-Bilder {string.Join("; ", galleryFiles.Skip(1).Select(file => WooJson.Str(file, "src") + '|' + WooJson.Str(file, "alt")))}");
+            comment.Append($", weitere-Bilder {string.Join("; ", galleryFiles.Skip(1).Select(file => WooJson.Str(file, "src") + '|' + WooJson.Str(file, "alt")))}");
 
-        return log.ToString();
+        return comment.ToString();
     }
     public static BackorderMode GetBackorderMode(string backorders) => backorders == "notify" ? BackorderMode.AllowQtyBelow0AndNotifyCustomer :
         (backorders == "yes" ? BackorderMode.AllowQtyBelow0 : BackorderMode.NoBackorders);
