@@ -19,7 +19,7 @@ public partial class ProductMigrator : EntityMigratorBase
         MigrationContext context,
         Product product,
         JsonElement json,
-        IList<(string Sku, JsonElement Json)> variations,
+        IList<(string Key, JsonElement Json)> variations,
         bool isNew)
     {
         var settings = context.Settings;

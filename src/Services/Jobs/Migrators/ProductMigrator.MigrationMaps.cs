@@ -38,34 +38,34 @@ public partial class ProductMigrator : EntityMigratorBase
 
     #region Utilities
 
-    protected MigrationMap GetSimpleMap(string key)
-        => _migration.GetValueOrDefault(key);
+    protected MigrationMap GetMigrationMap(string key)
+        => _migrationMaps.GetValueOrDefault(key);
 
     /// <summary>Sets a map row; it is saved with the others by <see cref="SaveMigrationMapsAsync"/>.</summary>
     protected void SetMigrationMap(string key, string nopEntityName, int nopEntityId, string extra)
-        => _migration[key] = new MigrationMap { SourceKey = key, NopEntityName = nopEntityName, NopEntityId = nopEntityId, ExtraJson = extra };
+        => _migrationMaps[key] = new MigrationMap { SourceKey = key, NopEntityName = nopEntityName, NopEntityId = nopEntityId, ExtraJson = extra };
 
     protected void CollectDiagnostic(Diag diagnostic)
         => _diagnostics.Add(diagnostic);
 
     protected async Task LoadMigrationMapsAsync(MigrationContext context, IEnumerable<string> keys)
     {
-        _migration.Clear();
+        _migrationMaps.Clear();
         _diagnostics.Clear();
         foreach (var (key, map) in await _services.MapService.GetManyAsync(context.StoreId, keys))
-            _migration[key] = map;
+            _migrationMaps[key] = map;
     }
 
     /// <summary>Saves the map rows set since they were loaded and logs the collected diagnostics.</summary>
     protected async Task SaveMigrationMapsAsync(MigrationContext context)
     {
-        foreach (var (key, map) in _migration.Where(item => item.Value.Id == 0))
+        foreach (var (key, map) in _migrationMaps.Where(item => item.Value.Id == 0))
             await _services.MapService.SaveAsync(context.StoreId, WooKey.ToEntityType(key, WooEntityType.Media), key, map.NopEntityName, map.NopEntityId, context.Run.Id, true, null, 0, null, null, map.ExtraJson);
 
         foreach (var diagnostic in _diagnostics)
             await LogAsync(context, diagnostic.Level, diagnostic.Message);
 
-        _migration.Clear();
+        _migrationMaps.Clear();
         _diagnostics.Clear();
     }
 

@@ -176,7 +176,7 @@ public partial class ProductMigrator : EntityMigratorBase
     /// <param name="json">Json</param>
     /// <param name="variations">Variations</param>
     /// <returns>Product</returns>
-    protected async Task<Product> FindExistingProductAsync(MigrationContext context, JsonElement json, IList<(string Batch, JsonElement Json)> variations)
+    protected async Task<Product> FindExistingProductAsync(MigrationContext context, JsonElement json, IList<(string Key, JsonElement Json)> variations)
     {
         switch (context.Settings.MatchExistingProductsBy)
         {

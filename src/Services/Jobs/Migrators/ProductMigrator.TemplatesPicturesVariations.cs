@@ -78,7 +78,7 @@ public partial class ProductMigrator : EntityMigratorBase
         foreach (var image in images)
         {
             var pictureKey = WooKey.For(MigrationEntity.Attachment, image.Url);
-            var pictureId = GetSimpleMap(pictureKey)?.NopEntityId ?? 0;
+            var pictureId = GetMigrationMap(pictureKey)?.NopEntityId ?? 0;
 
             if (pictureId == 0)
             {
@@ -230,7 +230,7 @@ public partial class ProductMigrator : EntityMigratorBase
         foreach (var mapping in mappings.Values)
             valuesByMapping[mapping.Id] = await _productAttributeService.GetProductAttributeValuesAsync(mapping.Id);
 
-        var targets = _migration.Get(MigrationEntity.Attachment, variations.Select(variation => (long)(WooJson.Int(variation.Data, Attr.ImageId) ?? 0)).ToList());
+        var targets = _migrationMaps.Get(MigrationEntity.Attachment, variations.Select(variation => (long)(WooJson.Int(variation.Data, Attr.ImageId) ?? 0)).ToList());
 
         int GetMappedPictureId(long id)
         {
@@ -277,7 +277,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
             var variationId = WooJson.Int(variation.Data, Attr.Id) ?? 0;
             var imageId = WooJson.Int(variation.Data, Attr.ImageId) ?? 0;
-            var combinationMap = GetSimpleMap(WooKey.For(MigrationEntity.Variation, variationId));
+            var combinationMap = GetMigrationMap(WooKey.For(MigrationEntity.Variation, variationId));
             var pictureId = GetMappedPictureId(imageId);
             var existingCombinations = await _productAttributeService.GetAllProductAttributeCombinationsAsync(product.Id);
 

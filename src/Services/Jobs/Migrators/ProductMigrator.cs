@@ -28,7 +28,7 @@ public partial class ProductMigrator : EntityMigratorBase
 
     protected readonly IManufacturerService _manufacturerService;
 
-    protected readonly MigrationMaps _migration = new();
+    protected readonly MigrationMaps _migrationMaps = new();
 
     protected readonly IPictureService _pictureService;
 
