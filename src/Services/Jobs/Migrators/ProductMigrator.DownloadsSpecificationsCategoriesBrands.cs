@@ -144,10 +144,10 @@ public partial class ProductMigrator : EntityMigratorBase
         var settings = context.Settings;
         var wanted = new Dictionary<int, int>();
         var index = 0;
-        foreach (var role in WooJson.Arr(json, "categories"))
+        foreach (var category in WooJson.Arr(json, "categories"))
         {
             var categoryId = await _services.MapService.GetNopIdAsync(context.StoreId,
-                WooKey.For(WooKey.Category, WooJson.Long(role, "id") ?? 0));
+                WooKey.For(WooKey.Category, WooJson.Long(category, "id") ?? 0));
             if (categoryId > 0 && !wanted.ContainsKey(categoryId))
                 wanted[categoryId] = index;
             else if (categoryId == 0)

@@ -113,7 +113,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 var targets = await _services.MapService.GetManyAsync(context.StoreId,
                     grouped.Concat(upsells).Concat(crossSells).Concat(relatedIds).Select(id => WooKey.For(WooEntityType.Product, id)));
 
-                int Nop(long id) => targets.TryGetValue(WooKey.For(WooEntityType.Product, id), out var target) ? target.NopEntityId : 0;
+                int NopId(long id) => targets.TryGetValue(WooKey.For(WooEntityType.Product, id), out var target) ? target.NopEntityId : 0;
 
                 //report relations that were not imported
                 var unresolved = grouped.Concat(upsells).Concat(crossSells).Where(id => !targets.ContainsKey(WooKey.For(WooEntityType.Product, id))).Distinct().ToList();
@@ -121,7 +121,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     await LogAsync(context, MigrationLogLevel.Info, $"Related products/upsells/cross-sells that were not imported: {string.Join(",", unresolved)} for Woo product ({map.SourceId})", entityType: WooEntityType.Product, sourceKey: map.SourceKey, nopEntityId: map.NopEntityId);
 
                 //grouping
-                foreach (var groupedId in grouped.Select(id => Nop(id)).Where(id => id > 0 && id != map.NopEntityId))
+                foreach (var groupedId in grouped.Select(id => NopId(id)).Where(id => id > 0 && id != map.NopEntityId))
                 {
                     var child = await _productService.GetProductByIdAsync(groupedId);
                     if (child == null || child.Deleted || child.ParentGroupedProductId == map.NopEntityId)
@@ -139,7 +139,7 @@ public partial class ProductMigrator : EntityMigratorBase
                     var related = await _productService.GetRelatedProductsByProductId1Async(map.NopEntityId, true);
                     var source = related.Any() ? upsells : upsells.Concat(relatedIds);
                     var order = related.Count;
-                    foreach (var relatedId in source.Select(id => Nop(id)).Where(id => id > 0 && id != map.NopEntityId).Distinct())
+                    foreach (var relatedId in source.Select(id => NopId(id)).Where(id => id > 0 && id != map.NopEntityId).Distinct())
                     {
                         if (_productService.FindRelatedProduct(related, map.NopEntityId, relatedId) != null)
                             continue;
@@ -153,7 +153,7 @@ public partial class ProductMigrator : EntityMigratorBase
                 if (crossSells.Any())
                 {
                     var existing = await _productService.GetCrossSellProductsByProductId1Async(map.NopEntityId, true);
-                    foreach (var crossSellId in crossSells.Select(id => Nop(id)).Where(id => id > 0 && id != map.NopEntityId).Distinct())
+                    foreach (var crossSellId in crossSells.Select(id => NopId(id)).Where(id => id > 0 && id != map.NopEntityId).Distinct())
                     {
                         if (_productService.FindCrossSellProduct(existing, map.NopEntityId, crossSellId) != null)
                             continue;
