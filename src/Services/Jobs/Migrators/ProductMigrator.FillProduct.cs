@@ -28,17 +28,17 @@ public partial class ProductMigrator : EntityMigratorBase
             ?? WooJson.Str(json, "name") ?? "");
         var name = HtmlHelper.SingleLine(rawName);
         product.Name = CommonHelper.EnsureMaximumLength(name, 400);
-        var long_ = await CleanHtmlAsync(context, WooJson.Str(json, "description"), name);
+        var fullDescription = await CleanHtmlAsync(context, WooJson.Str(json, "description"), name);
         // WooCommerce subscription fields - Billable Length, Period and Trial. Appended to the description.
         if (rawType == "subscription" && !string.IsNullOrEmpty(WooJson.Str(json, "Abo-Länge")))
         {
             var period = string.IsNullOrWhiteSpace(WooJson.Str(json, "Abo-Zeitraum")) ? "months" : WooJson.Str(json, "Abo-Zeitraum");
-            long_ += $"<p><strong>{System.Net.WebUtility.HtmlEncode(WooJson.Str(json, "Abo-Länge"))} {System.Net.WebUtility.HtmlEncode(period)}</strong></p>";
+            fullDescription += $"<p><strong>{System.Net.WebUtility.HtmlEncode(WooJson.Str(json, "Abo-Länge"))} {System.Net.WebUtility.HtmlEncode(period)}</strong></p>";
         }
-        product.FullDescription = long_;
+        product.FullDescription = fullDescription;
         var shortText = await CleanHtmlAsync(context, WooJson.Str(json, "short_description"), name);
         if (string.IsNullOrWhiteSpace(shortText) && settings.GenerateShortDescription)
-            shortText = HtmlHelper.Encode(HtmlHelper.Truncate(HtmlHelper.TextFromHtml(long_), 400));
+            shortText = HtmlHelper.Encode(HtmlHelper.Truncate(HtmlHelper.TextFromHtml(fullDescription), 400));
         product.ShortDescription = shortText;
         product.MetaTitle = CommonHelper.EnsureMaximumLength(
             WooJson.Str(json, "seo_title") ?? name, 400);
@@ -46,11 +46,11 @@ public partial class ProductMigrator : EntityMigratorBase
             ?? HtmlHelper.Truncate(HtmlHelper.SingleLine(HtmlHelper.TextFromHtml(shortText)), 400);
         product.MetaKeywords = null;
         // Greyed-out analytics / reporting properties -> audit comment.
-        var shippingClass = settings.ImportShippingClassesAsSpecification
+        var shippingClasses = settings.ImportShippingClassesAsSpecification
             ? await GetShippingClassesAsync(context)
             : new Dictionary<long, string>();
-        var scId = WooJson.Long(json, "shipping_class_id") ?? 0;
-        var shippingClassName = scId > 0 && shippingClass.TryGetValue(scId, out var shippingClassNameValue)
+        var shippingClassId = WooJson.Long(json, "shipping_class_id") ?? 0;
+        var shippingClassName = shippingClassId > 0 && shippingClasses.TryGetValue(shippingClassId, out var shippingClassNameValue)
             ? shippingClassNameValue
             : WooJson.Str(json, "shipping_class");
         product.AdminComment = BuildAdminComment(json, shippingClassName);
@@ -111,7 +111,7 @@ public partial class ProductMigrator : EntityMigratorBase
         // Product template selection.
         var templates = await context.GetOrAddAsync("template", async () =>
         {
-            return (System.Collections.Generic.IList<Nop.Core.Domain.Catalog.ProductTemplate>)await context.ProductTemplateRepository.QueryCached(new Services.Repositories.Query.TemplateQuery()).ToListAsync();
+            return (IList<ProductTemplate>)await context.ProductTemplateRepository.QueryCached(new Services.Repositories.Query.TemplateQuery()).ToListAsync();
         });
         var typeId = ((int)product.ProductType).ToString(CultureInfo.InvariantCulture);
         var template = templates.FirstOrDefault(template => template.ViewPath == "ProductTemplate.BigImage");
