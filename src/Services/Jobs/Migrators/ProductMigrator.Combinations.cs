@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
             var mappings = (await _productAttributeService.GetProductAttributeMappingsByProductIdAsync(product.Id)).ToList();
             var mappingsByKey = new Dictionary<string, ProductAttributeMapping>(StringComparer.Ordinal);
             var attributeValues = new Dictionary<int, List<ProductAttributeValue>>();
-            var variationAttributesById = WooJson.Arr(json, Q.X(569)).ToList();
+            var defaultAttributes = WooJson.Arr(json, Q.X(569)).ToList();
             var displayOrder = 0;
             foreach (var attribute in variationAttributes)
             {
@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                 mappingsByKey[Q.X(369) + name.Trim().ToLowerInvariant()] = mapping;
                 var mappingKey = productKey + Q.X(339) + (WooJson.Long(attribute, Q.X(362)) is > 0 ? WooJson.Long(attribute, Q.X(362)).ToString() : WooRestClient.GetHash(name)[..16].ToLowerInvariant());
                 await _services.MapService.SaveAsync(context.StoreId, WooEntityType.ProductAttribute, mappingKey, Q.X(299), mapping.Id, context.Run.Id, true, name, product.Id);
-                var description = HtmlHelper.SingleLine(WebUtility.HtmlDecode(WooJson.Str(variationAttributesById.FirstOrDefault(item => GetAttributeKey(item) == attributeKey), Q.X(680))));
+                var defaultOption = HtmlHelper.SingleLine(WebUtility.HtmlDecode(WooJson.Str(defaultAttributes.FirstOrDefault(item => GetAttributeKey(item) == attributeKey), Q.X(680))));
                 var values = (await _productAttributeService.GetProductAttributeValuesAsync(mapping.Id)).ToList();
                 var valueDisplayOrder = 0;
                 // Keep exactly one nopCommerce value per exposed WooCommerce option.
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                 foreach (var option in options)
                 {
                     var value = values.FirstOrDefault(item => string.Equals(item.Name, option, StringComparison.OrdinalIgnoreCase));
-                    var preselected = !string.IsNullOrEmpty(description) && string.Equals(description, option, StringComparison.OrdinalIgnoreCase);
+                    var preselected = !string.IsNullOrEmpty(defaultOption) && string.Equals(defaultOption, option, StringComparison.OrdinalIgnoreCase);
                     var normalizedName = CommonHelper.EnsureMaximumLength(option, 400);
                     if (value == null)
                     {
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
             }
 
             var existingCombinations = (await _productAttributeService.GetAllProductAttributeCombinationsAsync(product.Id)).ToList();
-            var hasAttributeContext = variationAttributes.Count == 1;
+            var singleAttribute = variationAttributes.Count == 1;
             var seen = new HashSet<int>();
             foreach (var (variationKey, data) in variations)
             {
@@ -112,8 +112,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                     var values = attributeValues.GetValueOrDefault(mapping.Id) ?? [];
                     if (string.IsNullOrEmpty(option))
                     {
-                        var defaultValue = values.Select(value => (mapping, value));
-                        resolved.Add(defaultValue.ToList());
+                        resolved.Add(values.Select(value => (mapping, value)).ToList());
                         continue;
                     }
 
@@ -146,7 +145,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                     await WarnOnceAsync(context, Q.X(373) + product.Id, Q.X(555) + product.Name + Q.X(378));
                 }
 
-                var (stock, allowBackorder, quantityChanged) = GetCombinationStock(data, json);
+                var (stock, allowBackorder, manageStock) = GetCombinationStock(data, json);
                 var price = WooJson.Dec(data, Q.X(494)) ?? WooJson.Dec(data, Q.X(458)) ?? product.Price;
                 var variationPrice = MoneyHelper.Round(price);
                 if (WooJson.Date(data, Q.X(451)) != null || WooJson.Date(data, Q.X(678)) != null)
@@ -201,7 +200,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                         await _productAttributeService.UpdateProductAttributeCombinationAsync(combinationEntity);
                     }
 
-                    if (quantityChanged && combinationEntity.StockQuantity != oldStock)
+                    if (manageStock && combinationEntity.StockQuantity != oldStock)
                     {
                         await _productService.AddStockQuantityHistoryEntryAsync(product, combinationEntity.StockQuantity - oldStock, combinationEntity.StockQuantity, 0, Q.X(435), combinationEntity.Id);
                     }
@@ -211,7 +210,7 @@ namespace MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Services.Jobs.Migrator
                         await _productAttributeService.InsertProductAttributeCombinationPictureAsync(new ProductAttributeCombinationPicture { ProductAttributeCombinationId = combinationEntity.Id, PictureId = pictureId });
                     }
 
-                    if (hasAttributeContext && combination.Count == 1)
+                    if (singleAttribute && combination.Count == 1)
                     {
                         var variationWeight = WooJson.Dec(data, Q.X(477));
                         if (variationWeight is > 0)
