@@ -31,15 +31,15 @@ public class InventoryMigrator : EntityMigratorBase
         if (combination == null)
             return false;
 
-        var (quantity, outOfStock, managed) = ProductMigrator.GetCombinationStock(variation, parent);
+        var (quantity, allowBackorder, managed) = ProductMigrator.GetCombinationStock(variation, parent);
 
-        if (combination.StockQuantity == quantity && combination.AllowOutOfStockOrders == outOfStock)
+        if (combination.StockQuantity == quantity && combination.AllowOutOfStockOrders == allowBackorder)
             return false;
 
         var old = combination.StockQuantity;
 
         combination.StockQuantity = quantity;
-        combination.AllowOutOfStockOrders = outOfStock;
+        combination.AllowOutOfStockOrders = allowBackorder;
 
         await _productAttributeService.UpdateProductAttributeCombinationAsync(combination);
 
@@ -108,9 +108,9 @@ public class InventoryMigrator : EntityMigratorBase
         }
 
         var manage = WooJson.BoolN(json, WooFields.manage_stock) ?? false;
-        var status = WooJson.Str(json, WooFields.backorders) == "notify";
+        var notifyBackorders = WooJson.Str(json, WooFields.backorders) == "notify";
 
-        var method = manage || status ? ManageInventoryMethod.ManageStock : ManageInventoryMethod.DontManageStock;
+        var method = manage || notifyBackorders ? ManageInventoryMethod.ManageStock : ManageInventoryMethod.DontManageStock;
         var quantity = manage ? (WooJson.Int(json, WooFields.stock_quantity) ?? 0) : 0;
         var mode = manage ? ProductMigrator.GetBackorderMode(WooJson.Str(json, WooFields.backorders)) : BackorderMode.NoBackorders;
 
@@ -169,9 +169,9 @@ public class InventoryMigrator : EntityMigratorBase
 
         var fields = new List<string> { WooFields.id, WooFields.type, WooFields.parent_id, WooFields.external_url, WooFields.manage_stock, WooFields.stock_quantity, WooFields.stock_status, WooFields.backorders, WooFields.variations };
 
-        var filter2 = new SourceFilter(query, fields);
+        var stockFilter = new SourceFilter(query, fields);
 
-        var count = await ExtractPagedAsync(context, WooFamily.Product, filter2, async (item, position) =>
+        var count = await ExtractPagedAsync(context, WooFamily.Product, stockFilter, async (item, position) =>
         {
             var id = WooJson.Long(item, WooFields.id) ?? 0;
             var key = WooKey.For(WooEntityType.Product, id);
