@@ -63,7 +63,6 @@ public class BrandMigrator(MigrationServices services,
         if (!context.Settings.DownloadImages || string.IsNullOrEmpty(imageUrl))
             return 0;
 
-        const WooEntityType imageType = WooEntityType.Media;
         var imageKey = WooKey.For("media", "b" + WooKey.Id(sourceKey));
 
         var imageMap = await _services.MapService.GetAsync(context.StoreId, imageKey);
@@ -87,7 +86,7 @@ public class BrandMigrator(MigrationServices services,
             ? await InsertPictureAsync(bytes, mimeType, name, name)
             : await UpdatePictureAsync(picture, bytes, mimeType, name, name);
 
-        await _services.MapService.SaveAsync(context.StoreId, imageType, imageKey, nameof(Picture), picture.Id, context.Run.Id, true, null, parentId, extraJson: imageUrl);
+        await _services.MapService.SaveAsync(context.StoreId, WooEntityType.Media, imageKey, nameof(Picture), picture.Id, context.Run.Id, true, null, parentId, extraJson: imageUrl);
 
         return picture.Id;
     }
