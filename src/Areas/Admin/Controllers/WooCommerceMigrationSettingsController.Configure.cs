@@ -29,7 +29,7 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
 
         var storeId = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         WooCommerceMigrationSettings settings = await _migrationSettingsService.LoadAsync(storeId),
-            storeSettings = storeId > 0 ? await _migrationSettingsService.LoadAsync(0) : settings;
+            allStoresSettings = storeId > 0 ? await _migrationSettingsService.LoadAsync(0) : settings;
         var customer = await _workContext.GetCurrentCustomerAsync();
         var config = new ConfigurationModel
         {
@@ -133,23 +133,23 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
             MaterializeProductRedirects = settings.MaterializeProductRedirects,
             FailOnErrorThresholdPercent = settings.FailOnErrorThresholdPercent,
             LogModeId = (int)settings.LogMode,
-            StaleAfterMinutes = storeSettings.StaleAfterMinutes,
-            AutoResumeAfterRestart = storeSettings.AutoResumeAfterRestart,
-            StagingRetentionDays = storeSettings.StagingRetentionDays,
-            PasswordRecoveryBatchSize = storeSettings.PasswordRecoveryBatchSize,
-            LogRetentionDays = storeSettings.LogRetentionDays,
-            showDebugInfo = storeSettings.showDebugInfo,
+            StaleAfterMinutes = allStoresSettings.StaleAfterMinutes,
+            AutoResumeAfterRestart = allStoresSettings.AutoResumeAfterRestart,
+            StagingRetentionDays = allStoresSettings.StagingRetentionDays,
+            PasswordRecoveryBatchSize = allStoresSettings.PasswordRecoveryBatchSize,
+            LogRetentionDays = allStoresSettings.LogRetentionDays,
+            showDebugInfo = allStoresSettings.showDebugInfo,
             IsConfigured = MigrationSettingsService.HasCredentials(settings),
             Connection = _checkedConnection,
-            OrdersFromDate = settings.OrdersFromDateUtc is { } ordersFromDateUtc1 ? await _dateTimeHelper.ConvertToUserTimeAsync(ordersFromDateUtc1, DateTimeKind.Utc) : null,
-            OrdersToDate = settings.OrdersToDateUtc is { } ordersToDateUtc1 ? await _dateTimeHelper.ConvertToUserTimeAsync(ordersToDateUtc1, DateTimeKind.Utc) : null
+            OrdersFromDate = settings.OrdersFromDateUtc is { } ordersFromDateUtc ? await _dateTimeHelper.ConvertToUserTimeAsync(ordersFromDateUtc, DateTimeKind.Utc) : null,
+            OrdersToDate = settings.OrdersToDateUtc is { } ordersToDateUtc ? await _dateTimeHelper.ConvertToUserTimeAsync(ordersToDateUtc, DateTimeKind.Utc) : null
         };
 
         if (storeId > 0)
         {
             config.showDebugInfo_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.showDebugInfo, storeId);
             config.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Enabled, storeId);
-            config.SiteUrl_OverrideForStore = await _settingService.SettingExistsAsync(settings, _ => _.SiteUrl, storeId);
+            config.SiteUrl_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SiteUrl, storeId);
 
             config.ConsumerKey_OverrideForStore =
                 config.ConsumerSecret_OverrideForStore =
@@ -158,8 +158,8 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
                                                                  || await _settingService.SettingExistsAsync(settings, x => x.UseQueryStringAuth, storeId);
 
             config.WordPressUsername_OverrideForStore =
-                config.WordPressApplicationPassword_OverrideForStore = await _settingService.SettingExistsAsync(settings, _ => _.WordPressUsername, storeId)
-                                                                      || await _settingService.SettingExistsAsync(settings, _ => _.WordPressApplicationPassword, storeId);
+                config.WordPressApplicationPassword_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.WordPressUsername, storeId)
+                                                                      || await _settingService.SettingExistsAsync(settings, x => x.WordPressApplicationPassword, storeId);
 
             config.ApiPageSize_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ApiPageSize, storeId);
             config.ReadParallelism_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ReadParallelism, storeId);
