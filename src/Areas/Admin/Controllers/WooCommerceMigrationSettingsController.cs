@@ -113,7 +113,7 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
         await _staticCacheManager.RemoveByPrefixAsync(WooCommerceMigrationDefaults.ConnectionCachePrefix);
     }
 
-    protected static async Task<IList<SelectListItem>> ToListAsync<TEnum>(TEnum value) where TEnum : struct
+    protected static async Task<IList<SelectListItem>> GetEnumSelectListAsync<TEnum>(TEnum value) where TEnum : struct
     {
         return (await value.ToSelectListAsync(
             markCurrentAsSelected: false,
@@ -126,43 +126,43 @@ public partial class WooCommerceMigrationSettingsController : BaseAdminControlle
     protected async Task PrepareListsAsync(ConfigurationModel model, int storeScope)
     {
         model.AvailableProductPublishModes =
-            await ToListAsync(ProductPublishMode.AsInWooCommerce);
+            await GetEnumSelectListAsync(ProductPublishMode.AsInWooCommerce);
 
         model.AvailableMatchExistingProductsBy =
-            await ToListAsync(MatchExistingProductsBy.None);
+            await GetEnumSelectListAsync(MatchExistingProductsBy.None);
 
         model.AvailableBrandModes =
-            await ToListAsync(BrandMode.Vendor);
+            await GetEnumSelectListAsync(BrandMode.Vendor);
 
         model.AvailableExternalProductsModes =
-            await ToListAsync(ExternalProductsMode.NonPurchasable);
+            await GetEnumSelectListAsync(ExternalProductsMode.NonPurchasable);
 
         model.AvailableTaxClassModes =
-            await ToListAsync(TaxClassMode.CreateTaxCategories);
+            await GetEnumSelectListAsync(TaxClassMode.CreateTaxCategories);
 
         model.AvailableScheduledSaleModes =
-           await ToListAsync(ScheduledSaleMode.TierPrice);
+           await GetEnumSelectListAsync(ScheduledSaleMode.TierPrice);
 
         model.AvailableDownloadableFilesModes =
-            await ToListAsync(DownloadableFilesMode.LinkToOldUrl);
+            await GetEnumSelectListAsync(DownloadableFilesMode.LinkToOldUrl);
 
         model.AvailableContentImagesModes =
-            await ToListAsync(ContentImagesMode.Download);
+            await GetEnumSelectListAsync(ContentImagesMode.Download);
 
         model.AvailablePasswordModes =
-            await ToListAsync(PasswordMode.RandomPasswordNoEmail);
+            await GetEnumSelectListAsync(PasswordMode.RandomPasswordNoEmail);
 
         model.AvailableOrderNumberModes =
-            await ToListAsync(OrderNumberMode.WooCommerceNumber);
+            await GetEnumSelectListAsync(OrderNumberMode.WooCommerceNumber);
 
         model.AvailablePricesIncludeTaxModes =
-            await ToListAsync(PricesIncludeTaxMode.Auto);
+            await GetEnumSelectListAsync(PricesIncludeTaxMode.Auto);
 
         model.AvailableUnknownCurrencyModes =
-            await ToListAsync(UnknownCurrencyMode.UsePrimaryRate1);
+            await GetEnumSelectListAsync(UnknownCurrencyMode.UsePrimaryRate1);
 
         model.AvailableLogModes =
-            await ToListAsync(MigrationLogMode.All);
+            await GetEnumSelectListAsync(MigrationLogMode.All);
 
         model.AvailableTaxCategories.Add(new SelectListItem(
             await _localizationService.GetResourceAsync("Plugins.ZENDATRA.WooCommerce.Configuration.TaxCalculationCategory.UseDefault"),
