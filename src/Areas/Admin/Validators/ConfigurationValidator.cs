@@ -1,6 +1,7 @@
 using System;
 using FluentValidation;
 using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Areas.Admin.Models;
+using MelveVo.Plugin.Misc.WooCommerceMigrationToolkit.Domain;
 using Nop.Services.Localization;
 using Nop.Web.Framework.Validators;
 
@@ -57,7 +58,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
             .When(model => (model.ActiveStoreScopeConfiguration == 0 || model.WordPressApplicationPassword_OverrideForStore) && !string.IsNullOrWhiteSpace(model.WordPressUsername));
 
         RuleFor(model => model.ApiPageSize)
-            .InclusiveBetween(10, 100)
+            .InclusiveBetween(WooCommerceMigrationDefaults.MinPageSize, WooCommerceMigrationDefaults.MaxPageSize)
             .WithMessageAwait(localizationService.GetResourceAsync("Admin.Configuration.Plugins.MelveVo.WooCommerceMigrationToolkit.Fields.ApiPageSize.Range"))
             .When(model => model.ActiveStoreScopeConfiguration == 0 || model.ApiPageSize_OverrideForStore);
 
@@ -101,7 +102,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
             .WithMessageAwait(localizationService.GetResourceAsync("Admin.Configuration.Plugins.MelveVo.WooCommerceMigrationToolkit.Fields.FixedPassword.Required"))
             .MinimumLength(6)
             .WithMessageAwait(localizationService.GetResourceAsync("Admin.Configuration.Plugins.MelveVo.WooCommerceMigrationToolkit.Fields.FixedPassword.Required"))
-            .When(model => model.PasswordModeId == 20 && (model.ActiveStoreScopeConfiguration == 0 || model.FixedPassword_OverrideForStore));
+            .When(model => model.PasswordModeId == (int)PasswordMode.FixedPasswordFromSetting && (model.ActiveStoreScopeConfiguration == 0 || model.FixedPassword_OverrideForStore));
 
         RuleFor(model => model.OrdersToDate)
             .GreaterThanOrEqualTo(model => model.OrdersFromDate)
