@@ -690,12 +690,12 @@ public class WooCommerceMigrationRunController : BaseAdminController
         }
 
         //the undo's options come from the settings of the store the import ran for
-        var settings = JObject.Parse(MigrationSettingsService.ToOptionsJson(await _settingsService.LoadAsync(run.StoreId)));
+        var options = JObject.Parse(MigrationSettingsService.ToOptionsJson(await _settingsService.LoadAsync(run.StoreId)));
 
-        settings["UndoOfRunId"] = run.Id;
-        settings["HardDeleteKey"] = hardDelete;
+        options["UndoOfRunId"] = run.Id;
+        options["HardDeleteKey"] = hardDelete;
 
-        var (undoRun, started) = await CreateAndStartAsync(run.StoreId, MigrationRunMode.Undo, new[] { MigrationStepType.Undo }, settings.ToString());
+        var (undoRun, started) = await CreateAndStartAsync(run.StoreId, MigrationRunMode.Undo, new[] { MigrationStepType.Undo }, options.ToString());
 
         if (!started)
         {
@@ -725,12 +725,12 @@ public class WooCommerceMigrationRunController : BaseAdminController
             return JsonResult(false, await ResourceAsync("Undo.AlreadyRunning"));
         }
 
-        var settings = JObject.Parse(MigrationSettingsService.ToOptionsJson(await _settingsService.LoadAsync(targetStoreId)));
+        var options = JObject.Parse(MigrationSettingsService.ToOptionsJson(await _settingsService.LoadAsync(targetStoreId)));
 
-        settings["StoreId"] = 0;
-        settings["HardDeleteKey"] = hardDelete;
+        options["StoreId"] = 0;
+        options["HardDeleteKey"] = hardDelete;
 
-        var (undoRun, started) = await CreateAndStartAsync(targetStoreId, MigrationRunMode.Undo, new[] { MigrationStepType.Undo }, settings.ToString());
+        var (undoRun, started) = await CreateAndStartAsync(targetStoreId, MigrationRunMode.Undo, new[] { MigrationStepType.Undo }, options.ToString());
 
         if (!started)
         {
